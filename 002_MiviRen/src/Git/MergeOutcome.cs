@@ -1,0 +1,1 @@
+namespace MiviRen.Git; public record MergeOutcome(bool Merged, bool Conflicted, string Detail);
