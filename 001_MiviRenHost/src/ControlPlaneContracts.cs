@@ -25,12 +25,13 @@ public record GraphNode(
     string Id,
     string Type,
     string Label,
-    string Role,
-    string Status,
-    double Cost,
-    double? DurationSeconds,
-    string Summary,
-    string? TaskId);
+    string Role = "",
+    string Status = "",
+    double Cost = 0,
+    double? DurationSeconds = null,
+    string Summary = "",
+    string? TaskId = null,
+    string? PrUrl = null);
 
 public record GraphEdge(
     string Id,
@@ -39,8 +40,8 @@ public record GraphEdge(
     string Type,
     string Label,
     string Status,
-    string? EventId,
-    string? MessageId);
+    string? EventId = null,
+    string? MessageId = null);
 
 public record CrewGraph(
     IReadOnlyList<GraphNode> Nodes,

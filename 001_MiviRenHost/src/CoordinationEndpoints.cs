@@ -5,8 +5,8 @@ namespace MiviRen.Host;
 
 /// <summary>
 /// Optional members default to null or preset enums so a card can be created from only WorkspaceId
-/// and Title; omitted priority, safety, routing and weight fall back to Normal, DevSafe,
-/// HighPriority and Light.
+/// and Title; omitted priority, safety, routing and weight fall back to Normal, Safe,
+/// Balanced and Light.
 /// </summary>
 public record CreateWorkCardRequest(
     string WorkspaceId,
@@ -16,13 +16,13 @@ public record CreateWorkCardRequest(
     string? TargetBranch = null,
     string? CrewPresetId = null,
     MissionPriority Priority = MissionPriority.Normal,
-    LaunchSafety Safety = LaunchSafety.DevSafe,
+    LaunchSafety Safety = LaunchSafety.Safe,
     IReadOnlyList<string>? AcceptanceCriteria = null,
     IReadOnlyList<string>? FocusAreas = null,
     IReadOnlyList<TeamMemberDto>? Team = null,
     bool QuickRun = false,
     IReadOnlyDictionary<string, string>? RoleModels = null,
-    OrchestrationStrategy RoutingStrategy = OrchestrationStrategy.HighPriority,
+    OrchestrationStrategy RoutingStrategy = OrchestrationStrategy.Balanced,
     MissionWeight Weight = MissionWeight.Light);
 
 /// <summary>
@@ -35,7 +35,7 @@ public record IntakeRequest(
     IReadOnlyList<IntakeTurn>? History = null,
     IReadOnlyDictionary<string, string>? RoleModels = null,
     string? CrewMode = null,
-    OrchestrationStrategy RoutingStrategy = OrchestrationStrategy.HighPriority);
+    OrchestrationStrategy RoutingStrategy = OrchestrationStrategy.Balanced);
 
 public record RevisePlanRequest(string? Notes = null);
 public record ApprovePlanRequest(string? ApprovedBy = null);

@@ -117,10 +117,10 @@ public sealed class CrewGraphService(
     private static string NodeStatus(RoleStatus status) => status switch
     {
         RoleStatus.Idle => "idle",
-        RoleStatus.Thinking => "thinking",
+        RoleStatus.Assigned => "thinking",
         RoleStatus.Running => "running",
-        RoleStatus.WaitingForTeammate => "waiting",
-        RoleStatus.WaitingForUser => "waiting",
+        RoleStatus.Waiting => "waiting",
+        RoleStatus.Blocked => "waiting",
         RoleStatus.Complete => "complete",
         RoleStatus.Failed => "failed",
         _ => "idle"
@@ -132,19 +132,19 @@ public sealed class CrewGraphService(
     /// </summary>
     private static string EdgeStatus(RoleStatus status) => status switch
     {
-        RoleStatus.Thinking or RoleStatus.Running => "active",
+        RoleStatus.Assigned or RoleStatus.Running => "active",
         RoleStatus.Complete => "done",
-        RoleStatus.WaitingForUser or RoleStatus.Failed => "pending",
+        RoleStatus.Blocked or RoleStatus.Failed => "pending",
         _ => "pending"
     };
 
     private static string? EdgeTypeFor(MessageType type) => type switch
     {
-        MessageType.Handoff => "handoff",
+        MessageType.PatchReady => "handoff",
         MessageType.ReviewRequest or MessageType.ReviewResult => "reviewed",
         MessageType.TestRequest or MessageType.TestResult => "tested",
         MessageType.Blocker => "blocked",
-        MessageType.Approval => "approved",
+        MessageType.Decision => "approved",
         _ => null
     };
 }

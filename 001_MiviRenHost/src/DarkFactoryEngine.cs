@@ -72,7 +72,7 @@ public sealed class DarkFactoryEngine
             var policy = _dark.RequirePolicy(projectId);
             // A stale schedule callback must see the current arm bit contending with
             // stop; without one, no stop request is the fail-closed absence test.
-            if (trigger == ShiftTrigger.Schedule)
+            if (trigger == ShiftTrigger.Scheduled)
             {
                 if (!policy.Armed) return null;
                 startIntent ??= new DarkShiftStartIntent(policy.StopRequestedAt);
@@ -517,7 +517,7 @@ Return a single JSON object, no markdown:
         {
             var spec = _dark.FileSpec(project.Id, candidate.Title,
                 candidate.Brief + "\n\nDiscovery evidence:\n" + candidate.Evidence,
-                source: "factory", sourceRef: candidate.Key);
+                priority: null, source: "factory", sourceRef: candidate.Key);
             _dark.RecordEvent(spec, "info", "Self-prompted from the project mission and repository evidence");
             shift.Actions.Add($"discovery filed #{spec.Number}: {spec.Title}");
         }
@@ -1008,11 +1008,11 @@ another round.
         // The captured pair turns any later HEAD, gate, or target change into fail-closed
         // revalidation instead of a second agent invocation during publication.
         var merge = await _git.MergeAsync(project.RepoPath, spec.Branch,
-            expectTargetHead: spec.ValidatedTargetHead,
-            expectSourceHead: spec.ValidatedHead,
-            ct: ct, noFastForward: true,
+            expectedTargetHead: spec.ValidatedTargetHead,
+            expectedSourceHead: spec.ValidatedHead,
+            ct: ct, squash: false,
             message: $"factory: spec #{spec.Number} — {spec.Title}",
-            expectedBase: baseBranch);
+            expectedBranch: baseBranch);
         if (!merge.Merged)
         {
             _dark.RecordEvent(spec, "error", "Merge failed: " + Clip(merge.Detail, 500));
@@ -1076,7 +1076,7 @@ another round.
         string worktree, string baseBranch, CancellationToken ct = default)
     {
         var outcome = await ProcessRunner.RunAsync("git",
-            ["diff", "--name-only", "--no-renames", "-z", $"{baseBranch}...HEAD", "--"], worktree, ct: ct);
+            ["diff", "--name-only", "--no-renames", "-z", $"{baseBranch}...HEAD", "--"], worktree, cancellationToken: ct);
         if (!outcome.Ok)
             throw new InvalidOperationException("Could not verify the committed perimeter: " + Clip(outcome.StdErr, 300));
         return outcome.StdOut.Split('\0', StringSplitOptions.RemoveEmptyEntries);
@@ -1085,7 +1085,7 @@ another round.
     private static async Task<string> RefShaAsync(string repo, string reference, CancellationToken ct)
     {
         var o = await ProcessRunner.RunAsync("git", ["rev-parse", "--verify", "--end-of-options", reference],
-            repo, ct: ct);
+            repo, cancellationToken: ct);
         if (!o.Ok) throw new InvalidOperationException("Could not resolve target revision: " + Clip(o.StdErr, 300));
         return o.StdOut.Trim();
     }
@@ -1163,7 +1163,7 @@ another round.
             : ("claude", ClaudeArgs(route.Model));
 
         var outcome = await ProcessRunner.RunAsync(binary, args, project.RepoPath, stdin: prompt,
-            timeout: timeout, ct: ct);
+            timeout: timeout, cancellationToken: ct);
         if (outcome.TimedOut) throw new InvalidOperationException($"{binary} timed out after {timeout.TotalMinutes:0}m.");
         var parsed = ParseAgentOutput(outcome, binary);
         if (parsed.IsError || outcome.ExitCode != 0 || string.IsNullOrWhiteSpace(parsed.Text)

@@ -384,7 +384,7 @@ public sealed class DarkFactoryService
 
     /// The operator answers a specific human-judgment pause. Approval resumes ONLY that
     /// decision; it never silently promotes code to merge or shipped. Rejection is terminal.
-    public FactorySpec ResolveEscalation(string specId, bool approved, string notes)
+    public FactorySpec ResolveEscalation(string specId, bool approved, string? notes)
     {
         var spec = RequireSpec(specId);
         if (spec.Stage != SpecStage.NeedsYou) throw new InvalidOperationException("This spec is not waiting on you.");
@@ -816,7 +816,7 @@ public sealed class DarkFactoryService
                 ProjectId = project.Id,
                 Number = policy.NextShiftNumber,
                 Trigger = trigger,
-                RequiresArmed = trigger == ShiftTrigger.Cadence || policy.Armed,
+                RequiresArmed = trigger == ShiftTrigger.Scheduled || policy.Armed,
                 StartedAt = DateTimeOffset.UtcNow,
             });
             policy.NextShiftNumber++;

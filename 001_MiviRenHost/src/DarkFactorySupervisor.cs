@@ -65,7 +65,7 @@ public sealed class DarkFactorySupervisor : BackgroundService
         }
         // Specs that were mid-work go back to Accepted with no step or escalation, so the next
         // shift picks them up again.
-        foreach (var spec in _store.Query<FactorySpec>(s => s.Stage == SpecStage.InProgress && s.Step is SpecStep.Underway or SpecStep.ReadyForReview or SpecStep.AwaitingApproval))
+        foreach (var spec in _store.Query<FactorySpec>(s => s.Stage == SpecStage.InProgress && s.Step is SpecStep.Plan or SpecStep.Build or SpecStep.Test))
         {
             _dark.RecordEvent(spec, "info", "Orphaned by a sidecar restart — re-queued; the next shift resumes it");
             _dark.MoveStage(spec, SpecStage.Accepted, SpecStep.None, EscalationKind.None, "");

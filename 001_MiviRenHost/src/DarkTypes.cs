@@ -7,7 +7,7 @@ public sealed record DarkRunShiftRequest(bool? Rehearsal);
 public sealed record DarkShiftStartIntent(DateTimeOffset? StopRequestedAt);
 public sealed record DarkHoldoutRequest(string Title, string Content);
 public sealed record DarkGuidanceWriteRequest(string File, string Content);
-public sealed record ReadinessCheck(string Id, string Label, string Detail, bool Passed, string FixHint);
+public sealed record ReadinessCheck(string Id, string Label, string Detail, bool Passed, string? FixHint = null);
 /// <summary>
 /// Ready is stored separately from Checks, so it is not computed from their Passed values here.
 /// </summary>

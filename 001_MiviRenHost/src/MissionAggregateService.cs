@@ -81,8 +81,8 @@ public sealed class MissionAggregateService
         return new MissionAggregate(
             Mission: mission,
             Launch: mission.LaunchId is { } id ? _launches.Get(id) : null,
-            AgentRoles: roles,
-            AgentSessions: _sessions.ByTask(missionId),
+            Roles: roles,
+            Sessions: _sessions.ByTask(missionId),
             Worktrees: _worktrees.ByTask(missionId),
             Messages: _messages.ByTask(missionId),
             Events: _events.ByTask(missionId),
@@ -91,12 +91,12 @@ public sealed class MissionAggregateService
             TestGates: _testGates.ByTask(missionId),
             Decisions: _decisions.ByTask(missionId),
             Usage: _usage.ByTask(missionId),
-            WorkCardPlans: _plans.ByCard(missionId),
-            ApprovalRequests: _approvals.ByCard(missionId),
+            Plans: _plans.ByCard(missionId),
+            Approvals: _approvals.ByCard(missionId),
             PullRequests: _pullRequests.ByCard(missionId),
-            CardSummaries: _board.ByCard(missionId),
+            BoardCards: _board.ByCard(missionId),
             CrewTasks: _crewTasks.ByMission(missionId),
-            PipelineProgress: BoardCardService.Pipeline(roles),
+            Pipeline: BoardCardService.Pipeline(roles),
             Checks: BuildChecks(missionId));
     }
 
@@ -176,7 +176,7 @@ public sealed class MissionAggregateService
         var cost = _usage.ByTask(mission.Id).Sum(u => u.CostUsd);
         var changedFiles = ChangedFiles(mission.Id);
         var needsReview = pending > 0
-            || mission.Status is MissionStatus.ReadyForReview or MissionStatus.WaitingForHuman or MissionStatus.InReview;
+            || mission.Status is MissionStatus.ReviewReady or MissionStatus.AwaitingOperator;
         return new WorkCardSummary(mission, _roles.ByTask(mission.Id).Count, pending, changedFiles, cost, needsReview, mission.UpdatedAt);
     }
 

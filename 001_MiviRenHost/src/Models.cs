@@ -8,7 +8,7 @@ public record MissionInputDto(string Title, string? Brief = null);
 public record TeamMemberDto(
     RoleKind Role,
     string? Name = null,
-    AgentProvider Provider = AgentProvider.Auto,
+    AgentProvider Provider = AgentProvider.Claude,
     string? Model = null,
     string? SystemPrompt = null,
     string? Prompt = null);

@@ -22,7 +22,7 @@ public record MissionChecks(
 /// </summary>
 public record MissionAggregate(
     Models.Mission Mission,
-    Models.WorkspaceLaunch Launch,
+    Models.WorkspaceLaunch? Launch,
     IReadOnlyList<Models.AgentRole>    Roles,
     IReadOnlyList<Models.AgentSession> Sessions,
     IReadOnlyList<Models.Worktree>     Worktrees,

@@ -11,6 +11,7 @@ using MiviRen.Services;
 using Microsoft.AspNetCore.Hosting;
 using MiviRen.Runtime;
 using MiviRen.Store;
+using VelleraHQ.ServiceDefaults;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.AddServiceDefaults();
@@ -467,7 +468,7 @@ app.MapPost("/work-cards/{id}/board", (BoardCardService board, MissionService ta
     var mission = tasks.Get(id);
     if (mission is null) return Results.NotFound();
     board.Create(mission.WorkspaceId, id, req.Title, req.Detail ?? "", req.Stage,
-        req.AssignedRoleId, null, BoardCardOrigin.operator_authored);
+        req.AssignedRoleId, null, BoardCardOrigin.Operator);
     return Results.Ok(agg.Build(id));
 });
 app.MapPost("/board-cards/{id}/move", (BoardCardService board, MissionAggregateService agg, string id, MoveBoardCardRequest req) =>
@@ -537,7 +538,7 @@ app.MapPost("/factory/projects/{projectId}/state", async (FactoryService f, Work
             // Each mission is canceled on its own. A failure, for example a mission that already
             // ended, is swallowed so the remaining missions and the work-item completion still
             // happen.
-            try { await cards.DecideAsync(missionId, DecisionKind.cancel, "Factory stopped by operator.", ct); }
+            try { await cards.DecideAsync(missionId, DecisionKind.Cancel, "Factory stopped by operator.", ct); }
             catch { /* The run may already have reached another terminal state. */ }
         }
         // The work item is marked canceled once cancellation has been requested for all its
@@ -611,15 +612,15 @@ app.MapPost("/factory/reports/{reportId}/decision", async (
             var mission = missions.Get(missionId);
             // Missions already merged are skipped when approving, so retrying an approval after a
             // partial failure does not merge anything twice.
-            if (req.Approved && mission?.Status == MissionStatus.merged)
+            if (req.Approved && mission?.Status == MissionStatus.Merged)
                 continue;
             var updated = req.Approved
                 ? await cards.MergeAsync(missionId, req.Notes ?? $"Approved from factory loop {report.LoopNumber}.", req.Squash, ct)
-                : await cards.DecideAsync(missionId, DecisionKind.request_changes,
+                : await cards.DecideAsync(missionId, DecisionKind.RequestChanges,
                     req.Notes ?? $"Rejected from factory loop {report.LoopNumber}.", ct);
             // Stops at the first mission that did not end up merged and returns 409 without
             // resolving the report. Missions merged before it stay merged.
-            if (req.Approved && updated.Status != MissionStatus.merged)
+            if (req.Approved && updated.Status != MissionStatus.Merged)
                 return Results.Conflict(new
                 {
                     error = "mission_not_merged",
@@ -728,12 +729,12 @@ app.MapGet("/darkfactory/projects/{projectId}/live", (DarkFactoryService d, Dark
 // never resolves it itself. Reject abandons the spec.
 app.MapPost("/darkfactory/specs/{specId}/approve", (DarkFactoryService d, string specId, DarkSpecDecisionRequest req) =>
 {
-    try { return Results.Ok(d.ResolveEscalation(specId, approve: true, req?.Notes)); }
+    try { return Results.Ok(d.ResolveEscalation(specId, approved: true, req?.Notes)); }
     catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
 });
 app.MapPost("/darkfactory/specs/{specId}/decline", (DarkFactoryService d, string specId, DarkSpecDecisionRequest req) =>
 {
-    try { return Results.Ok(d.ResolveEscalation(specId, approve: false, req?.Notes)); }
+    try { return Results.Ok(d.ResolveEscalation(specId, approved: false, req?.Notes)); }
     catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
 });
 app.MapPost("/darkfactory/specs/{specId}/reject", (DarkFactoryService d, string specId, DarkSpecDecisionRequest req) =>
@@ -843,7 +844,7 @@ app.MapPost("/darkfactory/projects/{projectId}/shifts/run", async (DarkFactoryEn
     {
         return e.RunShiftAsync(
             projectId,
-            req?.Rehearsal == true ? ShiftTrigger.rehearsal : ShiftTrigger.cli,
+            req?.Rehearsal == true ? ShiftTrigger.Rehearsal : ShiftTrigger.Manual,
             startIntent: startIntent);
     });
     return Results.Accepted();

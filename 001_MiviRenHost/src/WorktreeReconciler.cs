@@ -74,7 +74,7 @@ public sealed class WorktreeReconciler : BackgroundService
                     mission is null
                         ? $"Pruned orphaned crew lane {taskId} (no mission record)."
                         : $"Pruned finished crew lane {taskId} ({mission.Status}).",
-                    workspaceId: mission?.WorkspaceId ?? "", task: mission is null ? null : taskId);
+                    workspaceId: mission?.WorkspaceId ?? "", missionId: mission is null ? null : taskId);
             }
         }
 
@@ -109,7 +109,7 @@ public sealed class WorktreeReconciler : BackgroundService
     }
 
     private static bool IsFinished(MissionStatus status) =>
-        status is MissionStatus.Completed or MissionStatus.Failed or MissionStatus.Cancelled or MissionStatus.Rejected;
+        status is MissionStatus.Merged or MissionStatus.Failed or MissionStatus.Canceled or MissionStatus.Rejected;
 
     /// <summary>
     /// True for a lane owned by the Dark Factory machine itself rather than a

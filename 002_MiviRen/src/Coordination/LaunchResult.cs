@@ -1,5 +1,5 @@
 using MiviRen.Models;
-using MiviRen.Stores;
+using MiviRen.Store;
 
 namespace MiviRen.Coordination;
 

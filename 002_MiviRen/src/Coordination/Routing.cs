@@ -53,14 +53,14 @@ public static class OrchestrationModelRouter
     private static string ClaudeModelFor(OrchestrationStrategy strategy, MissionWeight weight, RoleKind role)
     {
         // Any strategy other than Economy or Quality takes the last arm. Only Builder reads the
-        // weight: under Economy a Heavy builder gets the larger model, and under the default arm a
+        // weight: under Economy a Full builder gets the larger model, and under the default arm a
         // Light builder gets the smaller one.
         return strategy switch
         {
             OrchestrationStrategy.Economy => role switch
             {
                 RoleKind.Director => "claude-sonnet-4-6",
-                RoleKind.Builder when weight == MissionWeight.Heavy => "claude-sonnet-4-6",
+                RoleKind.Builder when weight == MissionWeight.Full => "claude-sonnet-4-6",
                 _ => "claude-haiku-4-5"
             },
             OrchestrationStrategy.Quality => role switch

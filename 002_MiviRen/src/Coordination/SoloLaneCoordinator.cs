@@ -145,9 +145,9 @@ public sealed class SoloLaneCoordinator
             var dirty = changed.Count > 0;
             var ahead = await _git.CommitsAheadAsync(wt, lane.BaseBranch, ct);
             // Uncommitted paths or commits ahead of base both count as changes. Example: clean
-            // with 2 commits ahead gives Changed.
+            // with 2 commits ahead gives Dirty; a lane with neither reads as Created.
             lane.HasChanges = dirty || ahead > 0;
-            _lanes.SetStatus(lane, lane.HasChanges ? SoloLaneStatus.Changed : SoloLaneStatus.Idle);
+            _lanes.SetStatus(lane, lane.HasChanges ? SoloLaneStatus.Dirty : SoloLaneStatus.Created);
             return new SoloLaneObservation(lane.Status, dirty, changed.Count, ahead, lane.BaseBranch);
         }
         finally

@@ -1,5 +1,4 @@
 using MiviRen.Models;
-using MiviRen.Models.Orchestration;
 using MiviRen.Director;
 using MiviRen.Git;
 using MiviRen.Runtime;
@@ -329,7 +328,7 @@ public sealed class SwarmCoordinator
             var latestPlan = _plans.Latest(missionId);
             // A plan still in Draft is auto-approved so the board's plan snapshot matches the crew
             // that is about to build.
-            if (latestPlan is not null && latestPlan.Status == WorkCardPlanStatus.Draft)
+            if (latestPlan is not null && latestPlan.Status == PlanStatus.Draft)
                 _plans.Approve(latestPlan.Id, "auto (gate skipped)");
 
             PostDirector(task, director, "Plan's set", PlanLine(plan.Content));
@@ -910,7 +909,7 @@ public sealed class SwarmCoordinator
         else
             path = $".vellera/worktrees/{missionId}-b{index + 1}";
 
-        return _worktrees.Create(mission.WorkspaceId, mission.LaunchId, missionId, roleId: null, path, branch, baseBranch);
+        return _worktrees.Create(mission.WorkspaceId, mission.LaunchId, missionId, sessionId: null, path, branch, baseBranch);
     }
 
     private void CompleteBuilderPart(AgentSession session, AgentRole builder, BuilderResult build,
@@ -922,11 +921,11 @@ public sealed class SwarmCoordinator
         if (!string.IsNullOrWhiteSpace(build.Diff))
             _artifacts.Create(mission.WorkspaceId, mission.LaunchId, mission.Id,
                 session.Id, session.RoleId, ArtifactType.Diff, $"{builder.Name} — part {part}/{total} diff", build.Diff);
-        _sessions.Complete(session.Id, exitCode: 0, resultSummary: build.Summary);
+        _sessions.Complete(session.Id, exitCode: 0, summary: build.Summary);
         _roles.SetStatus(mission.WorkspaceId, builder.Id, RoleStatus.Complete);
         _messages.Send(mission.WorkspaceId, mission.LaunchId, mission.Id, MessageType.Answer,
             $"Part {part} done", $"Part {part}'s wrapped — {Digest(build.Summary, 100)}",
-            fromRoleId: builder.Id, toRoleId: director.Id, attachArtifactIds: new[] { summary.Id });
+            fromRoleId: builder.Id, toRoleId: director.Id, artifactRefs: new[] { summary.Id });
     }
 
     /// <summary>
@@ -1198,7 +1197,7 @@ public sealed class SwarmCoordinator
                 ArtifactType.Summary, scout.Name + " findings", result.Findings);
             _messages.Send(task.WorkspaceId, task.LaunchId, missionId, MessageType.Answer,
                 "Recon", "Finished scoping it out — my findings are filed.",
-                fromRoleId: scout.Id, toRoleId: director.Id, attachArtifactIds: new[] { artifact.Id });
+                fromRoleId: scout.Id, toRoleId: director.Id, artifactRefs: new[] { artifact.Id });
             if (builder is not null)
                 _messages.Send(task.WorkspaceId, task.LaunchId, missionId, MessageType.Answer, "Context",
                     $"@{builder.Name} recon's done — there's context ready for you to build on.",
@@ -1282,7 +1281,7 @@ public sealed class SwarmCoordinator
         mission.MissionBranch = branch;
         _tasks.Update(mission);
 
-        return _worktrees.Create(mission.WorkspaceId, mission.LaunchId, missionId, roleId: null, path, branch, baseBranch);
+        return _worktrees.Create(mission.WorkspaceId, mission.LaunchId, missionId, sessionId: null, path, branch, baseBranch);
     }
 
     public AgentSession StartBuilderSession(string missionId, string builderRoleId, string worktreeId)
@@ -1313,16 +1312,16 @@ public sealed class SwarmCoordinator
         // An empty diff is stored as "(no changes)" so the artifact never has empty content.
         _artifacts.Create(mission.WorkspaceId, mission.LaunchId, missionId,
             session.Id, session.RoleId, ArtifactType.Diff, "Builder diff", string.IsNullOrWhiteSpace(diff) ? "(no changes)" : diff);
-        _sessions.Complete(session.Id, exitCode: 0, resultSummary: summary);
+        _sessions.Complete(session.Id, exitCode: 0, summary: summary);
         if (session.WorktreeId is not null)
             _worktrees.SetStatus(session.WorktreeId, WorktreeStatus.ReadyForReview);
         if (session.RoleId is not null)
             _roles.SetStatus(mission.WorkspaceId, session.RoleId, RoleStatus.Complete);
 
         var director = RequireRole(missionId, RoleKind.Director);
-        _messages.Send(mission.WorkspaceId, mission.LaunchId, missionId, MessageType.Handoff,
+        _messages.Send(mission.WorkspaceId, mission.LaunchId, missionId, MessageType.PatchReady,
             "Patch ready", "Change is ready — handing it over for review (full write-up's attached).",
-            fromRoleId: session.RoleId, toRoleId: director.Id, relatedSessionId: session.Id, attachArtifactIds: new[] { summaryArtifact.Id });
+            fromRoleId: session.RoleId, toRoleId: director.Id, fromSessionId: session.Id, artifactRefs: new[] { summaryArtifact.Id });
         // ReviewReady is set even when no reviewer exists. EvaluateReadiness later moves it on.
         _tasks.SetStatus(missionId, MissionStatus.ReviewReady);
     }
@@ -1362,7 +1361,7 @@ public sealed class SwarmCoordinator
                 : result.Status == GateStatus.Failed
                     ? "Reviewed it — can't sign off on this yet, I've flagged the blockers."
                     : "Reviewed it — a few things to tighten up before this lands (details attached).",
-            fromRoleId: reviewer.Id, attachArtifactIds: new[] { report.Id });
+            fromRoleId: reviewer.Id, artifactRefs: new[] { report.Id });
         _roles.SetStatus(mission.WorkspaceId, reviewer.Id,
             result.Status == GateStatus.Passed ? RoleStatus.Complete : RoleStatus.Failed);
 
@@ -1408,7 +1407,7 @@ public sealed class SwarmCoordinator
             result.Status == GateStatus.Failed
                 ? "Heads up — the suite's failing, full output's attached."
                 : "All tests are passing — green across the board.",
-            fromRoleId: tester.Id, attachArtifactIds: new[] { output.Id });
+            fromRoleId: tester.Id, artifactRefs: new[] { output.Id });
         _roles.SetStatus(mission.WorkspaceId, tester.Id,
             result.Status == GateStatus.Failed ? RoleStatus.Failed : RoleStatus.Complete);
 

@@ -99,12 +99,9 @@ public sealed class WorkspaceDirectorService
             var asLight = mode == "light" || (mode != "full" && m.Crew == "light");
             var card = await _cards.CreateAsync(new CreateWorkCardInput(
                 workspaceId, title, brief, repoPath,
-                DraftLabel: null, SourceProposalId: null,
-                PriorityInitial: MissionPriority.Normal,
-                SafetyInitial: LaunchSafety.Safe,
-                Capabilities: null, AssigneeProviders: null,
+                Priority: MissionPriority.Normal,
+                Safety: LaunchSafety.Safe,
                 Team: asLight ? LightTeam : null,
-                RepoSource: true,
                 RoleModels: roleModels,
                 RoutingStrategy: routingStrategy,
                 Weight: asLight ? MissionWeight.Light : MissionWeight.Full), ct);

@@ -72,10 +72,10 @@ public sealed class DirectorDecisionExecutor
         // the journal holds the full decision stream even when a handler throws.
         AuditDecision(d);
 
-        // Director speech — answers, updates, asks. (Worker/gate actions justify
+        // Director speech — plans and asks. (Worker/gate actions justify
         // themselves through their own evidence, not through Director chatter.)
-        if (d.Type is DirectorDecisionType.Plan or DirectorDecisionType.Answer
-            or DirectorDecisionType.Update or DirectorDecisionType.AskUser)
+        if (d.Type is DirectorDecisionType.Plan
+            or DirectorDecisionType.AskUser)
             PostDirector(mission, director, "", d.Reason);
 
         switch (d.Type)
@@ -371,7 +371,7 @@ public sealed class DirectorDecisionExecutor
             // statuses reported back at stop; the loop sees Stop and just exits.
             foreach (var a in _roles.ByTask(mission.Id))
                 _roles.SetStatus(mission.WorkspaceId, a.Id,
-                    a.Role == RoleKind.Director ? RoleStatus.Idle : RoleStatus.Reviewing);
+                    a.Role == RoleKind.Director ? RoleStatus.Idle : RoleStatus.Waiting);
 
             _missions.SetStatus(mission.Id, MissionStatus.AwaitingOperator);
             _events.Record("swarm.awaiting_operator",
@@ -638,7 +638,7 @@ public sealed class DirectorDecisionExecutor
                 ? task.Instructions
                 : "FEEDBACK TO RESOLVE:\n" + feedback + "\n\nORIGINAL TASK:\n" + task.Instructions;
             var job = JobFor(role, mission, wt?.Path ?? "", ctx + "\n\n" + CostDiscipline
-                + WorkerEnvelope.PromptAddendum);
+                + WorkerEnvelope.PromptInstruction);
             var result = await _runtime.RunBuilderAsync(job, mission, wt, ct);
 
             // Ground the envelope in real repo signals so it can't be "claimed":
@@ -678,8 +678,8 @@ public sealed class DirectorDecisionExecutor
         {
             var role = _roles.Require(roleId);
             var result = await _runtime.RunScoutAsync(
-                JobFor(role, mission, RepoPathOf(mission) ?? "", task.Instructions + WorkerEnvelope.PromptAddendum),
-                mission, task.SessionId!, ct);
+                JobFor(role, mission, RepoPathOf(mission) ?? "", task.Instructions + WorkerEnvelope.PromptInstruction),
+                mission, _roles.ByTask(mission.Id).Where(r => r.Role == RoleKind.Scout).ToList().FindIndex(r => r.Id == role.Id), ct);
             // Parse the envelope; an open question pins confidence at 0.75.
             var env = WorkerEnvelope.Parse(result.Findings);
             WorkerResult grounded = env.NeedsReview ? env with { Confidence = 0.75 } : env;
@@ -890,7 +890,7 @@ public sealed class DirectorDecisionExecutor
         if (d.TaskId is { } id)
         {
             var existing = _tasks.Get(id);
-            if (existing is not null && existing.Status == CrewTaskStatus.Queued) return existing;
+            if (existing is not null && existing.Status == CrewTaskStatus.Pending) return existing;
         }
         // The Director names its cards; the instruction is what the agent does.
         return _tasks.Create(mission.WorkspaceId, mission.Id, CardTitle(d),
@@ -932,7 +932,7 @@ public sealed class DirectorDecisionExecutor
         var ownerId = _roles.OfKind(mission.Id, ownerKind)?.Id ?? task.AssignedRoleId;
         if (task.BoardCardId is { } cid && _board.Get(cid) is not null)
         {
-            _board.Move(cid, stage);
+            _board.Move(cid, stage, byOperator: false);
             _board.Assign(cid, ownerId, ownerKind);
             // SetBlocked runs on every move, so a default call clears an earlier blocked flag,
             // such as a failure or merge conflict, as the card advances.

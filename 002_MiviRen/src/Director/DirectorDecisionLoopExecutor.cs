@@ -123,7 +123,7 @@ public sealed class DirectorDecisionLoopExecutor
             // is detected by reference, so each policy must return the same instance when it keeps
             // the decision unchanged.
             var guarded = DirectorRecoveryPolicy.KeepActionableGateFailureMoving(digest, decision);
-            var recovered = DirectorRecoveryPolicy.KeepIdleCrewMoving(digest, guarded, hasWorkInFlight: inflight.Count > 0);
+            var recovered = DirectorRecoveryPolicy.KeepIdleCrewMoving(digest, guarded, hasInFlightWork: inflight.Count > 0);
             if (!ReferenceEquals(guarded, decision))
             {
                 var now = _missions.Require(missionId);
@@ -255,10 +255,11 @@ public sealed class DirectorDecisionLoopExecutor
     private void StopRunningRoles(string missionId)
     {
         var mission = _missions.Require(missionId);
-        // The Director is closed as Succeeded and every other running or waiting role as Canceled.
+        // The Director is closed as Complete and every other running or waiting role goes back
+        // to Idle, since stopping isn't a failure.
         // Roles already finished keep their status.
-        foreach (var r in _roles.ByTask(missionId).Where(r => r.Status is RoleStatus.Running or RoleStatus.WaitingOnUser))
-            _roles.SetStatus(mission.WorkspaceId, r.Id, r.Role == RoleKind.Director ? RoleStatus.Succeeded : RoleStatus.Canceled);
+        foreach (var r in _roles.ByTask(missionId).Where(r => r.Status is RoleStatus.Running or RoleStatus.Waiting))
+            _roles.SetStatus(mission.WorkspaceId, r.Id, r.Role == RoleKind.Director ? RoleStatus.Complete : RoleStatus.Idle);
     }
 
     private static async Task DrainAsync(List<Task<WorkerOutcome>> inflight)

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using MiviRen.Common;
 using MiviRen.Models;
 using MiviRen.Services;
 
@@ -56,9 +55,9 @@ public sealed class MissionDigestBuilder
             {
                 Active = tasks.Where(t => t.Status is CrewTaskStatus.Assigned or CrewTaskStatus.Running
                                                     or CrewTaskStatus.Reviewing or CrewTaskStatus.Testing
-                                                    or CrewTaskStatus.ContextComplete or CrewTaskStatus.ResultReceived).Select(ToDigestTask).ToList(),
+                                                    or CrewTaskStatus.NeedsReview or CrewTaskStatus.NeedsTest).Select(ToDigestTask).ToList(),
                 Pending = tasks.Where(t => t.Status == CrewTaskStatus.Pending).Select(ToDigestTask).ToList(),
-                Completed = tasks.Where(t => t.Status is CrewTaskStatus.Completed or CrewTaskStatus.Archived).Select(ToDigestTask).ToList(),
+                Completed = tasks.Where(t => t.Status is CrewTaskStatus.Completed or CrewTaskStatus.Integrated).Select(ToDigestTask).ToList(),
                 Blocked = tasks.Where(t => t.Status is CrewTaskStatus.Blocked or CrewTaskStatus.Failed).Select(ToDigestTask).ToList()
             },
 
@@ -110,7 +109,7 @@ public sealed class MissionDigestBuilder
 
     /// <summary>
     /// The director is always shown as available. Other roles are busy only while assigned,
-    /// running, reviewing or testing; ContextComplete and ResultReceived leave them available.
+    /// running, reviewing or testing; NeedsReview and NeedsTest leave them available.
     /// </summary>
     private static string AvailabilityOf(AgentRole role, IReadOnlyList<CrewTask> tasks) =>
         role.Role == RoleKind.Director ? "available"
@@ -135,8 +134,8 @@ public sealed class MissionDigestBuilder
         // A blocked task wins over testing or review and reports "build", so blocked work is never
         // hidden behind a later phase.
         if (tasks.Any(t => t.Status == CrewTaskStatus.Blocked)) return "build";
-        if (tasks.Any(t => t.Status == CrewTaskStatus.Testing)) return "test";
-        if (tasks.Any(t => t.Status is CrewTaskStatus.ResultReceived or CrewTaskStatus.Reviewing)) return "review";
+        if (tasks.Any(t => t.Status is CrewTaskStatus.Testing or CrewTaskStatus.NeedsTest)) return "test";
+        if (tasks.Any(t => t.Status is CrewTaskStatus.NeedsReview or CrewTaskStatus.Reviewing)) return "review";
         // The pattern binds as (Builder and Assigned) or Running, so any Running task reaches
         // "build" here whatever its role.
         if (tasks.Any(t => t.Role == RoleKind.Builder && t.Status is CrewTaskStatus.Assigned or CrewTaskStatus.Running)) return "build";
@@ -144,7 +143,7 @@ public sealed class MissionDigestBuilder
         if (tasks.Any(t => t.Role == RoleKind.Scout && t.Status is CrewTaskStatus.Assigned or CrewTaskStatus.Running)) return "scout";
         // Reached only when no task is blocked, testing, reviewing or running; an empty list
         // already returned "intake" above.
-        if (tasks.All(t => t.Status is CrewTaskStatus.Completed or CrewTaskStatus.Archived)) return "synthesize";
+        if (tasks.All(t => t.Status is CrewTaskStatus.Completed or CrewTaskStatus.Integrated)) return "synthesize";
         return "build";
     }
 
@@ -179,7 +178,7 @@ public sealed class MissionDigestBuilder
 
     /// <summary>
     /// Inserts an underscore before each capital that follows a lowercase letter or digit, e.g.
-    /// "ContextComplete" becomes "context_complete".
+    /// "NeedsReview" becomes "needs_review".
     /// </summary>
     private static string Snake(string pascal) => Regex.Replace(pascal, "(?<=[a-z0-9])([A-Z])", "_$1").ToLowerInvariant();
 }

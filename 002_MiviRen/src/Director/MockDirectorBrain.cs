@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using MiviRen.Common;
 using MiviRen.Models;
 
 namespace MiviRen.Director;

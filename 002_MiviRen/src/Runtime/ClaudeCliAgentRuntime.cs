@@ -24,7 +24,7 @@ public sealed class ClaudeCliAgentRuntime : CliAgentRuntime
         return args;
     }
 
-    protected override (string Transcript, TokenUsage Usage, string Model, string SessionId) ParseOutput(string stdout) => ParseClaude(stdout);
+    protected override (string Text, TokenUsage Usage, string Model, string SessionId) ParseOutput(string stdout) => ParseClaude(stdout);
 
     protected override IEnumerable<StreamEvent> ExtractStreamEvents(JsonElement root)
     {

@@ -70,7 +70,7 @@ public abstract class CliAgentRuntime : IAgentRuntime
     /// result may be empty; RunAgentAsync treats empty or whitespace as a failed run and starts its
     /// recovery steps.
     /// </summary>
-    protected abstract (string result, TokenUsage usage, string model, string? sessionId) ParseOutput(string stdout);
+    protected abstract (string Text, TokenUsage Usage, string? Model, string? SessionId) ParseOutput(string stdout);
     protected abstract IEnumerable<StreamEvent> ExtractStreamEvents(JsonElement root);
     /// <summary>
     /// When false, sessions are never looked up or stored and every run starts fresh.
@@ -286,7 +286,7 @@ public abstract class CliAgentRuntime : IAgentRuntime
         return new TestResult(verdict, "tester-selected", Fallback(result, "Tester produced no output."));
     }
 
-    public async Task<AttemptResult> RunAttemptAsync(AgentJob job, Mission mission, Worktree worktree, int attemptIndex, CancellationToken ct = default)
+    public async Task<AttemptResult> RunAttemptAsync(AgentJob job, Mission mission, Worktree? worktree, int attemptIndex, CancellationToken ct = default)
     {
         var prompt = Compose(job, $"""
             You are an autonomous agent. Implement the mission below inside your current working directory.

@@ -318,7 +318,7 @@ public sealed class BoardCardService
         // Takes the last gate in query order; a review blocker with a summary wins over a failed
         // test.
         var review = _store.Query<ReviewGate>(g => g.MissionId == missionId).LastOrDefault();
-        if (review is { Status: GateStatus.Blocked or GateStatus.ChangesRequested }
+        if (review is { Status: GateStatus.Failed or GateStatus.NeedsChanges }
             && review.Summary.Length > 0)
             return review.Summary;
         var test = _store.Query<TestGate>(g => g.MissionId == missionId).LastOrDefault();

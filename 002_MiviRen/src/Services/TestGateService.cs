@@ -40,7 +40,7 @@ public sealed class TestGateService
         // that exists.
         _store.Add(gate);
         _events.Record("gate.test.created", "Test gate opened.", workspaceId: workspaceId,
-            launchId: launchId, teamTaskId: missionId, roleId: testerRoleId);
+            launchId: launchId, missionId: missionId, roleId: testerRoleId);
         return gate;
     }
 
@@ -61,7 +61,7 @@ public sealed class TestGateService
         // Failed "gate.test.failed"; a new GateStatus member yields a new event name.
         _events.Record("gate.test." + status.ToString().ToLowerInvariant(),
             $"Test gate {status}.", workspaceId: gate.WorkspaceId, launchId: gate.LaunchId,
-            teamTaskId: gate.MissionId, roleId: gate.TesterRoleId);
+            missionId: gate.MissionId, roleId: gate.TesterRoleId);
         return gate;
     }
 

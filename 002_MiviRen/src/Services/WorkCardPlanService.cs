@@ -102,9 +102,9 @@ namespace MiviRen.Services
 
             // Approval gates — anything destructive or shrapnel-heavy needs a human nod.
             var gates = new List<string> { };
-            // Gates are added only in autonomous mode; any other safety mode gets an empty gate
-            // list.
-            if (mission.Safety == SafetyMode.Autonomous)
+            // Gates are added only in Safe mode, the one mode that queues them on approval; any
+            // other safety mode gets an empty gate list.
+            if (mission.Safety == LaunchSafety.Safe)
             {
                 gates.Add("Push the work branch");
                 gates.Add("Open a pull request");

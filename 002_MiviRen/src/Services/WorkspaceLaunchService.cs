@@ -46,7 +46,7 @@ namespace MiviRen.Services
             if (status == LaunchStatus.Running && launch.StartedAt is null) launch.StartedAt = DateTimeOffset.UtcNow;
             // EndedAt is overwritten on every terminal status, so a second terminal update moves
             // the end time; nothing blocks leaving a terminal status.
-            if (status is LaunchStatus.Completed or LaunchStatus.Failed or LaunchStatus.Cancelled)
+            if (status is LaunchStatus.Completed or LaunchStatus.Failed or LaunchStatus.Canceled)
                 launch.EndedAt = DateTimeOffset.UtcNow;
             _store.Update(launch);
             // An event is recorded on every call, even when the status is unchanged.

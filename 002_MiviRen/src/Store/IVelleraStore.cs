@@ -6,7 +6,7 @@ public interface IVelleraStore
 
     T Update<T>(T entity) where T : class, IEntity;
 
-    T Get<T>(string id) where T : class, IEntity;
+    T? Get<T>(string id) where T : class, IEntity;
 
     bool Remove<T>(string id) where T : class, IEntity;
 

@@ -187,8 +187,8 @@ public sealed class SqliteVelleraStore : IVelleraStore, IDisposable
         foreach (var mission in All<Models.Mission>())
         {
             if (mission.Status is Models.MissionStatus.Running
-                or Models.MissionStatus.AwaitingReview
-                or Models.MissionStatus.AwaitingApproval)
+                or Models.MissionStatus.ReviewReady
+                or Models.MissionStatus.TestReady)
             {
                 mission.Status = Models.MissionStatus.Blocked;
                 mission.UpdatedAt = DateTimeOffset.UtcNow;
@@ -212,7 +212,7 @@ public sealed class SqliteVelleraStore : IVelleraStore, IDisposable
         }
         foreach (var session in All<Models.AgentSession>())
         {
-            if (session.Status is Models.SessionStatus.Preparing or Models.SessionStatus.Live)
+            if (session.Status is Models.SessionStatus.Pending or Models.SessionStatus.Running)
             {
                 session.Status = Models.SessionStatus.Killed;
                 Update(session);
