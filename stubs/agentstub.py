@@ -10,6 +10,7 @@ import subprocess
 import sys
 import uuid
 
+sys.stdout.reconfigure(encoding="utf-8")
 CONFLICT = re.compile(r"^(<{7}|={7}|>{7})(\s|$)")
 FILE_TOKEN = re.compile(r"[`'\"(]?([A-Za-z0-9_][A-Za-z0-9_./-]*\.[A-Za-z][A-Za-z0-9]{0,7})\b")
 
@@ -163,7 +164,7 @@ def strip_conflicts(cwd, files):
 
 def git(cwd, *args):
     try:
-        r = subprocess.run(["git", *args], cwd=cwd, capture_output=True, text=True, timeout=60)
+        r = subprocess.run(["git", *args], cwd=cwd, capture_output=True, encoding="utf-8", errors="replace", timeout=60)
         return r.stdout if r.returncode == 0 else ""
     except Exception:
         return ""

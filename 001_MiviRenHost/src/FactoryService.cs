@@ -325,7 +325,7 @@ public sealed class FactoryService
                 project.LastLoopAt = now;
                 _store.Update(project);
             }
-            RecordLoopEvent(item, "work." + status.ToString().ToLowerInvariant(), outcome,
+            RecordLoopEvent(item, status == FactoryWorkStatus.AwaitingApproval ? "work.awaiting_approval" : "work." + status.ToString().ToLowerInvariant(), outcome,
                 status == FactoryWorkStatus.Failed ? "error" : "info");
             return item;
         }

@@ -168,11 +168,12 @@ public sealed class FactorySupervisor : BackgroundService
 
         // What is left is a crew that finished and waits on the operator. An item already awaiting
         // approval is decided through its report.
-        if (item.Status != FactoryWorkStatus.Running) return null;
+        var waiting = $"loop {loop?.LoopNumber}: {item.Title} — awaiting approval";
+        if (item.Status != FactoryWorkStatus.Running) return waiting;
         if (item.RequireApproval)
         {
             _factory.MarkAwaitingApproval(item.Id);
-            return null;
+            return waiting;
         }
         if ((item.AutoMerge ?? project.AutoMerge) || project.LightsOut)
         {
@@ -254,7 +255,7 @@ public sealed class FactorySupervisor : BackgroundService
         }
         catch (Exception ex) when (!ct.IsCancellationRequested)
         {
-            _factory.CompleteWork(item.Id, FactoryWorkStatus.Failed, $"Dispatch failed: {ex.Message}", ex.ToString());
+            _factory.CompleteWork(item.Id, FactoryWorkStatus.Failed, $"Dispatch failed: {ex.Message}", ex.Message);
         }
         return $"loop {report.LoopNumber}: {item.Title} — starting";
     }

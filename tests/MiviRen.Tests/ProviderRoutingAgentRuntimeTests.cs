@@ -15,6 +15,7 @@ public sealed class ProviderRoutingCollection;
 /// non-parallel collection.
 /// </summary>
 [Collection(nameof(ProviderRoutingAgentRuntimeTests))]
+[System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public sealed class ProviderRoutingAgentRuntimeTests : IDisposable
 {
     private readonly string _bin = Path.Combine(Path.GetTempPath(), "routing-" + Guid.NewGuid().ToString("N"));

@@ -73,5 +73,5 @@ public interface IGitService
     /// <summary>
     /// Returns a string for the commit that was made.
     /// </summary>
-    Task<string> CommitAllAsOperatorAsync(string repoPath, string message, CancellationToken ct = default);
+    Task<string?> CommitAllAsOperatorAsync(string repoPath, string message, CancellationToken ct = default);
 }

@@ -42,7 +42,7 @@ public sealed class Sidecar : WebApplicationFactory<Program>
         var res = await client.SendAsync(req);
         var text = await res.Content.ReadAsStringAsync();
         Assert.True(res.StatusCode == expect, $"{method} {url}: {(int)res.StatusCode} {text}");
-        return (text.Length == 0 ? null : JsonNode.Parse(text)) ?? new JsonObject();
+        return (res.Content.Headers.ContentType?.MediaType?.Contains("json") == true ? JsonNode.Parse(text) : JsonValue.Create(text)) ?? new JsonObject();
     }
 
     public Task<JsonNode> Get(string url, HttpStatusCode expect = HttpStatusCode.OK) => Send(HttpMethod.Get, url, null, expect);
