@@ -399,7 +399,7 @@ def crew(kind, prompt, cwd, anchor):
                 f"**Risks / blockers** — none.\n**Suggested seams** — one builder is enough for: {title}.")
         if wants_env:
             text += envelope(f"Mapped {len(files)} files for \"{title}\"; no blockers.", 0.8, [])
-        return Answer(text, notes=[f"Looking through the repository for {title} now."],
+        return Answer(text, notes=[f"Looking through the repository for {title.rstrip('.')} now."],
                       tools=[("Glob", {"pattern": "**/*"})])
     if kind == "builder":
         conflict = cut(prompt, "left git conflict markers in these files:\n", ["\nResolve every conflict"])
@@ -414,12 +414,12 @@ def crew(kind, prompt, cwd, anchor):
         rework = "FEEDBACK TO RESOLVE" in prompt[:anchor]
         text = f"{'Revised' if rework else 'Wrote'} `{rel}` for \"{title}\"."
         return Answer(text + (envelope(text, 0.9, [rel]) if wants_env else ""), [rel],
-                      [f"Making the change in {rel} now — {title}."], [("Write", {"file_path": rel})])
+                      [f"Making the change in {rel} now — {title.rstrip('.')}."], [("Write", {"file_path": rel})])
     if kind == "attempt":
         block = cut(prompt, "TASK: ", ["\n\nAS YOU WORK", "\nAS YOU WORK"], anchor)
         title, brief = title_and_brief(block)
         rel = make_change(cwd, named_file(block), brief or title)
-        return Answer(f"Wrote `{rel}` for \"{title}\".", [rel], [f"Making the change in {rel} now — {title}."],
+        return Answer(f"Wrote `{rel}` for \"{title}\".", [rel], [f"Making the change in {rel} now — {title.rstrip('.')}."],
                       [("Write", {"file_path": rel})])
     if kind == "reviewer":
         diff = cut(prompt, "```diff\n", ["\n```"], anchor)
@@ -431,7 +431,7 @@ def crew(kind, prompt, cwd, anchor):
         risk = "none" if diff.strip() else "the diff under review is empty"
         return Answer(f"Checked the change to {', '.join(changed) or 'the working tree'} against \"{title}\"; it does what was asked.\n\n"
                       f"VELLERA_REVIEW: pass\nRISKS: {risk}\nREQUIRED: none",
-                      notes=[f"Reading the diff for {title} — looks focused."])
+                      notes=[f"Reading the diff for {title.rstrip('.')} — looks focused."])
     if kind == "tester":
         files = tree_files(cwd)
         marked = files_with_markers(cwd)
@@ -463,6 +463,10 @@ def crew(kind, prompt, cwd, anchor):
         if re.search(r"git status", request, re.I):
             st = git(cwd, "status", "--short").strip()
             return Answer(f"Ran `git status --short`: {'clean working tree' if not st else st}.")
+        if re.search(r"\b(tests?|build|lint)\b", request, re.I):
+            marked = files_with_markers(cwd)
+            return Answer(f"Checked {len(tree_files(cwd))} files in the working tree: " +
+                          (f"fail — conflict markers in {', '.join(marked)}." if marked else "pass, no conflict markers."))
         return Answer(f"Looked into it: {first_sentence(request)} — nothing here needs a code change.")
     return Answer("Done.")
 

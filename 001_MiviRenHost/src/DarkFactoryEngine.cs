@@ -1429,7 +1429,7 @@ Failure evidence:
 
     /// <summary>Outside every tracked repository, keyed by project and spec number.</summary>
     private static string WorktreePath(string projectId, int specNumber) =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "MiviRen", "dark-worktrees", projectId, $"spec-{specNumber}");
 
     /// <summary>Guidance content the operator wrote inside MiviRen, if present.</summary>

@@ -873,7 +873,7 @@ app.MapPost("/darkfactory/projects/{projectId}/repo/commit", async (RepoCommitSe
 
 // GitHub integration: connection status, overview and sync per workspace.
 app.MapGet("/connections/github/status", async (IGitHubService gh, CancellationToken ct) => Results.Ok(await gh.StatusAsync(ct)));
-app.MapGet("/connections/github/{workspaceId}", async (GitHubConnectionService c, string workspaceId, string repoPath, CancellationToken ct) =>
+app.MapGet("/connections/github/{workspaceId}", async (GitHubConnectionService c, string workspaceId, string? repoPath, CancellationToken ct) =>
     Results.Ok(await c.OverviewAsync(workspaceId, repoPath, ct)));
 app.MapPut("/connections/github/{workspaceId}", (GitHubConnectionService c, string workspaceId, GitHubConnectRequest req) =>
 {

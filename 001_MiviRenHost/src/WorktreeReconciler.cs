@@ -5,8 +5,8 @@ using MiviRen.Store;
 namespace MiviRen.Host;
 
 /// <summary>
-/// The startup worktree janitor: on boot, any <c>vellera/{task}</c> worktree that no live
-/// mission claims (its mission finished, or its record vanished) is pruned. Lanes owned by
+/// The worktree janitor: on boot and then every <see cref="Interval"/>, any <c>vellera/{task}</c>
+/// worktree that no live mission claims (its mission finished, or its record vanished) is pruned. Lanes owned by
 /// the Dark Factory itself are never touched (see <see cref="IsDarkFactoryLane"/>).
 /// </summary>
 public sealed class WorktreeReconciler : BackgroundService
@@ -14,6 +14,9 @@ public sealed class WorktreeReconciler : BackgroundService
     // Give the rest of the cut a beat to land runs/workspaces first; this is best-effort
     // hygiene, not something the factory or its schedule depends on.
     private static readonly TimeSpan StartupDelay = TimeSpan.FromSeconds(10);
+    // Between sweeps, counted from the end of each one: missions finished while the host runs lose
+    // their worktrees and branches without waiting for a restart.
+    private static readonly TimeSpan Interval = TimeSpan.FromMinutes(10);
 
     private readonly IVelleraStore _store;
     private readonly MissionService _missions;
@@ -31,15 +34,21 @@ public sealed class WorktreeReconciler : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         // A cancel during the startup delay ends the service quietly instead of faulting the host;
-        // the sweep only runs once, never on a timer.
+        // after the startup sweep the same sweep repeats every Interval (the retention prune).
         try { await Task.Delay(StartupDelay, stoppingToken); }
         catch (OperationCanceledException) { return; }
 
-        // Any other failure is only logged at debug level, so a broken repository never stops the
-        // host from starting.
-        try { await SweepAsync(stoppingToken); }
-        catch (OperationCanceledException) { /* shutting down */ }
-        catch (Exception ex) { _log.LogDebug(ex, "Worktree reconciliation sweep failed (ignored)."); }
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            // Any other failure is only logged at debug level, so a broken repository never stops the
+            // host from starting.
+            try { await SweepAsync(stoppingToken); }
+            catch (OperationCanceledException) { break; }
+            catch (Exception ex) { _log.LogDebug(ex, "Worktree reconciliation sweep failed (ignored)."); }
+
+            try { await Task.Delay(Interval, stoppingToken); }
+            catch (OperationCanceledException) { break; }
+        }
     }
 
     private async Task SweepAsync(CancellationToken ct)
@@ -78,7 +87,7 @@ public sealed class WorktreeReconciler : BackgroundService
             }
         }
 
-        if (pruned > 0) _log.LogInformation("Worktree reconciler pruned {Count} leftover crew lane(s) at startup.", pruned);
+        if (pruned > 0) _log.LogInformation("Worktree reconciler pruned {Count} leftover crew lane(s).", pruned);
     }
 
     private IEnumerable<string> KnownRepos()

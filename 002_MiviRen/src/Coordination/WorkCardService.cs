@@ -127,9 +127,10 @@ public sealed class WorkCardService
         mission.LaunchId,
         mission.Id);
 
-    // QuickRun only starts the launch when it has an id. A mission with no LaunchId is returned in
-    // Draft without any error.
-    if (input.QuickRun)
+    // QuickRun, or a crew preset picked for the card, starts the launch (the crew runs in the
+    // background) when it has an id. A mission with no LaunchId is returned in Draft without any
+    // error.
+    if (input.QuickRun || !string.IsNullOrWhiteSpace(input.CrewPresetId))
     {
         var launchId = mission.LaunchId;
         if (launchId is not null)
@@ -273,10 +274,12 @@ public sealed class WorkCardService
             }
         }
 
-        // The launch is set to Running before the background run starts, so the launch status is
-        // already Running while the coordinator begins executing the plan.
+        // The launch and the mission are set to Running before the background run starts, so a
+        // repeat approval already finds the mission past Planned while the coordinator begins
+        // executing the plan.
         if (mission.LaunchId is not null)
             _launches.SetStatus(mission.LaunchId, LaunchStatus.Running);
+        _missions.SetStatus(missionId, MissionStatus.Running);
 
         // Execution runs through the background runner keyed by mission id, and ApprovePlan does
         // not wait for it. The mission it returns is re-read right away and may not yet show the

@@ -102,6 +102,7 @@ public sealed class WorkspaceDirectorService
                 Priority: MissionPriority.Normal,
                 Safety: LaunchSafety.Safe,
                 Team: asLight ? LightTeam : null,
+                QuickRun: true,
                 RoleModels: roleModels,
                 RoutingStrategy: routingStrategy,
                 Weight: asLight ? MissionWeight.Light : MissionWeight.Full), ct);
