@@ -713,7 +713,7 @@ Command: {check.Command}
 Output (clipped):
 {ClipOutput(outcome.StdOut + "\n" + outcome.StdErr, 6000)}
 """;
-                await RunAgentAsync(buildRoute, repairPrompt, spec.WorktreePath, LongStep, spec, shift, ct);
+                await RunAgentAsync(Route(policy, "test"), repairPrompt, spec.WorktreePath, LongStep, spec, shift, ct);
                 await _git.StageAndCommitAsync(spec.WorktreePath, $"factory: spec #{spec.Number} — fix {check.Name}", ct);
                 var retry = await RunSpecShellAsync(spec, check.Name + " (rerun)", check.Command, spec.WorktreePath,
                     CommandStep, ct, shift);

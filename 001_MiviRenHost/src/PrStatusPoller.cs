@@ -15,6 +15,7 @@ namespace MiviRen.Host;
 public sealed class PrStatusPoller(
     PullRequestService prs,
     MissionService missions,
+    WorkspaceLaunchService launches,
     SwarmCoordinator coordinator,
     ILogger<PrStatusPoller> log) : BackgroundService
 {
@@ -57,11 +58,14 @@ public sealed class PrStatusPoller(
         {
             ct.ThrowIfCancellationRequested();
             var mission = missions.Get(pr.MissionId);
+            // The mission's repo path, or else its launch's (a launched mission carries none).
+            var repoPath = !string.IsNullOrWhiteSpace(mission?.RepoPath) ? mission.RepoPath
+                : mission?.LaunchId is { } lid ? launches.Get(lid)?.RepoPath : null;
             // A pull request whose mission or repo path is gone is skipped on every tick, not
             // removed.
-            if (string.IsNullOrWhiteSpace(mission?.RepoPath)) continue; // no repo to ask from
+            if (string.IsNullOrWhiteSpace(repoPath)) continue; // no repo to ask from
 
-            var observed = await prs.QueryRemoteStateAsync(mission!.RepoPath!, pr, ct);
+            var observed = await prs.QueryRemoteStateAsync(repoPath, pr, ct);
             // Only Merged and Closed lead to an action; any other state leaves the pull request
             // untouched.
             switch (observed)

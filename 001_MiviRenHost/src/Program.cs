@@ -247,7 +247,8 @@ app.MapPost("/missions/{id}/roles", (SwarmCoordinator coordinator, MissionServic
     string id, AddRoleRequest req) =>
 {
     if (tasks.Get(id) is null) return Results.NotFound();
-    coordinator.AddCrewMember(id, req.Role);
+    try { coordinator.AddCrewMember(id, req.Role); }
+    catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
     return Results.Ok(agg.Build(id));
 });
 app.MapDelete("/missions/{id}/roles/{roleId}", (SwarmCoordinator coordinator, MissionService tasks, MissionAggregateService agg,
@@ -287,7 +288,9 @@ app.MapPost("/missions/{id}/decision", async (SwarmCoordinator coordinator, Miss
     if (tasks.Get(id) is null) return Results.NotFound();
     // A decision with no squash flag squashes by default; /work-cards/{id}/merge defaults the same
     // way.
-    await coordinator.SubmitOperatorDecisionAsync(id, req.Decision, req.Reason, squash: req.Squash ?? true, message: req.Message);
+    // A decision the mission's state refuses (approve_merge before awaiting_operator) is a 409.
+    try { await coordinator.SubmitOperatorDecisionAsync(id, req.Decision, req.Reason, squash: req.Squash ?? true, message: req.Message); }
+    catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
     return Results.Ok(agg.Build(id));
 });
 
@@ -710,7 +713,11 @@ app.MapPut("/darkfactory/projects/{projectId}/policy", (DarkFactoryService d, st
     try { return Results.Ok(d.UpdatePolicy(projectId, req)); }
     catch (InvalidOperationException ex) { return Results.BadRequest(new { error = ex.Message }); }
 });
-app.MapGet("/darkfactory/projects/{projectId}/specs", (DarkFactoryService d, string projectId, SpecStage? stage) => Results.Ok(d.Specs(projectId, stage)));
+// The stage filter is read in the wire's snake_case (needs_review) as well as the member name.
+app.MapGet("/darkfactory/projects/{projectId}/specs", (DarkFactoryService d, string projectId, string? stage) =>
+    stage is null ? Results.Ok(d.Specs(projectId))
+    : Enum.TryParse<SpecStage>(stage.Replace("_", ""), true, out var parsed) ? Results.Ok(d.Specs(projectId, parsed))
+    : Results.BadRequest(new { error = $"Unknown stage '{stage}'." }));
 app.MapPost("/darkfactory/projects/{projectId}/specs", (DarkFactoryService d, string projectId, DarkSpecFileRequest req) =>
 {
     if (string.IsNullOrWhiteSpace(req.Title)) return Results.BadRequest(new { error = "A spec needs a title." });
@@ -727,22 +734,22 @@ app.MapGet("/darkfactory/projects/{projectId}/live", (DarkFactoryService d, Dark
 
 // Operator decisions on an escalated spec — the background machine pauses on escalation and
 // never resolves it itself. Reject abandons the spec.
-app.MapPost("/darkfactory/specs/{specId}/approve", (DarkFactoryService d, string specId, DarkSpecDecisionRequest req) =>
+app.MapPost("/darkfactory/specs/{specId}/approve", (DarkFactoryService d, string specId, DarkSpecDecisionRequest? req) =>
 {
     try { return Results.Ok(d.ResolveEscalation(specId, approved: true, req?.Notes)); }
     catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
 });
-app.MapPost("/darkfactory/specs/{specId}/decline", (DarkFactoryService d, string specId, DarkSpecDecisionRequest req) =>
+app.MapPost("/darkfactory/specs/{specId}/decline", (DarkFactoryService d, string specId, DarkSpecDecisionRequest? req) =>
 {
     try { return Results.Ok(d.ResolveEscalation(specId, approved: false, req?.Notes)); }
     catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
 });
-app.MapPost("/darkfactory/specs/{specId}/reject", (DarkFactoryService d, string specId, DarkSpecDecisionRequest req) =>
+app.MapPost("/darkfactory/specs/{specId}/reject", (DarkFactoryService d, string specId, DarkSpecDecisionRequest? req) =>
     Results.Ok(d.RejectSpec(specId, req?.Notes)));
 
 // Operator stop short of archiving. A step already running on the spec cannot be
 // interrupted from here — the honest answer is 409.
-app.MapPost("/darkfactory/specs/{specId}/hold", (DarkFactoryService d, DarkFactoryLive live, string specId, DarkSpecDecisionRequest req) =>
+app.MapPost("/darkfactory/specs/{specId}/hold", (DarkFactoryService d, DarkFactoryLive live, string specId, DarkSpecDecisionRequest? req) =>
 {
     try
     {

@@ -1,0 +1,38 @@
+using System.Runtime.CompilerServices;
+using System.Text.Json.Nodes;
+using MiviRen.Tests.Support;
+
+namespace MiviRen.Tests;
+
+/// <summary>The CLI runtime path: VELLERA_RUNTIME unset, the agent CLIs found on PATH in stubs/.</summary>
+public class CliRuntimeTests
+{
+    static string S(JsonNode? node) => node!.GetValue<string>();
+    static string Stubs([CallerFilePath] string self = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self)!, "../../stubs"));
+
+    [Fact]
+    public async Task A_card_crew_runs_through_the_cli_runtimes_to_the_operator_with_a_diff_each_job_on_its_models_cli()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        try
+        {
+            using var app = new Sidecar(mock: false, path: Stubs() + Path.PathSeparator + path);
+            var repo = new TempRepo();
+            var id = S((await app.Post("/work-cards", new
+            {
+                workspaceId = "ws", title = "Add notes", brief = "Add a file NOTES.md with a note", repoPath = repo.Path, quickRun = true,
+                team = new object[] { new { role = "director" }, new { role = "builder" }, new { role = "tester" } },
+                roleModels = new Dictionary<string, string> { ["builder"] = "grok-build-0.1", ["tester"] = "gpt-5-codex" },
+            }))["mission"]!["id"]);
+            var card = await Sidecar.Until(() => app.Get($"/work-cards/{id}"), c => S(c["mission"]!["status"]) == "awaiting_operator");
+
+            Assert.Contains(card["artifacts"]!.AsArray(), a => S(a!["type"]) == "diff" && S(a!["content"]).Contains("+++ b/NOTES.md"));
+            var usage = card["usage"]!.AsArray().ToDictionary(u => S(u!["roleName"]), u => (Model: S(u!["model"]), Cost: u!["costUsd"]!.GetValue<double>()));
+            Assert.StartsWith("claude-", usage["Director"].Model);                  // the debrief, on claude
+            Assert.Equal("grok-build-0.1", usage["Builder"].Model);
+            Assert.Contains(card["events"]!.AsArray(), e => S(e!["message"]) == "write: NOTES.md");   // grok's tool note form
+            Assert.Equal(("gpt-5-codex", 0.0), usage["Tester"]);                   // codex reports no cost
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+}
