@@ -35,7 +35,7 @@ var dbPath = Environment.GetEnvironmentVariable("VELLERA_DB_PATH");
 // for example a "MiviRen" folder under LocalApplicationData holding miviren.db.
 if (string.IsNullOrWhiteSpace(dbPath))
 {
-    var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MiviRen");
+    var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "MiviRen");
     dbPath = Path.Combine(root, "miviren.db");
 }
 // Store + the orchestration services are singletons so the swarm run (which streams
@@ -959,7 +959,7 @@ app.Lifetime.ApplicationStarted.Register(() =>
         if (string.IsNullOrWhiteSpace(url)) return;
         url = url.Replace("://[::]", "://127.0.0.1").Replace("://0.0.0.0", "://127.0.0.1")
                  .Replace("://+", "://127.0.0.1").Replace("://localhost", "://127.0.0.1").TrimEnd('/');
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MiviRen");
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "MiviRen");
         Directory.CreateDirectory(dir);
         // The process id and write time are written with the URL so a reader can tell whether the
         // file still belongs to a running sidecar.

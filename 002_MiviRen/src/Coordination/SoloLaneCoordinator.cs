@@ -55,7 +55,7 @@ public sealed class SoloLaneCoordinator
     private static string WorktreeRoot => Environment.GetEnvironmentVariable("VELLERA_SOLO_WORKTREES")
         is { Length: > 0 } overridden
         ? overridden
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MiviRen", "solo-worktrees");
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "MiviRen", "solo-worktrees");
 
     /// <summary>
     /// True for any branch this coordinator provisioned under a current or prior solo/crew/mission scheme.
