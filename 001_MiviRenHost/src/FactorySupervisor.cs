@@ -77,10 +77,11 @@ public sealed class FactorySupervisor : BackgroundService
     {
         _factory.StampTick(projectId);
         string? activity = null;
+        var followed = _factory.Require(projectId);
         foreach (var item in _factory.WorkItems(projectId)
                      .Where(w => w.Status is FactoryWorkStatus.Running or FactoryWorkStatus.AwaitingApproval))
         {
-            try { activity = await FollowAsync(_factory.Require(projectId), item, ct) ?? activity; }
+            try { activity = await FollowAsync(followed, item, ct) ?? activity; }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex) { _log.LogError(ex, "Factory could not follow work item {WorkItemId}", item.Id); }
         }

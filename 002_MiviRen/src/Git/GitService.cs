@@ -15,7 +15,7 @@ public sealed class GitService : IGitService
         ["GIT_TERMINAL_PROMPT"] = "0",
         ["LC_ALL"] = "C",
     };
-    private static readonly Regex ConflictMarker = new(@"^(<{7}|={7}|>{7})(\s|$)", RegexOptions.Multiline);
+    internal static readonly Regex ConflictMarker = new(@"^(<{7}|={7}|>{7})(\s|$)", RegexOptions.Multiline);
     private static readonly Regex TaskBranch = new(@"^vellera/(?:mission/)?([a-z]+_[0-9a-f]{12})(?:[-/].*)?$");
 
     public async Task<bool> IsRepoAsync(string repoPath, CancellationToken ct = default)

@@ -150,7 +150,7 @@ public sealed class MockAgentRuntime(IGitService git, IAgentProgress progress, I
                 var path = Path.Combine(worktree.Path, conflicted);
                 if (!File.Exists(path)) continue;
                 var kept = (await File.ReadAllLinesAsync(path, ct))
-                    .Where(l => !Regex.IsMatch(l, @"^(<{7}|={7}|>{7})(\s|$)"));
+                    .Where(l => !GitService.ConflictMarker.IsMatch(l));
                 await File.WriteAllLinesAsync(path, kept, ct);
             }
 

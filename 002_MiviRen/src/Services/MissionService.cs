@@ -33,8 +33,7 @@ public sealed class MissionService(IVelleraStore store, SwarmEventService events
     {
         var mission = Require(missionId);
         mission.Status = status;
-        mission.UpdatedAt = DateTimeOffset.UtcNow;
-        store.Update(mission);
+        Update(mission);
         events.Record("mission.status", $"Mission is now {status}.",
             workspaceId: mission.WorkspaceId, launchId: mission.LaunchId, missionId: mission.Id);
         return mission;
@@ -57,8 +56,7 @@ public sealed class MissionService(IVelleraStore store, SwarmEventService events
         if (mission.Status is MissionStatus.Running or MissionStatus.ReviewReady or MissionStatus.TestReady)
             throw new InvalidOperationException($"Mission '{missionId}' is still running — finish or cancel it first.");
         mission.Archived = true;
-        mission.UpdatedAt = DateTimeOffset.UtcNow;
-        store.Update(mission);
+        Update(mission);
         events.Record("mission.archived", "Mission archived.",
             workspaceId: mission.WorkspaceId, launchId: mission.LaunchId, missionId: mission.Id);
         return mission;
@@ -72,8 +70,7 @@ public sealed class MissionService(IVelleraStore store, SwarmEventService events
         foreach (var mission in finished)
         {
             mission.Archived = true;
-            mission.UpdatedAt = DateTimeOffset.UtcNow;
-            store.Update(mission);
+            Update(mission);
         }
         return finished.Count;
     }

@@ -115,17 +115,7 @@ public sealed class PullRequestService(IVelleraStore store, IGitHubService githu
     public PullRequestRecord Require(string prId) =>
         Get(prId) ?? throw new InvalidOperationException($"Pull request '{prId}' not found.");
 
-    private static async Task<ProcessOutcome> RunAsync(string fileName, IReadOnlyList<string> args, string workingDir, CancellationToken ct)
-    {
-        try
-        {
-            return await ProcessRunner.RunAsync(fileName, args, workingDir, null, CallTimeout, cancellationToken: ct)
-                .ConfigureAwait(false);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            // A program that cannot start (not installed) lands here.
-            return new ProcessOutcome(-1, "", ex.Message, false);
-        }
-    }
+    // A program that cannot start (gh not installed) comes back as a failed outcome.
+    private static Task<ProcessOutcome> RunAsync(string fileName, IReadOnlyList<string> args, string workingDir, CancellationToken ct) =>
+        ProcessRunner.RunAsync(fileName, args, workingDir, null, CallTimeout, cancellationToken: ct);
 }
