@@ -50,6 +50,19 @@ public class SoloLaneTests
     }
 
     [Fact]
+    public async Task A_lanes_diff_shows_untracked_new_files()
+    {
+        using var app = new Sidecar();
+        var repo = new TempRepo();
+        var lane = await Provision(app, repo, "term-n");
+        var path = lane["worktreePath"]!.GetValue<string>();
+        File.WriteAllText(Path.Combine(path, "sub.py"), "def sub(a, b): return a - b\n");
+        Assert.Contains("+++ b/sub.py", (await app.Get($"/solo/lanes/{lane["laneId"]!.GetValue<string>()}/diff"))["diff"]!.GetValue<string>());
+        // The worktree's real index is left as it was: the new file is still untracked.
+        Assert.Equal("?? sub.py", repo.Git("-C", path, "status", "--porcelain"));
+    }
+
+    [Fact]
     public async Task Resume_by_slot_reattaches_the_lane_and_unknown_lanes_or_repos_are_refused()
     {
         using var app = new Sidecar();

@@ -60,6 +60,21 @@ public class WorkCardTests
     }
 
     [Fact]
+    public async Task Intake_without_a_repo_answers_and_starts_no_card()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        try
+        {
+            using var app = new Sidecar(path: StubsDir() + Path.PathSeparator + path);
+            var result = await app.Post("/work-cards/intake", new { workspaceId = "ws", message = "- Add a file ALPHA.md saying hi\n- Add a file BETA.md saying bye" });
+            Assert.NotEmpty(S(result["reply"]));
+            Assert.Empty(result["missionIds"]!.AsArray());
+            Assert.Empty((await app.Get("/work-cards")).AsArray());
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
+    [Fact]
     public async Task Plan_revise_and_approve_open_the_plans_approvals_start_one_run_and_approvals_resolve()
     {
         using var app = new Sidecar();

@@ -97,8 +97,7 @@ public sealed class GitService : IGitService
     {
         var mergeBase = await Git(worktreePath, ct, "merge-base", baseRef, "HEAD");
         var from = mergeBase.Ok && mergeBase.StdOut.Trim().Length > 0 ? mergeBase.StdOut.Trim() : baseRef;
-        var diff = await Git(worktreePath, ct, "diff", "--no-color", "--no-ext-diff", from);
-        return diff.Ok ? diff.StdOut : "";
+        return await DiffWithUntrackedAsync(worktreePath, from, ct);
     }
 
     public async Task<MergeOutcome> MergeAsync(string repoPath, string branch, CancellationToken ct = default, bool squash = false, string? message = null, string? expectedBranch = null, string? expectedTargetHead = null, string? expectedSourceHead = null)
@@ -303,29 +302,12 @@ public sealed class GitService : IGitService
 
     public async Task<string> UncommittedPatchAsync(string repoPath, int maxChars, CancellationToken ct = default)
     {
-        // Staging into a copy of the index brings untracked files into the patch without touching
-        // the real index.
-        var index = await Git(repoPath, ct, "rev-parse", "--git-path", "index");
-        if (!index.Ok) return "";
-        var realIndex = Path.GetFullPath(Path.Combine(repoPath, index.StdOut.Trim()));
-        var tempIndex = Path.Combine(Path.GetTempPath(), "vellera-index-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            if (File.Exists(realIndex)) File.Copy(realIndex, tempIndex);
-            var env = new Dictionary<string, string>(GitEnv) { ["GIT_INDEX_FILE"] = tempIndex };
-            if (!(await Git(repoPath, env, ct, "add", "-A")).Ok) return "";
-            var head = await Git(repoPath, ct, "rev-parse", "--verify", "--quiet", "HEAD");
-            var from = head.Ok
-                ? "HEAD"
-                : (await ProcessRunner.RunAsync("git", ["hash-object", "-t", "tree", "--stdin"], repoPath, "", CallTimeout, GitEnv, null, ct)).StdOut.Trim();
-            var diff = await Git(repoPath, env, ct, "diff", "--cached", "--no-color", "--no-ext-diff", from);
-            if (!diff.Ok) return "";
-            return diff.StdOut.Length <= maxChars ? diff.StdOut : diff.StdOut[..maxChars];
-        }
-        finally
-        {
-            File.Delete(tempIndex);
-        }
+        var head = await Git(repoPath, ct, "rev-parse", "--verify", "--quiet", "HEAD");
+        var from = head.Ok
+            ? "HEAD"
+            : (await ProcessRunner.RunAsync("git", ["hash-object", "-t", "tree", "--stdin"], repoPath, "", CallTimeout, GitEnv, null, ct)).StdOut.Trim();
+        var diff = await DiffWithUntrackedAsync(repoPath, from, ct);
+        return diff.Length <= maxChars ? diff : diff[..maxChars];
     }
 
     public async Task<IReadOnlyList<string>> RecentSubjectsAsync(string repoPath, int count, CancellationToken ct = default)
@@ -352,6 +334,28 @@ public sealed class GitService : IGitService
 
     private static Task<ProcessOutcome> Git(string dir, IReadOnlyDictionary<string, string> env, CancellationToken ct, params string[] args) =>
         ProcessRunner.RunAsync("git", ["-c", "core.quotepath=off", .. args], dir, null, CallTimeout, env, null, ct);
+
+    // Staging into a copy of the index brings untracked (not ignored) files into the diff without
+    // touching the real index.
+    private static async Task<string> DiffWithUntrackedAsync(string repoPath, string from, CancellationToken ct)
+    {
+        var index = await Git(repoPath, ct, "rev-parse", "--git-path", "index");
+        if (!index.Ok) return "";
+        var realIndex = Path.GetFullPath(Path.Combine(repoPath, index.StdOut.Trim()));
+        var tempIndex = Path.Combine(Path.GetTempPath(), "vellera-index-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            if (File.Exists(realIndex)) File.Copy(realIndex, tempIndex);
+            var env = new Dictionary<string, string>(GitEnv) { ["GIT_INDEX_FILE"] = tempIndex };
+            if (!(await Git(repoPath, env, ct, "add", "-A")).Ok) return "";
+            var diff = await Git(repoPath, env, ct, "diff", "--cached", "--no-color", "--no-ext-diff", from);
+            return diff.Ok ? diff.StdOut : "";
+        }
+        finally
+        {
+            File.Delete(tempIndex);
+        }
+    }
 
     private static ProcessOutcome Require(ProcessOutcome o, string what) =>
         o.Ok ? o : throw new InvalidOperationException($"{what}: {Reason(o)}");
