@@ -127,7 +127,12 @@ public sealed class DarkFactoryEngine
                     if (next is null && !discoveryAttempted && SelfPromptDue(policy, _dark.Specs(projectId), DateTimeOffset.UtcNow))
                     {
                         discoveryAttempted = true;
-                        await DiscoverAsync(project, policy, shift, ct);
+                        try { await DiscoverAsync(project, policy, shift, ct); }
+                        catch (FactoryBudgetException ex)
+                        {
+                            Yield(ex.Message);
+                            break;
+                        }
                         policy = _dark.RequirePolicy(projectId);
                         next = NextJob(policy);
                     }
@@ -508,7 +513,14 @@ Return a single JSON object, no markdown:
             _dark.SaveShift(shift);
             return;
         }
-        var candidate = ParseDiscovery(run.Text);
+        DiscoveryCandidate? candidate;
+        try { candidate = ParseDiscovery(run.Text); }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
+        {
+            shift.Actions.Add("discovery: no decision — " + ex.Message);
+            _dark.SaveShift(shift);
+            return;
+        }
         if (candidate is null) shift.Actions.Add("discovery: no actionable improvement found");
         else if (prior.Any(s => string.Equals(s.Title.Trim(), candidate.Title, StringComparison.OrdinalIgnoreCase) ||
             (s.Source == "factory" && s.SourceRef == candidate.Key)))

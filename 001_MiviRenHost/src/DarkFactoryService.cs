@@ -838,7 +838,7 @@ public sealed class DarkFactoryService
         var policy = RequirePolicy(projectId);
         var specs = _store.Query<FactorySpec>(s => s.ProjectId == projectId);
         var lastShift = Shifts(projectId, 1).FirstOrDefault();
-        var dayAgo = DateTimeOffset.UtcNow.AddDays(-1);
+        var weekAgo = DateTimeOffset.UtcNow.AddDays(-7);
         return new
         {
             policy.Armed,
@@ -850,7 +850,7 @@ public sealed class DarkFactoryService
             queued = specs.Count(s => s.Stage == SpecStage.Accepted),
             inFlight = specs.Count(s => s.Stage is SpecStage.InProgress or SpecStage.NeedsReview),
             needsYou = specs.Count(s => s.Stage == SpecStage.NeedsYou),
-            shippedThisWeek = specs.Count(s => s.Stage == SpecStage.Shipped && s.ShippedAt >= dayAgo),
+            shippedThisWeek = specs.Count(s => s.Stage == SpecStage.Shipped && s.ShippedAt >= weekAgo),
             lastShiftAt = policy.LastShiftAt,
             nextShiftAt = policy.Armed ? policy.LastShiftAt is { } last ? last.AddSeconds(policy.CadenceSeconds) : DateTimeOffset.UtcNow : (DateTimeOffset?)null,
             lastShiftRunning = lastShift?.Status == "running",

@@ -46,7 +46,7 @@ internal static class DarkFactorySetup
             // .slnx files are listed before .sln files, and each group is sorted
             // case-insensitively. The first entry is chosen, so with "A.slnx" and "B.sln" the
             // .slnx wins.
-            string? solution = Directory.EnumerateFiles(repoPath, "*.slnx").Concat(Directory.EnumerateFiles(repoPath, "*.sln")).OrderBy(p => p, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
+            string? solution = Directory.EnumerateFiles(repoPath, "*.slnx").OrderBy(p => p, StringComparer.OrdinalIgnoreCase).Concat(Directory.EnumerateFiles(repoPath, "*.sln").OrderBy(p => p, StringComparer.OrdinalIgnoreCase)).FirstOrDefault();
             if (solution is not null)
             {
                 string rel = Path.GetFileName(solution);

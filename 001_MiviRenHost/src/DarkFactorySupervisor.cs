@@ -88,7 +88,8 @@ public sealed class DarkFactorySupervisor : BackgroundService
         int minute = localNow.Hour * 60 + localNow.Minute;
         // When start is greater than end the window wraps past midnight. For example, 1320 to 360
         // (22:00 to 06:00) allows 23:00 and 05:00 but not 12:00. The end minute is exclusive, and
-        // equal bounds never allow a run.
+        // equal bounds mean all day.
+        if (policy.WindowStartMinutes == policy.WindowEndMinutes) return true;
         return policy.WindowStartMinutes > policy.WindowEndMinutes
             ? minute >= policy.WindowStartMinutes || minute < policy.WindowEndMinutes
             : minute >= policy.WindowStartMinutes && minute < policy.WindowEndMinutes;

@@ -154,6 +154,7 @@ public sealed class GitHubConnectionService
 
         var imported = 0;
         var skipped = 0;
+        var failed = 0;
         foreach (var issue in issues)
         {
             ct.ThrowIfCancellationRequested();
@@ -175,6 +176,7 @@ public sealed class GitHubConnectionService
             catch (Exception ex)
             {
                 _log.LogWarning(ex, "Failed to import issue #{Number} from {Slug}", issue.Number, connection.Slug);
+                failed++;
             }
         }
 
@@ -184,7 +186,8 @@ public sealed class GitHubConnectionService
         var detail = imported > 0
             ? $"Imported {imported} issue{(imported == 1 ? "" : "s")}{(skipped > 0 ? $", skipped {skipped} already imported" : "")}."
             : issues.Count == 0 ? "No open issues matched." : $"Nothing new — {skipped} already imported.";
-        return Record(connection, new GitHubSyncResult(imported, skipped, issues.Count, detail, Ok: true));
+        if (failed > 0) detail += $" {failed} failed to import.";
+        return Record(connection, new GitHubSyncResult(imported, skipped, issues.Count, detail, Ok: failed == 0));
     }
 
     /// <summary>The issue body becomes the spec brief, with provenance so the agent (and you) know where it came from.</summary>

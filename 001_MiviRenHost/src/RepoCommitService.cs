@@ -64,7 +64,7 @@ public sealed class RepoCommitService(
                 var content = await File.ReadAllTextAsync(fullPath, ct);
                 if (ConflictMarker.IsMatch(content)) conflicted.Add(path);
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // unreadable file — not scanned
             }

@@ -35,4 +35,29 @@ public class CliRuntimeTests
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
+
+    [Fact]
+    public async Task A_cancel_while_the_Director_answers_the_brief_keeps_the_mission_canceled()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        try
+        {
+            // A claude that takes its time, so the operator cancels while the Director answers.
+            var slow = TempDir.Create("slow");
+            File.WriteAllText(Path.Combine(slow, "claude"), $"#!/bin/sh\nsleep 3\nexec '{Stubs()}/claude' \"$@\"\n");
+            File.SetUnixFileMode(Path.Combine(slow, "claude"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            using var app = new Sidecar(mock: false, path: slow + Path.PathSeparator + Stubs() + Path.PathSeparator + path);
+            var repo = new TempRepo();
+            var id = S((await app.Post("/launches", new { workspaceId = "ws", presetId = "preset.team", repoPath = repo.Path, mission = new { title = "x" } }))["mission"]!["id"]);
+            await app.Post($"/missions/{id}/standby");
+            await app.Post($"/missions/{id}/messages", new { body = "Create SLOW.md" });
+            Assert.Equal("canceled", S((await app.Post($"/missions/{id}/decision", new { decision = "cancel" }))["mission"]!["status"]));
+
+            await Task.Delay(5000);
+            var mission = await app.Get($"/missions/{id}");
+            Assert.Equal("canceled", S(mission["mission"]!["status"]));
+            Assert.DoesNotContain(mission["roles"]!.AsArray(), r => S(r!["status"]) == "running");
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
 }

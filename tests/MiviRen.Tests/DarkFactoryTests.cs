@@ -178,7 +178,7 @@ public sealed class DarkFactoryTests : IDisposable
     {
         using var app = App();
         var repo = await Project(app);
-        await app.Put($"{P}/policy", new { rehearsal = true, autonomy = "l4_plus" });
+        await app.Put($"{P}/policy", new { rehearsal = true, autonomy = "l4_plus", windowEnabled = true, windowStartMinutes = 0, windowEndMinutes = 0 });
         var id = await FileSpec(app, "Add GREETING.md", "Create a file GREETING.md that greets the user.");
         var head = repo.Git("rev-parse", "main");
         await app.Post($"{P}/gate/prove");

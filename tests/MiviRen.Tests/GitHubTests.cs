@@ -84,6 +84,9 @@ public sealed class GitHubTests : IDisposable
         await app.Put("/connections/github/ws", new { slug = "acme/widgets", importLimit = 10 });
         sync = await app.Post("/connections/github/ws/sync");
         Assert.Equal((1, 1), (sync["imported"]!.GetValue<int>(), sync["skipped"]!.GetValue<int>()));
+        // A null label list, which the signature allows, lists every open issue.
+        var (open, error) = await app.Services.GetRequiredService<MiviRen.Services.IGitHubService>().ListIssuesAsync(repo.Path, "acme/widgets", null, 10);
+        Assert.Equal(("", 3), (error, open.Count));
 
         var specs = (await app.Get("/darkfactory/projects/ws-dark/specs")).AsArray();
         Assert.Equal(["Fix login:1:1", "Add export:3:2"], specs.Select(s => $"{S(s!["title"])}:{S(s["sourceRef"])}:{s["priority"]}"));

@@ -79,6 +79,24 @@ public class LoopFactoryTests
     }
 
     [Fact]
+    public async Task Auto_merge_lands_on_the_target_branch_while_another_is_checked_out()
+    {
+        using var app = new Sidecar();
+        var repo = new TempRepo();
+        await NewProject(app, repo);
+        repo.Git("checkout", "-q", "-b", "side");
+        repo.Write("side.txt", "side\n");
+        repo.Git("add", "-A");
+        repo.Git("commit", "-q", "-m", "side");
+        await app.Post("/factory/projects/p1/state", new { state = "running" });
+        await app.Post("/factory/projects/p1/intake", new { message = "Add a changelog", autoMerge = true });
+        var item = (await Sidecar.Until(() => app.Get("/factory/projects/p1/work-items"),
+            items => S(items[0]!["status"]) is "completed" or "failed", 40))[0]!;
+        Assert.Equal("completed", S(item["status"]));
+        Assert.Contains("Add a changelog", repo.Git("log", "--format=%s", "main"));
+    }
+
+    [Fact]
     public async Task Knowledge_is_searched_connected_and_read_from_a_folder()
     {
         using var app = new Sidecar();

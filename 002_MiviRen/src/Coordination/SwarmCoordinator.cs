@@ -171,6 +171,7 @@ public sealed class SwarmCoordinator
             reply = await _runtime.WriteDirectorReplyAsync(JobFor(director, mission, "", statusContext), mission,
                 statusContext, brief, ct);
         }
+        catch (OperationCanceledException) { throw; }
         catch
         {
             // If the reply fails for any reason, the default is to start the full mission.
@@ -442,7 +443,7 @@ public sealed class SwarmCoordinator
         // With no Builder the loop is skipped, and a synthetic result reports 0 rounds and
         // converged. Readiness is still evaluated from whatever gates already exist.
         var loop = _roles.OfKind(missionId, RoleKind.Builder) is null
-            ? new BuildLoopResult("", "no builder on this crew", "no tester on this crew", 0, true)
+            ? new BuildLoopResult("", "no reviewer ran: no builder on this crew", "no tester on this crew", 0, true)
             : await RunBuildLoopAsync(missionId, director, context, ct);
 
         // Ship-ready: the gates are satisfied and the Director debriefs the operator, who owns
@@ -610,9 +611,8 @@ public sealed class SwarmCoordinator
                 var test = await RunTesterWithRecoveryAsync(missionId, tester, mission, worktree.Path, context, worktree, ct);
                 SubmitTestResult(missionId, test);
                 testLine = $"{test.Status}";
-                // Any status other than Failed counts as passing here. The review gate above only
-                // passes on exactly Passed.
-                testPassed = test.Status != GateStatus.Failed;
+                // Like the review gate above and readiness, only exactly Passed counts as passing.
+                testPassed = test.Status == GateStatus.Passed;
                 if (!testPassed)
                 {
                     feedback += "TEST FAILURE:\n" + Trim(test.Output, 1500) + "\n";
@@ -1487,7 +1487,10 @@ public sealed class SwarmCoordinator
         var repoPath = ResolveLaunch(mission)?.RepoPath ?? mission.RepoPath;
         // The target's HEAD is captured now so the merge can refuse to proceed if the target moves
         // before it runs.
-        var expectedTargetHead = await _git.HeadShaAsync(repoPath, ct);
+        // That is the branch the merge lands on: the integration's base, or the checked-out one.
+        var target = IntegrationWorktree(mission)!.BaseBranch;
+        var expectedTargetHead = string.IsNullOrWhiteSpace(target) ? await _git.HeadShaAsync(repoPath, ct)
+            : await _git.ResolveCommitAsync(repoPath, "refs/heads/" + target.Trim(), ct);
         if (string.IsNullOrWhiteSpace(expectedTargetHead)) throw new InvalidOperationException("Cannot resolve the delivery target commit.");
         return (IntegrationWorktree(mission)!.Path, expectedTargetHead, mission.MissionBranchHead!);
     }

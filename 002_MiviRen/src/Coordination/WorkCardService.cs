@@ -225,8 +225,8 @@ public sealed class WorkCardService
         var latest = _plans.Latest(missionId);
 
         // The previous plan is rejected before re-planning, so Latest then returns the new draft.
-        // Nothing here checks that the plan is not already approved.
-        if (latest is not null)
+        // A card past planning keeps its approved plan, as PlanAsync will not re-plan it.
+        if (latest is not null && mission.Status is MissionStatus.Draft or MissionStatus.Planned)
             _plans.Reject(latest.Id);
 
         if (!string.IsNullOrWhiteSpace(notes))

@@ -63,6 +63,7 @@ public sealed class DirectorDecisionLoopExecutor
         catch (OperationCanceledException)
         {
             _missions.SetStatus(missionId, MissionStatus.Canceled);
+            StopRunningRoles(missionId);
             _events.Record("swarm.canceled", "Crew stopped by the operator.", mission.WorkspaceId, null, missionId);
         }
         catch (Exception ex)
@@ -190,9 +191,13 @@ public sealed class DirectorDecisionLoopExecutor
                     var finished = await Task.WhenAny(inflight).ConfigureAwait(false);
                     inflight.Remove(finished);
                     await _executor.HarvestAsync(await finished.ConfigureAwait(false), ct).ConfigureAwait(false);
-                    // Harvesting can fail the mission, so stop without ticking again.
+                    // Harvesting can fail the mission, so stop without ticking again, once the
+                    // other workers have handed back.
                     if (_missions.Require(missionId).Status == MissionStatus.Failed)
+                    {
+                        await DrainAsync(inflight).ConfigureAwait(false);
                         return;
+                    }
                     break;
                 }
 

@@ -114,8 +114,8 @@ public static class DirectorDecisionParser
     // The fields are nullable, so a model may omit them or write null/none.
     private static bool IsBlankToken(string s)
         => string.IsNullOrWhiteSpace(s)
-            || s.Equals("null", StringComparison.OrdinalIgnoreCase)
-            || s.Equals("none", StringComparison.OrdinalIgnoreCase);
+            || s.Trim().Equals("null", StringComparison.OrdinalIgnoreCase)
+            || s.Trim().Equals("none", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Blank tokens become null and other values are trimmed, so "  none " counts as absent.

@@ -676,7 +676,7 @@ public abstract class CliAgentRuntime : IAgentRuntime
                     HandleStreamLine(job, line);
                 },
                 ct,
-                redirectStandardError: false);
+                redirectStandardError: true);
         }
         finally
         {

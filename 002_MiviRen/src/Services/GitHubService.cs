@@ -97,7 +97,7 @@ public sealed class GitHubService : IGitHubService
         };
         // Blank labels are skipped and each one left becomes its own --label pair, so an empty
         // list applies no filter at all.
-        foreach (var label in labels!.Where(l => !string.IsNullOrWhiteSpace(l)))
+        foreach (var label in (labels ?? Array.Empty<string>()).Where(l => !string.IsNullOrWhiteSpace(l)))
             { args.Add("--label"); args.Add(label.Trim()); }
 
         var res = await RunAsync(repoPath, args, ct).ConfigureAwait(false);
@@ -181,7 +181,7 @@ public sealed class GitHubService : IGitHubService
                 string.IsNullOrWhiteSpace(workingDir) || !Directory.Exists(workingDir) ? null : workingDir,
                 null, CallTimeout, cancellationToken: ct).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // gh not installed (ENOENT) lands here.
             return new ProcessOutcome(-1, "", ex.Message, false);
