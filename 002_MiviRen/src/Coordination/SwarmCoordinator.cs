@@ -1486,13 +1486,13 @@ public sealed class SwarmCoordinator
         var mission = _tasks.Require(missionId);
         var repoPath = ResolveLaunch(mission)?.RepoPath ?? mission.RepoPath;
         // The target's HEAD is captured now so the merge can refuse to proceed if the target moves
-        // before it runs.
-        // That is the branch the merge lands on: the integration's base, or the checked-out one.
-        var target = IntegrationWorktree(mission)!.BaseBranch;
-        var expectedTargetHead = string.IsNullOrWhiteSpace(target) ? await _git.HeadShaAsync(repoPath, ct)
-            : await _git.ResolveCommitAsync(repoPath, "refs/heads/" + target.Trim(), ct);
+        // before it runs. The target is the branch the merge lands on: the integration's base, or
+        // the checked-out one.
+        var integration = IntegrationWorktree(mission)!;
+        var expectedTargetHead = string.IsNullOrWhiteSpace(integration.BaseBranch) ? await _git.HeadShaAsync(repoPath, ct)
+            : await _git.ResolveCommitAsync(repoPath, "refs/heads/" + integration.BaseBranch.Trim(), ct);
         if (string.IsNullOrWhiteSpace(expectedTargetHead)) throw new InvalidOperationException("Cannot resolve the delivery target commit.");
-        return (IntegrationWorktree(mission)!.Path, expectedTargetHead, mission.MissionBranchHead!);
+        return (integration.Path, expectedTargetHead, mission.MissionBranchHead!);
     }
 
     public async Task<PullRequestRecord> EnsurePullRequestAsync(string missionId, CancellationToken ct = default)
