@@ -51,6 +51,7 @@ public class CliRuntimeTests
             var id = S((await app.Post("/launches", new { workspaceId = "ws", presetId = "preset.team", repoPath = repo.Path, mission = new { title = "x" } }))["mission"]!["id"]);
             await app.Post($"/missions/{id}/standby");
             await app.Post($"/missions/{id}/messages", new { body = "Create SLOW.md" });
+            await Sidecar.Until(() => app.Get($"/missions/{id}"), m => m["roles"]!.AsArray().Any(r => S(r!["name"]) == "Director" && S(r!["status"]) == "running"));
             Assert.Equal("canceled", S((await app.Post($"/missions/{id}/decision", new { decision = "cancel" }))["mission"]!["status"]));
 
             await Task.Delay(5000);

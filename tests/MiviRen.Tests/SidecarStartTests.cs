@@ -11,16 +11,28 @@ public class SidecarStartTests
     [Fact]
     public async Task Health_answers_and_shutdown_turns_alive_to_503()
     {
-        using var app = new Sidecar();
-        await app.Get("/health");
-        await app.Get("/alive");
-        // The desktop shell posts /shutdown and waits for /alive = 503 while the host drains.
+        // The in-process test server, unlike Kestrel, doesn't wait for in-flight requests before the
+        // host disposes its services, so the host's stop is held until the 202 has reached the client.
+        var answered = new TaskCompletionSource();
+        using var sidecar = new Sidecar();
+        using var app = sidecar.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddSingleton<IHostedService>(new HoldStop(answered.Task))));
         var client = app.CreateClient();
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/health")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/alive")).StatusCode);
+        // The desktop shell posts /shutdown and waits for /alive = 503 while the host drains.
         var aliveWhileStopping = new TaskCompletionSource<HttpStatusCode>();
         app.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(() =>
             aliveWhileStopping.TrySetResult(client.GetAsync("/alive").GetAwaiter().GetResult().StatusCode));
-        await app.Post("/shutdown", expect: HttpStatusCode.Accepted);
+        var shutdown = await client.PostAsync("/shutdown", null);
+        answered.SetResult();
+        Assert.Equal(HttpStatusCode.Accepted, shutdown.StatusCode);
         Assert.Equal(HttpStatusCode.ServiceUnavailable, await aliveWhileStopping.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    sealed class HoldStop(Task answered) : IHostedService
+    {
+        public Task StartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken cancellationToken) => answered.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]
