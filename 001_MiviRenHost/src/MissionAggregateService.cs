@@ -132,14 +132,14 @@ public sealed class MissionAggregateService
     private (int Changed, int Added, int Removed) DiffStat(string missionId)
     {
         // Only the most recent diff artifact counts; earlier diffs are ignored.
-        var plan = _artifacts.ByTask(missionId).LastOrDefault(a => a.Type == ArtifactType.Diff)?.Content;
-        if (string.IsNullOrWhiteSpace(plan))
+        var diff = _artifacts.ByTask(missionId).LastOrDefault(a => a.Type == ArtifactType.Diff)?.Content;
+        if (string.IsNullOrWhiteSpace(diff))
         {
             return (0, 0, 0);
         }
         // Each "+++" header names one changed file; other "+"/"-" lines count as added/removed.
         int added = 0, removed = 0, files = 0;
-        foreach (var line in plan.Split('\n'))
+        foreach (var line in diff.Split('\n'))
         {
             // A "+++ /dev/null" header is a deletion and counts no file; removed files are
             // therefore not in the changed count, though their lines are counted as removed.
