@@ -357,8 +357,7 @@ app.MapPost("/work-cards/intake", async (WorkspaceDirectorService director, Inta
     try { validatedPath = RepoPathGuard.Validate(req.RepoPath); }
     catch (RepoPathGuard.InvalidRepoPathException ex) { return Results.BadRequest(new { error = ex.Message }); }
     // A null message is sent to the Director as an empty string.
-    var result = await director.IntakeAsync(req.WorkspaceId, req.Message ?? "", validatedPath, req.History, req.RoleModels, req.CrewMode, req.RoutingStrategy);
-    return Results.Ok(result);
+    return Results.Ok(await director.IntakeAsync(req.WorkspaceId, req.Message ?? "", validatedPath, req.History, req.RoleModels, req.CrewMode, req.RoutingStrategy));
 });
 
 app.MapGet("/work-cards/{id}", (MissionAggregateService agg, string id) =>
@@ -809,8 +808,7 @@ app.MapDelete("/darkfactory/holdouts/{holdoutId}", (DarkFactoryService d, string
 // repo actually holds.
 app.MapGet("/darkfactory/projects/{projectId}/readiness", async (DarkFactoryService d, string projectId, CancellationToken ct) =>
 {
-    var readiness = await d.ReadinessAsync(projectId, ct);
-    return Results.Ok(readiness);
+    return Results.Ok(await d.ReadinessAsync(projectId, ct));
 });
 app.MapPost("/darkfactory/projects/{projectId}/gate/prove", async (DarkFactoryService d, string projectId, CancellationToken ct) =>
 {
@@ -900,9 +898,8 @@ app.MapPost("/solo/lanes", async (SoloLaneCoordinator solo, ProvisionLaneRequest
     // Validate can evidently return null, for a missing path, without throwing. A Solo lane needs
     // a path, so null is rejected here.
     if (validatedPath is null) return Results.BadRequest(new { error = "repoPath is required for a Solo lane." });
-    var result = await solo.ProvisionAsync(req.WorkspaceId, req.TerminalId, validatedPath, req.BaseBranch, req.CheckCommand,
-        req.IsAgentLane, ct, req.SlotId, req.Resume);
-    return Results.Ok(result);
+    return Results.Ok(await solo.ProvisionAsync(req.WorkspaceId, req.TerminalId, validatedPath, req.BaseBranch, req.CheckCommand,
+        req.IsAgentLane, ct, req.SlotId, req.Resume));
 });
 app.MapPost("/solo/lanes/{id}/observe", async (SoloLaneCoordinator solo, SoloLaneService lanes, string id, CancellationToken ct) =>
     lanes.Get(id) is null ? Results.NotFound() : Results.Ok(await solo.ObserveLaneAsync(id, ct)));
