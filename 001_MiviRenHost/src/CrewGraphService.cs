@@ -25,8 +25,7 @@ public sealed class CrewGraphService(
 
         var allRoles = roles.ByTask(missionId);
         var allSessions = sessions.ByTask(missionId);
-        var usageRecords = usage.ByTask(missionId);
-        var costByRole = usageRecords
+        var costByRole = usage.ByTask(missionId)
             .GroupBy(u => u.RoleName)
             .ToDictionary(g => g.Key, g => g.Sum(u => u.CostUsd));
 
