@@ -60,7 +60,7 @@ public sealed class PrStatusPoller(
             var mission = missions.Get(pr.MissionId);
             // The mission's repo path, or else its launch's (a launched mission carries none).
             var repoPath = !string.IsNullOrWhiteSpace(mission?.RepoPath) ? mission.RepoPath
-                : mission?.LaunchId is { } lid ? launches.Get(lid)?.RepoPath : null;
+                : mission?.LaunchId is { } launchId ? launches.Get(launchId)?.RepoPath : null;
             // A pull request whose mission or repo path is gone is skipped on every tick, not
             // removed.
             if (string.IsNullOrWhiteSpace(repoPath)) continue; // no repo to ask from
