@@ -32,7 +32,7 @@ public sealed class PrStatusPoller(
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        // Give the rest of the cut a beat to land missions/pull requests first.
+        // Give the rest of the host a beat to land missions/pull requests first.
         try { await Task.Delay(StartupDelay, stoppingToken); }
         catch (OperationCanceledException) { return; }
 

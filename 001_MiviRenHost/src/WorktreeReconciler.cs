@@ -11,7 +11,7 @@ namespace MiviRen.Host;
 /// </summary>
 public sealed class WorktreeReconciler : BackgroundService
 {
-    // Give the rest of the cut a beat to land runs/workspaces first; this is best-effort
+    // Give the rest of the host a beat to land runs/workspaces first; this is best-effort
     // hygiene, not something the factory or its schedule depends on.
     private static readonly TimeSpan StartupDelay = TimeSpan.FromSeconds(10);
     // Between sweeps, counted from the end of each one: missions finished while the host runs lose
