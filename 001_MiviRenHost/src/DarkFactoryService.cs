@@ -136,8 +136,8 @@ public sealed class DarkFactoryService
         // preferences on later dashboard reads.
         if (project.UsageLimitTokens <= 0 && policy.ShiftBudgetTokens <= 0)
         {
-            policy.ShiftBudgetTokens = 400_000;
-            project.UsageLimitTokens = 2_000_000;
+            policy.ShiftBudgetTokens = DarkFactorySetup.DefaultShiftTokens;
+            project.UsageLimitTokens = DarkFactorySetup.DefaultTotalTokens;
             project.UpdatedAt = DateTimeOffset.UtcNow;
             _store.Update(project);
         }
