@@ -709,9 +709,8 @@ public sealed class DarkFactoryService
         // the proof and their edits must not validate the wrong build).
         var (exitCode, output) = await FactoryVerification.RunAsync(
             projectId, project.RepoPath, head, policy.GateCommand, _git, ct);
-        var proofHead = head;
         var finalHead = await _git.ResolveCommitAsync(project.RepoPath, "refs/heads/" + branch, ct);
-        if (proofHead != finalHead)
+        if (head != finalHead)
         {
             // The proof covered a commit that is no longer the branch tip, so a nonzero code is
             // recorded, which keeps the readiness gate check from passing even if the command
