@@ -268,7 +268,7 @@ public sealed class DarkFactoryService
             if (req.ShiftBudgetUsd is { } sbu) policy.ShiftBudgetUsd = Math.Max(0, sbu);
             if (req.MaxConsecutiveFailedShifts is { } mcf) policy.MaxConsecutiveFailedShifts = Math.Clamp(mcf, 1, 20);
             if (req.MaxNeedsYou is { } mny) policy.MaxNeedsYou = Math.Clamp(mny, 1, 50);
-            if (req.StopOnPerimeterViolation is { } soz) policy.StopOnPerimeterViolation = soz;
+            if (req.StopOnPerimeterViolation is { } sopv) policy.StopOnPerimeterViolation = sopv;
             if (req.Checks is not null) policy.Checks = NormalizeChecks(req.Checks);
             if (req.GateCommand is not null)
             {
