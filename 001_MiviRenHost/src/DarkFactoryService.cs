@@ -169,7 +169,7 @@ public sealed class DarkFactoryService
         lock (_gate)
         {
             var current = RequirePolicy(policy.ProjectId);
-            // Kill switch (a): a late client snapshot may not undo a stop. Disarm is a
+            // Kill switch: a late client snapshot may not undo a stop. Disarm is a
             // control-plane write; a save still carrying the armed snapshot may not re-arm.
             // Only an explicit arm (SetArmedAsync → MutatePolicy) clears the stop timestamp.
             if (current.StopRequestedAt is { } definitiveStop
@@ -550,7 +550,7 @@ public sealed class DarkFactoryService
         if (!GuidanceFiles.Contains(file, StringComparer.OrdinalIgnoreCase))
             throw new InvalidOperationException($"'{file}' is not a governance file.");
         // The canonical casing from the list is used for both the path and the default key, so
-        // cheap and CLAUDE.MD style inputs map to one entry.
+        // claude.md and CLAUDE.MD style inputs map to one entry.
         var canonical = GuidanceFiles.First(f => string.Equals(f, file, StringComparison.OrdinalIgnoreCase));
         var path = Path.Combine(project.RepoPath, canonical);
         // Only an existing file is written; this never creates a new governance file in the
