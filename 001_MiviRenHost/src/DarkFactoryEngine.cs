@@ -1211,11 +1211,11 @@ another round.
         var currentPrompt = prompt;
         for (var attempt = 1; attempt <= attempts; attempt++)
         {
-            var liveShift = _dark.RequirePolicy(spec.ProjectId);
+            var livePolicy = _dark.RequirePolicy(spec.ProjectId);
             var project = _dark.RequireDark(spec.ProjectId);
-            if (StopRequested(liveShift, shift))
+            if (StopRequested(livePolicy, shift))
                 throw new FactoryBudgetException("Paused: project disarmed");
-            if (BudgetExhausted(project, liveShift, shift, out var why))
+            if (BudgetExhausted(project, livePolicy, shift, out var why))
                 throw new FactoryBudgetException("Paused: " + why);
             if (spec.Id.Length > 0) { spec.StepAttempts = attempt; _dark.SaveSpec(spec); _live.BeginStep(spec.Id, $"{route.Step} · attempt {attempt}/{attempts}"); }
 
