@@ -85,7 +85,7 @@ public sealed class DarkFactoryEngine
                 project, policy, rehearsal ? ShiftTrigger.Rehearsal : trigger, startIntent);
             if (shift is null) return null;
 
-            void Yield(string action)
+            void RecordAction(string action)
             {
                 shift.Actions.Add(action);
                 _dark.SaveShift(shift);
@@ -103,23 +103,23 @@ public sealed class DarkFactoryEngine
                     policy = _dark.RequirePolicy(projectId);
                     if (StopRequested(policy, shift))
                     {
-                        Yield("stopped: project disarmed");
+                        RecordAction("stopped: project disarmed");
                         break;
                     }
 
                     if (policy.ShiftBudgetTokens > 0 && shift.TokensSpent >= policy.ShiftBudgetTokens)
                     {
-                        Yield($"stopped: shift token budget reached ({shift.TokensSpent:N0})");
+                        RecordAction($"stopped: shift token budget reached ({shift.TokensSpent:N0})");
                         break;
                     }
                     if (policy.ShiftBudgetUsd > 0 && shift.CostUsd >= policy.ShiftBudgetUsd)
                     {
-                        Yield($"stopped: shift USD budget reached (${shift.CostUsd:0.00})");
+                        RecordAction($"stopped: shift USD budget reached (${shift.CostUsd:0.00})");
                         break;
                     }
                     if (TotalBudgetExhausted(project, out var totalWhy))
                     {
-                        Yield("stopped: " + totalWhy);
+                        RecordAction("stopped: " + totalWhy);
                         break;
                     }
 
@@ -130,7 +130,7 @@ public sealed class DarkFactoryEngine
                         try { await DiscoverAsync(project, policy, shift, ct); }
                         catch (FactoryBudgetException ex)
                         {
-                            Yield(ex.Message);
+                            RecordAction(ex.Message);
                             break;
                         }
                         policy = _dark.RequirePolicy(projectId);
@@ -138,7 +138,7 @@ public sealed class DarkFactoryEngine
                     }
                     if (next is null)
                     {
-                        if (slot == 0) Yield("nothing to do");
+                        if (slot == 0) RecordAction("nothing to do");
                         break;
                     }
                     var (kind, spec) = next.Value;
@@ -156,7 +156,7 @@ public sealed class DarkFactoryEngine
                         if (StopRequested(policy, shift)) break;
                         if (BudgetExhausted(project, policy, shift, out var why))
                         {
-                            Yield("stopped: " + why);
+                            RecordAction("stopped: " + why);
                             break;
                         }
                         var kindNow = JobKind(spec);
@@ -164,7 +164,7 @@ public sealed class DarkFactoryEngine
 
                         var outcome = await RunJobAsync(kindNow, project, policy, spec, shift, baseBranch, rehearsal, ct);
                         if (!outcome.Ok) failed = true;
-                        Yield($"{kindNow} #{spec.Number} → {outcome.Line}");
+                        RecordAction($"{kindNow} #{spec.Number} → {outcome.Line}");
 
                         // Re-read: the job may have moved the stage (or escalated it), and
                         // a mid-spec shift of CONTINUOUS execution is the operator's way
@@ -180,13 +180,13 @@ public sealed class DarkFactoryEngine
             catch (OperationCanceledException)
             {
                 shift.Status = "failed";
-                Yield("canceled");
+                RecordAction("canceled");
                 throw;
             }
             catch (Exception ex)
             {
                 shift.Status = "failed";
-                Yield("shift error: " + Clip(ex.Message, 200));
+                RecordAction("shift error: " + Clip(ex.Message, 200));
                 _log.LogError(ex, "Dark factory shift failed for project {ProjectId}", projectId);
             }
             finally
