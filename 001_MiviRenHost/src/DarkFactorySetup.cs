@@ -130,9 +130,9 @@ internal static class DarkFactorySetup
         }
         // One aggregate script is preferred. Only the first safe one of factory:gate, check or
         // verify is used, and when one is chosen the individual scripts are not added.
-        string[] chosen = ["factory:gate", "check", "verify"];
+        string[] aggregates = ["factory:gate", "check", "verify"];
         List<string> selected = [];
-        foreach (string name in chosen)
+        foreach (string name in aggregates)
             if (Safe(name)) { selected.Add(name); break; }
         if (selected.Count == 0)
             foreach (string name in new[] { "typecheck", "lint", "test", "build" })
