@@ -5,7 +5,7 @@ using MiviRen.Store;
 /// <summary>
 /// Standing approval envelope for a project's Factory Dark runs. The human opts in
 /// ONCE: grants autonomous Factory Dark for this project, up to a level, within a
-/// perimeter, until a stop rule fires. While a policy is ARMED, <see cref="FactoryDarkHost"/>
+/// perimeter, until a stop rule fires. While a policy is ARMED, <see cref="DarkFactorySupervisor"/>
 /// auto-opens Factory Dark sessions — no per-run confirmation. Nothing armed can bypass
 /// the perimeter or the gate checks.
 /// </summary>
