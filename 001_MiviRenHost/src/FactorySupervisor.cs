@@ -87,8 +87,8 @@ public sealed class FactorySupervisor : BackgroundService
         }
 
         var project = _factory.Require(projectId);
-        var open = _factory.WorkItems(projectId);
-        var live = open.Count(w => w.Status is FactoryWorkStatus.Running or FactoryWorkStatus.AwaitingApproval);
+        var items = _factory.WorkItems(projectId);
+        var live = items.Count(w => w.Status is FactoryWorkStatus.Running or FactoryWorkStatus.AwaitingApproval);
         if (project.State == FactoryState.Draining && live == 0)
         {
             _factory.SetState(projectId, FactoryState.Stopped);
@@ -102,7 +102,7 @@ public sealed class FactorySupervisor : BackgroundService
         }
 
         // An idle project with autonomy on queues the first enabled program whose cadence is due.
-        if (project.AutonomousWhenIdle && live == 0 && !open.Any(w => w.Status == FactoryWorkStatus.Queued))
+        if (project.AutonomousWhenIdle && live == 0 && !items.Any(w => w.Status == FactoryWorkStatus.Queued))
         {
             var now = DateTimeOffset.UtcNow;
             var due = _factory.Programs(projectId).Where(p => p.Enabled).FirstOrDefault(p =>
