@@ -8,7 +8,7 @@ using System.Text.Json;
 namespace MiviRen.Coordination;
 
 /// <summary>
-/// The crew's orchestration brain — v2 "standup" model. The Director stays on the line as a
+/// The crew's orchestration brain — the "standup" model. The Director stays on the line as a
 /// conversational lead the operator talks to (or works for); the named roles (Scout, Builder,
 /// Reviewer, Tester) report in on the message bus. A bare greeting gets a real answer on the
 /// spot (no roles spawned); a constraint or one-off question gets routed to the right hand;
@@ -39,7 +39,7 @@ public sealed class SwarmCoordinator
     private readonly MiviRen.Director.DirectorDecisionLoopExecutor? _directorLoop;
     private readonly MiviRen.Director.CrewOptions? _crewOptions;
 
-    /// <summary>v2 flag — when armed, the Director's Decision Loop owns the flow (see DirectorDecisionLoopExecutor).</summary>
+    /// <summary>Flag — when armed, the Director's Decision Loop owns the flow (see DirectorDecisionLoopExecutor).</summary>
     private bool UseDirectorLoop => _crewOptions?.UseDirectorDecisionLoop == true && _directorLoop is not null;
 
     /// <summary>
@@ -996,7 +996,7 @@ public sealed class SwarmCoordinator
             return _tasks.Require(missionId);
         }
 
-        // v2: the Director's Decision Loop takes the operator's message in the background.
+        // The Director's Decision Loop takes the operator's message in the background.
         if (UseDirectorLoop)
         {
             _runner.Run(missionId, candidate =>

@@ -5,7 +5,7 @@ using MiviRen.Models;
 namespace MiviRen.Coordination;
 
 /// <summary>
-/// One member of a dispatched team (planning/miviren-first-mission-demo.md §2.3/§3): a role
+/// One member of a dispatched team: a role
 /// and the provider/model it runs on, with an optional per-member name. A member becomes a
 /// worker chat in the work pane, carrying this seat's <see cref="Provider"/> rather than the
 /// globally configured one (<c>WorkerDispatcher.StartMemberAsync</c>).
@@ -19,8 +19,7 @@ public record TeamMemberSpec(
 
 /// <summary>
 /// Serializes/reparses a team roster for the composer's preview chips — the preview is just
-/// the role names, but the dispatch needs each seat's provider/model too
-/// (planning/miviren-first-mission-demo.md §3).
+/// the role names, but the dispatch needs each seat's provider/model too.
 /// </summary>
 public static class TeamSpecJson
 {
