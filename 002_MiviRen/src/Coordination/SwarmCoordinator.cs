@@ -751,7 +751,7 @@ public sealed class SwarmCoordinator
     }
 
     /// <summary>Waits for every parallel builder to finish.</summary>
-    private static async Task BriefWhileBuildingAsync(Task buildAll, Mission mission, AgentRole director, int total, CancellationToken ct)
+    private static async Task WaitForBuildersAsync(Task buildAll, Mission mission, AgentRole director, int total, CancellationToken ct)
         => await buildAll;
 
     /// <summary>
@@ -781,7 +781,7 @@ public sealed class SwarmCoordinator
         var results = new BuilderResult?[builders.Count];
         var sessions = new AgentSession[builders.Count];
 
-        await BriefWhileBuildingAsync(Task.WhenAll(builders.Select(async (builder, i) =>
+        await WaitForBuildersAsync(Task.WhenAll(builders.Select(async (builder, i) =>
         {
             var wt = worktrees[i];
             _roles.SetStatus(mission.WorkspaceId, builder.Id, RoleStatus.Assigned);
@@ -999,8 +999,8 @@ public sealed class SwarmCoordinator
         // The Director's Decision Loop takes the operator's message in the background.
         if (UseDirectorLoop)
         {
-            _runner.Run(missionId, candidate =>
-                _directorLoop!.ResumeAsync(missionId, userMessage, candidate));
+            _runner.Run(missionId, token =>
+                _directorLoop!.ResumeAsync(missionId, userMessage, token));
             return _tasks.Require(missionId);
         }
 
@@ -1027,7 +1027,7 @@ public sealed class SwarmCoordinator
         {
             // Direct asks run under their own runner key so they don't replace a crew run on the
             // main key, and Cancel stops both.
-            _runner.Run(missionId + ":direct", candidate => RunDirectAsync(missionId, director, userMessage, reply.DirectRole, candidate));
+            _runner.Run(missionId + ":direct", token => RunDirectAsync(missionId, director, userMessage, reply.DirectRole, token));
             return _tasks.Require(missionId);
         }
 
@@ -1040,7 +1040,7 @@ public sealed class SwarmCoordinator
             // board follow-up until a run picks up the directive.
             if (IsRerunnable(_tasks.Require(missionId).Status))
             {
-                _runner.Run(missionId, candidate => RerunAsync(missionId, candidate));
+                _runner.Run(missionId, token => RerunAsync(missionId, token));
                 return _tasks.Require(missionId);
             }
         }
@@ -1620,13 +1620,13 @@ public sealed class SwarmCoordinator
                 await ApproveAndMergeAsync(task, director, squash, message, ct, expectedTargetHead, expectedSourceHead); break;
             case DecisionKind.RequestChanges:
                 _tasks.SetStatus(missionId, MissionStatus.Blocked);
-                var openedPr = CloseUnmergedPr(missionId);
+                var closedPr = CloseUnmergedPr(missionId);
                 if (director is not null)
                 {
                     _roles.SetStatus(task.WorkspaceId, director.Id, RoleStatus.Waiting);
-                    PostDirector(task, director, "Sent back", openedPr is null
+                    PostDirector(task, director, "Sent back", closedPr is null
                         ? "Sent back, nothing merged. Tell me what to change for another pass."
-                        : $"Closed the PR without merging — nothing landed. The branch `{openedPr.Branch}` is intact, so tell me what to change and I'll take another pass.");
+                        : $"Closed the PR without merging — nothing landed. The branch `{closedPr.Branch}` is intact, so tell me what to change and I'll take another pass.");
                 }
                 break;
             case DecisionKind.DiscardAttempt:
@@ -1646,7 +1646,7 @@ public sealed class SwarmCoordinator
                 // A rerun only runs from Blocked or AwaitingOperator. In any other state the
                 // decision is recorded but nothing starts.
                 if (IsRerunnable(task.Status))
-                    _runner.Run(missionId, candidate => RerunAsync(missionId, candidate));
+                    _runner.Run(missionId, token => RerunAsync(missionId, token));
                 break;
             case DecisionKind.Cancel:
                 // Both runner keys are cancelled, because direct one-off asks run under
@@ -2061,10 +2061,10 @@ public sealed class SwarmCoordinator
     {
         // All non-empty lines are joined with spaces, with leading list and heading markers
         // stripped. For example, "# Title\n- item" becomes "Title item".
-        var first = string.Join(" ", (s ?? "").Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
+        var joined = string.Join(" ", (s ?? "").Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
             .Select(l => l.Trim().TrimStart('-', '*', '#', ' ')).Where(l => l.Length > 0));
         // Empty or whitespace-only output gets a fixed fallback line instead of an empty message.
-        return string.IsNullOrWhiteSpace(first) ? "Notes are in my findings." : Trim(first, max);
+        return string.IsNullOrWhiteSpace(joined) ? "Notes are in my findings." : Trim(joined, max);
     }
 
     private AgentRole RequireRole(string missionId, RoleKind kind) =>
