@@ -1095,7 +1095,7 @@ public sealed class SwarmCoordinator
             // A spec prompt is appended to the role's default prompt and never replaces it.
             var prompt = string.IsNullOrWhiteSpace(spec.SystemPrompt) ? defaultPrompt : defaultPrompt + "\n\n" + spec.SystemPrompt!.Trim();
             // "auto" (any case) or a blank model defers to mission routing.
-            var model = string.IsNullOrWhiteSpace(spec.Model) || string.Equals(spec.Model, "auto", StringComparison.OrdinalIgnoreCase)
+            var model = string.IsNullOrWhiteSpace(spec.Model) || string.Equals(spec.Model, OrchestrationModelRouter.Auto, StringComparison.OrdinalIgnoreCase)
                 ? ModelFor(task, spec.Provider, spec.Role)
                 : spec.Model!;
             var provider = AgentCli.ProviderForModel(model, spec.Provider);
