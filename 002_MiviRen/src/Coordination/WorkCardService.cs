@@ -1,5 +1,6 @@
 using MiviRen.Git;
 using MiviRen.Models;
+using MiviRen.Presets;
 using MiviRen.Services;
 
 namespace MiviRen.Coordination;
@@ -74,11 +75,9 @@ public sealed class WorkCardService
     }
     public async Task<Mission> CreateAsync(CreateWorkCardInput input, CancellationToken ct = default)
 {
-    const string windowLayoutId = "preset.team";
-
     var launch = _launcher.CreateLaunch(
         input.WorkspaceId,
-        windowLayoutId,
+        DefaultPresets.Team,
         new MissionInput(input.Title, input.Brief),
         input.Team,
         input.RepoPath);
