@@ -205,8 +205,7 @@ public sealed class SoloLaneCoordinator
     /// <summary>Tear down every live lane of a closing workspace, independent of disk-catalog terminal IDs.</summary>
     public async Task TeardownWorkspaceAsync(string workspaceId, CancellationToken ct = default)
     {
-        var lanes = _lanes.ByWorkspace(workspaceId);
-        foreach (var lane in lanes)
+        foreach (var lane in _lanes.ByWorkspace(workspaceId))
             await TeardownLaneAsync(lane, ct);
     }
 
