@@ -62,10 +62,10 @@ public sealed class ClaudeCliDirectorBrain : IDirectorBrain
 
         // The Director slot may pin its own model; otherwise the brain's default. Read off the
         // digest roster when present.
-        var modelForReq = digest.Roster
+        var pinnedModel = digest.Roster
             .FirstOrDefault(a => string.Equals(a.Role, "director", StringComparison.OrdinalIgnoreCase))
             ?.Model;
-        var model = string.IsNullOrWhiteSpace(modelForReq) ? _model : modelForReq!;
+        var model = string.IsNullOrWhiteSpace(pinnedModel) ? _model : pinnedModel!;
 
         string prompt = DirectorProtocol.BuildDecisionPrompt(digest);
         string lastError = "no answer";
