@@ -353,8 +353,8 @@ public sealed class DirectorDecisionExecutor
         {
             try
             {
-                var dir = JobFor(director, mission, "");
-                debrief = await _runtime.WriteDirectorDebriefAsync(dir, mission, BuildDebriefContext(mission), ct);
+                var job = JobFor(director, mission, "");
+                debrief = await _runtime.WriteDirectorDebriefAsync(job, mission, BuildDebriefContext(mission), ct);
             }
             catch { debrief = FallbackDebrief(mission, d); }
         }
