@@ -127,22 +127,22 @@ public sealed class DirectorDecisionLoopExecutor
             var recovered = DirectorRecoveryPolicy.KeepIdleCrewMoving(digest, guarded, hasInFlightWork: inflight.Count > 0);
             if (!ReferenceEquals(guarded, decision))
             {
-                var now = _missions.Require(missionId);
+                var current = _missions.Require(missionId);
                 _events.Record(
                     "director.recovered_gate_failure",
                     "Director kept actionable gate feedback moving with an automatic Builder repair.",
-                    now.WorkspaceId,
-                    now.LaunchId,
+                    current.WorkspaceId,
+                    current.LaunchId,
                     missionId);
             }
             if (!ReferenceEquals(recovered, guarded))
             {
-                var now = _missions.Require(missionId);
+                var current = _missions.Require(missionId);
                 _events.Record(
                     "director.recovered_idle_wait",
                     "Director replaced an idle wait with the next autonomous mission action.",
-                    now.WorkspaceId,
-                    now.LaunchId,
+                    current.WorkspaceId,
+                    current.LaunchId,
                     missionId);
             }
             // The tick is counted before execution, so a step that executes nothing still uses up
