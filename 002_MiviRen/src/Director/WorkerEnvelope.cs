@@ -4,7 +4,7 @@ namespace MiviRen.Director;
 
 /// <summary>
 /// Asks a worker to end its answer with a structured <see cref="WorkerResult"/>, and
-/// reads one back — or copes when none comes (§7.4).
+/// reads one back — or copes when none comes.
 /// </summary>
 public static class WorkerEnvelope
 {

@@ -3,10 +3,10 @@ using System.Text.Json;
 namespace MiviRen.Director;
 
 /// <summary>
-/// A worker's report back to the Director about a dispatched mission (MiviRen
-/// director-agent-plan §7.4). Until this existed the Director only ever saw the
+/// A worker's report back to the Director about a dispatched mission.
+/// Until this existed the Director only ever saw the
 /// worker's full chat transcript; this is the structured result that hands-off
-/// reporting (§10) and worker guarantees (§11) are built on.
+/// reporting and worker guarantees are built on.
 ///
 /// A worker that complies ends its answer with a fenced JSON block in the shape
 /// <c>WorkerEnvelope.PromptInstruction</c> asks for. A worker that ignores the
@@ -41,6 +41,6 @@ public sealed record WorkerResult
     /// trusting it on a high-stakes claim.</summary>
     public bool NeedsReview { get; init; }
 
-    /// <summary>The worker's full answer, verbatim — preserved for audit (§18).</summary>
+    /// <summary>The worker's full answer, verbatim — preserved for audit.</summary>
     public string Raw { get; init; } = "";
 }
