@@ -66,13 +66,13 @@ public static class AgentCli
 
         // The text after "codex:" up to the next colon names the model; a few short names map to
         // full model ids, anything else passes through as given.
-        string effort = m[6..].Split(':', 2)[0].Trim();
-        return effort.ToLowerInvariant() switch
+        string modelName = m[6..].Split(':', 2)[0].Trim();
+        return modelName.ToLowerInvariant() switch
         {
             "sol" => "gpt-5.6-sol",
             "terra" => "gpt-5.6-terra",
             "luna" => "gpt-5.6-luna",
-            _ => effort,
+            _ => modelName,
         };
     }
 
