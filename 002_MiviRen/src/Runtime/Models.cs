@@ -22,14 +22,14 @@ public record AgentJob(
     {
         // Paths are made absolute and stripped of a trailing separator so "repo" and "repo/"
         // compare equal.
-        static string N(string p) =>
+        static string Normalize(string p) =>
             System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(p));
         if (string.IsNullOrWhiteSpace(workingDir) || string.IsNullOrWhiteSpace(repoPath)) return false;
         try
         {
             // Comparison ignores case, so paths differing only in letter case count as the same
             // directory.
-            return !string.Equals(N(workingDir), N(repoPath), StringComparison.OrdinalIgnoreCase);
+            return !string.Equals(Normalize(workingDir), Normalize(repoPath), StringComparison.OrdinalIgnoreCase);
         }
         catch
         {
