@@ -62,7 +62,7 @@ public sealed class ClaudeCliAgentRuntime : CliAgentRuntime
     {
         // Keeps only the file name so the card line stays short: "src\\App\\Main.cs" becomes
         // "Main.cs"; a path with no separator is returned whole.
-        static string Base(string p) { p = p.Replace('\\', '/'); var i = p.LastIndexOf('/'); return i < 0 ? p : p[(i + 1)..]; }
+        static string BaseName(string p) { p = p.Replace('\\', '/'); var i = p.LastIndexOf('/'); return i < 0 ? p : p[(i + 1)..]; }
 
         var name = toolUse.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "";
         // When input is absent or not an object, it stays default (Undefined), and Str returns ""
@@ -72,8 +72,8 @@ public sealed class ClaudeCliAgentRuntime : CliAgentRuntime
 
         return name switch
         {
-            "Read" => "reading " + Base(Str("file_path")),
-            "Edit" or "MultiEdit" or "Write" or "NotebookEdit" => "editing " + Base(Str("file_path")),
+            "Read" => "reading " + BaseName(Str("file_path")),
+            "Edit" or "MultiEdit" or "Write" or "NotebookEdit" => "editing " + BaseName(Str("file_path")),
             "Bash" => "running: " + Clip(Str("command"), 48),
             "Grep" => "searching \"" + Clip(Str("pattern"), 32) + "\"",
             "Glob" => "scanning " + Clip(Str("pattern"), 32),
