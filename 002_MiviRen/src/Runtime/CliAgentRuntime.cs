@@ -567,8 +567,7 @@ public abstract class CliAgentRuntime : IAgentRuntime
         foreach (var line in outcome.StdOut.Split('\n', StringSplitOptions.RemoveEmptyEntries).Reverse()
                                 .Concat(outcome.StdErr.Split('\n', StringSplitOptions.RemoveEmptyEntries).Reverse()))
         {
-            var trimmed = line.Trim();
-            var message = MessageFromJson(trimmed);
+            var message = MessageFromJson(line.Trim());
 
             // A blank message keeps the scan going instead of returning an empty reason.
             if (!string.IsNullOrWhiteSpace(message))
