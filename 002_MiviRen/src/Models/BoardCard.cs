@@ -2,7 +2,7 @@ using MiviRen.Store;
 
 namespace MiviRen.Models;
 
-/// <summary>한 실행 요청(미션)의 보드 카드 — 운영자가 재배치하고 플래너가 다시 짜는 계획 조각 (026)</summary>
+/// <summary>한 실행 요청(미션)의 보드 카드 — 운영자가 재배치하고 플래너가 다시 짜는 계획 조각</summary>
 public record BoardCard : IEntity
 {
     public string Id { get; set; } = "";

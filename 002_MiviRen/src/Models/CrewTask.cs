@@ -2,7 +2,7 @@ using MiviRen.Store;
 
 namespace MiviRen.Models;
 
-/// <summary>편성원 한 명의 작업 (012:42)</summary>
+/// <summary>편성원 한 명의 작업</summary>
 public record CrewTask : IEntity
 {
     public string Id { get; set; } = "";
