@@ -111,14 +111,14 @@ public sealed class GitHubService : IGitHubService
             {
                 // Labels come back as objects, and only their non-empty names are kept; a missing
                 // or non-array field gives an empty list.
-                var label = el.TryGetProperty("labels", out var labelArray) && labelArray.ValueKind == JsonValueKind.Array
+                var issueLabels = el.TryGetProperty("labels", out var labelArray) && labelArray.ValueKind == JsonValueKind.Array
                     ? labelArray.EnumerateArray().Select(l => l.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "")
                                                   .Where(n => n.Length > 0).ToList()
                     : new List<string>();
                 list.Add(new GitHubIssue(
                     el.GetProperty("number").GetInt32(),
                     Str(el, "title"), Str(el, "body"), Str(el, "url"),
-                    label,
+                    issueLabels,
                     el.TryGetProperty("author", out var who) && who.ValueKind == JsonValueKind.Object && who.TryGetProperty("login", out var login) ? login.GetString() ?? "" : "",
                     el.TryGetProperty("updatedAt", out var updated) && updated.TryGetDateTimeOffset(out var at) ? at : DateTimeOffset.UtcNow));
             }
