@@ -5,7 +5,7 @@ namespace MiviRen.Services;
 
 /// <summary>
 /// The separate, machine-enforceable test gate. A gate is opened for a
-/// <see cref="TeamTask"/> with the command it runs, and stores a pass/fail it
+/// <see cref="Mission"/> with the command it runs, and stores a pass/fail it
 /// cannot forge: <see cref="Submit"/> accepts an explicit <see cref="GateStatus"/>
 /// (the verdict); it never evaluates an exit code and there is no code path that
 /// writes pass/fail from exit == 0.
