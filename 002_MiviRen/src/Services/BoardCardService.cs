@@ -53,7 +53,7 @@ public sealed class BoardCardService
 
     public IReadOnlyList<BoardCard> ByCard(string missionId) =>
         _store.Query<BoardCard>(c => c.MissionId == missionId && !c.Archived)
-            .OrderBy(c => (int)c.Stage)
+            .OrderBy(c => c.Stage)
             .ThenBy(c => c.Order)
             .ThenBy(c => c.CreatedAt)
             .ToList();
@@ -258,11 +258,11 @@ public sealed class BoardCardService
                 changed = true;
             }
             // Done cards never show as blocked, even while the mission itself is Blocked.
-            var flag = blocked && card.Stage != BoardStage.Done;
-            if (card.Blocked != flag) { card.Blocked = flag; changed = true; }
+            var cardBlocked = blocked && card.Stage != BoardStage.Done;
+            if (card.Blocked != cardBlocked) { card.Blocked = cardBlocked; changed = true; }
             // A card that is not blocked always has an empty reason, so the comparison against ""
             // keeps re-runs from rewriting unchanged cards.
-            if (card.BlockReason != (flag ? reason : "")) { card.BlockReason = flag ? reason : ""; changed = true; }
+            if (card.BlockReason != (cardBlocked ? reason : "")) { card.BlockReason = cardBlocked ? reason : ""; changed = true; }
             // Only changed cards are written, so calling Reconcile repeatedly costs no writes once
             // the cards match.
             if (changed)
