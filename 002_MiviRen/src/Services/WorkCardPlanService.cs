@@ -95,7 +95,7 @@ namespace MiviRen.Services
             var assignments = new List<RoleAssignment>();
             // Roles are ordered by their enum value so the assignment list, and the strategy text
             // built from it, come out the same regardless of roster order.
-            foreach (var role in roles.OrderBy(r => (int)r.Role))
+            foreach (var role in roles.OrderBy(r => r.Role))
             {
                 assignments.Add(new RoleAssignment(role.Role, role.Name, ResponsibilityFor(role.Role)));
             }
@@ -250,8 +250,8 @@ namespace MiviRen.Services
             // With two or more builders the text reports parallel building instead of the chain;
             // one builder gives e.g. "Scout → Builder → Reviewer".
             var fanout = builders > 1 ? $"{builders} builders in parallel, then integrate" : string.Join(" → ", roster);
-            // The rework limit is a fixed 2 written into the text; nothing here enforces it.
-            return $"{fanout}; up to {2} rework rounds before pausing for you.";
+            // The rework limit is SwarmCoordinator.MaxBuildRounds written into the text; nothing here enforces it.
+            return $"{fanout}; up to {Coordination.SwarmCoordinator.MaxBuildRounds} rework rounds before pausing for you.";
         }
 
     }
