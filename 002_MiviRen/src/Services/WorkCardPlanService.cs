@@ -250,8 +250,8 @@ namespace MiviRen.Services
             // With two or more builders the text reports parallel building instead of the chain;
             // one builder gives e.g. "Scout → Builder → Reviewer".
             var fanout = builders > 1 ? $"{builders} builders in parallel, then integrate" : string.Join(" → ", roster);
-            // The rework limit is SwarmCoordinator.MaxBuildRounds written into the text; nothing here enforces it.
-            return $"{fanout}; up to {Coordination.SwarmCoordinator.MaxBuildRounds} rework rounds before pausing for you.";
+            // The rework limit is a fixed 2 written into the text; nothing here enforces it.
+            return $"{fanout}; up to 2 rework rounds before pausing for you.";
         }
 
     }
