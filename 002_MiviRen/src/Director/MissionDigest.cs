@@ -4,21 +4,21 @@ using System.Text.Json.Serialization;
 namespace MiviRen.Director;
 
 /// <summary>
-/// The bounded digest the Chief serializes and sends as context for each LLM call. This is the
-/// source of the Chief's bounded context: it carries the mission, the budget, the roster, the open
+/// The bounded digest the Director brain serializes and sends as context for each LLM call. This is the
+/// source of the Director's bounded context: it carries the mission, the budget, the roster, the open
 /// board cards, the task-DAG summary, the gate status, artifact references, unanswered
 /// questions, pending approvals, user messages, and recent events.
 ///
 /// What it deliberately does NOT carry is the ground truth: no per-agent raw transcript, no ledger
 /// rows, no artifact content, no event payloads. Those stay in the ledger and the file-system
-/// artifacts, and the Chief can follow a reference if something genuinely needs it, but by
-/// default the context is assembled to bound what the Chief sees, not to summarize the ledger.
+/// artifacts, and the Director can follow a reference if something genuinely needs it, but by
+/// default the context is assembled to bound what the Director sees, not to summarize the ledger.
 /// </summary>
 public sealed record MissionDigest
 {
     /// <summary>
     /// Shared across every call so the options are built once; camel-case, indented output, and
-    /// dropping nulls keep the JSON the Chief reads stable and omit absent branch refs entirely.
+    /// dropping nulls keep the JSON the Director reads stable and omit absent branch refs entirely.
     /// </summary>
     private static readonly JsonSerializerOptions JsonOpts = new()
     {
@@ -52,7 +52,7 @@ public sealed record MissionDigest
     public IReadOnlyList<string> RecentEvents { get; init; } = Array.Empty<string>();
 
     /// <summary>
-    /// Produces the exact text sent as LLM context; changing JsonOpts changes what the Chief sees.
+    /// Produces the exact text sent as LLM context; changing JsonOpts changes what the Director sees.
     /// </summary>
     public string ToJson() => JsonSerializer.Serialize(this, JsonOpts);
 }
