@@ -743,8 +743,10 @@ app.MapPost("/darkfactory/specs/{specId}/decline", (DarkFactoryService d, string
     try { return Results.Ok(d.ResolveEscalation(specId, approved: false, req?.Notes)); }
     catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
 });
-app.MapPost("/darkfactory/specs/{specId}/reject", (DarkFactoryService d, string specId, DarkSpecDecisionRequest? req) =>
-    Results.Ok(d.RejectSpec(specId, req?.Notes)));
+// A step already running on the spec would write its stage over the rejection, so that is 409 too.
+app.MapPost("/darkfactory/specs/{specId}/reject", (DarkFactoryService d, DarkFactoryLive live, string specId, DarkSpecDecisionRequest? req) =>
+    live.IsRunning(specId) ? Results.Conflict(new { error = "A step is running on this spec right now. Wait for it to finish, or disarm the line to stop the shift." })
+        : Results.Ok(d.RejectSpec(specId, req?.Notes)));
 
 // Operator stop short of archiving. A step already running on the spec cannot be
 // interrupted from here — the honest answer is 409.

@@ -37,7 +37,7 @@ public class CliRuntimeTests
     }
 
     [Fact]
-    public async Task A_cancel_while_the_Director_answers_the_brief_keeps_the_mission_canceled()
+    public async Task A_cancel_while_the_Director_answers_the_brief_or_plans_a_card_keeps_it_canceled()
     {
         var path = Environment.GetEnvironmentVariable("PATH");
         try
@@ -54,10 +54,17 @@ public class CliRuntimeTests
             await Sidecar.Until(() => app.Get($"/missions/{id}"), m => m["roles"]!.AsArray().Any(r => S(r!["name"]) == "Director" && S(r!["status"]) == "running"));
             Assert.Equal("canceled", S((await app.Post($"/missions/{id}/decision", new { decision = "cancel" }))["mission"]!["status"]));
 
+            // A card canceled while its plan is being written stays canceled too.
+            var card = S((await app.Post("/work-cards", new { workspaceId = "ws", title = "Plan", brief = "Create PLAN.md", repoPath = repo.Path }))["mission"]!["id"]);
+            await app.Post($"/work-cards/{card}/plan");
+            await Sidecar.Until(() => app.Get($"/work-cards/{card}"), m => m["roles"]!.AsArray().Any(r => S(r!["name"]) == "Director" && S(r!["status"]) == "running"));
+            Assert.Equal("canceled", S((await app.Post($"/work-cards/{card}/decision", new { decision = "cancel" }))["mission"]!["status"]));
+
             await Task.Delay(5000);
             var mission = await app.Get($"/missions/{id}");
             Assert.Equal("canceled", S(mission["mission"]!["status"]));
             Assert.DoesNotContain(mission["roles"]!.AsArray(), r => S(r!["status"]) == "running");
+            Assert.Equal("canceled", S((await app.Get($"/work-cards/{card}"))["mission"]!["status"]));
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }

@@ -81,6 +81,25 @@ public class CrewMissionTests
     }
 
     [Fact]
+    public async Task A_crew_with_two_builders_runs_again_after_changes_are_requested()
+    {
+        Environment.SetEnvironmentVariable("CREW_USE_DIRECTOR_DECISION_LOOP", "false");
+        try
+        {
+            using var app = new Sidecar();
+            var id = await Launch(app, new TempRepo());
+            await app.Post($"/missions/{id}/standby");
+            await app.Post($"/missions/{id}/roles", new { role = "builder" });
+            Assert.Equal(1, Count(await Brief(app, id, "Create PARTS.md"), "messages", "subject", "Part 2/2"));
+
+            await app.Post($"/missions/{id}/decision", new { decision = "request_changes" });
+            await app.Post($"/missions/{id}/messages", new { body = "Add a second line to PARTS.md" });
+            await AwaitStatus(app, id, "awaiting_operator", m => Count(m, "messages", "subject", Debrief) == 2);
+        }
+        finally { Environment.SetEnvironmentVariable("CREW_USE_DIRECTOR_DECISION_LOOP", null); }
+    }
+
+    [Fact]
     public async Task Delivery_records_a_local_pr_keeps_cleans_up_and_merges_into_the_target()
     {
         using var app = new Sidecar();

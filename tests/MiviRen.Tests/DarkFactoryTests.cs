@@ -243,7 +243,7 @@ public sealed class DarkFactoryTests : IDisposable
     }
 
     [Fact]
-    public async Task A_hold_is_refused_while_a_step_runs()
+    public async Task A_hold_or_reject_is_refused_while_a_step_runs()
     {
         using var app = App();
         await Project(app);
@@ -254,6 +254,7 @@ public sealed class DarkFactoryTests : IDisposable
 
         await Sidecar.Until(() => app.Get($"/darkfactory/specs/{id}/live"), l => S(l["step"]) == "Unit");
         Assert.Contains("step is running", S((await app.Post($"/darkfactory/specs/{id}/hold", null, HttpStatusCode.Conflict))["error"]));
+        await app.Post($"/darkfactory/specs/{id}/reject", null, HttpStatusCode.Conflict);
         var spec = await Sidecar.Until(() => SpecOf(app, id), s => S(s["stage"]) == "needs_you");
         Assert.Equal("approve_merge", S(spec["escalation"]));
     }

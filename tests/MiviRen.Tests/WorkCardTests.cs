@@ -68,6 +68,7 @@ public class WorkCardTests
             using var app = new Sidecar(path: StubsDir() + Path.PathSeparator + path);
             var result = await app.Post("/work-cards/intake", new { workspaceId = "ws", message = "- Add a file ALPHA.md saying hi\n- Add a file BETA.md saying bye" });
             Assert.NotEmpty(S(result["reply"]));
+            Assert.DoesNotContain("spinning up", S(result["reply"]));
             Assert.Empty(result["missionIds"]!.AsArray());
             Assert.Empty((await app.Get("/work-cards")).AsArray());
         }

@@ -488,10 +488,11 @@ public sealed class SwarmCoordinator
             sb.AppendLine("WHAT THE CREW PRODUCED:").AppendLine(loop.BuilderSummary.Trim()).AppendLine();
 
         var gatesPassed = new List<string>();
-        // Gate names are inferred from the line prefixes that RunBuildLoopAsync uses when a role
-        // is absent. Changing those placeholder strings silently changes the debrief.
+        // The review gate is inferred from the line prefix that RunBuildLoopAsync uses when a
+        // reviewer is absent. Tests count as green only on a Passed line, since skipped tests
+        // also reach readiness.
         if (!loop.ReviewLine.StartsWith("no reviewer", StringComparison.OrdinalIgnoreCase)) gatesPassed.Add("review passed");
-        if (!loop.TestLine.StartsWith("no tester", StringComparison.OrdinalIgnoreCase)) gatesPassed.Add("tests green");
+        if (loop.TestLine == nameof(GateStatus.Passed)) gatesPassed.Add("tests green");
         sb.AppendLine("GATES: " + (gatesPassed.Count > 0 ? string.Join(", ", gatesPassed) : "no review/test gates on this crew") + ".");
         // Rounds of 0 (no builder) and 1 both read as "clean".
         sb.AppendLine(loop.Rounds <= 1 ? "HOW IT WENT: clean — cleared the gates on the first build pass, no rework."
@@ -904,7 +905,7 @@ public sealed class SwarmCoordinator
             // Sub-worktrees sit next to the mission worktree with a 1-based suffix. Mission "m1",
             // index 0 gives ".vellera/worktrees/m1-b1".
             path = Path.Combine(repoPath, ".vellera", "worktrees", $"{missionId}-b{index + 1}");
-            await _git.CreateWorktreeAsync(repoPath, path, branch, baseBranch, ct);
+            await _git.CreateOrAttachWorktreeAsync(repoPath, path, branch, baseBranch, ct);
         }
         else
             path = $".vellera/worktrees/{missionId}-b{index + 1}";

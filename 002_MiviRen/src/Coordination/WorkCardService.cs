@@ -212,10 +212,10 @@ public sealed class WorkCardService
     }
 
     public void PlanInBackground(string missionId)
-        => _runner.Run(missionId, () => PlanAsync(missionId));
+        => _runner.Run(missionId, ct => PlanAsync(missionId, ct));
 
     public void RevisePlanInBackground(string missionId, string? notes)
-        => _runner.Run(missionId, () => RevisePlanAsync(missionId, notes));
+        => _runner.Run(missionId, ct => RevisePlanAsync(missionId, notes, ct));
 
     /// <summary>Ask the crew to revise a plan that hasn't been approved yet.</summary>
     public async Task<Mission> RevisePlanAsync(string missionId, string? notes, CancellationToken ct = default)

@@ -81,8 +81,10 @@ public sealed class WorkspaceDirectorService
         // missions later get.
         var plan = await PlanMissionsAsync(trimmed, history, DirectorModelFrom(roleModels, routingStrategy), ct);
 
-        // The Director decided this is conversation, not work, or no repo is bound to work in — hand back its reply and start nothing.
-        if (plan.Missions.Count == 0 || repoPath is null) return new IntakeResult(plan.Reply, Array.Empty<string>());
+        // The Director decided this is conversation, not work — hand back its reply and start nothing.
+        if (plan.Missions.Count == 0) return new IntakeResult(plan.Reply, Array.Empty<string>());
+        // No repo is bound to work in, so nothing starts and the reply must not say it did.
+        if (repoPath is null) return new IntakeResult("No repository is bound yet — pick one and I'll get the crew on it.", Array.Empty<string>());
 
         // Normalise the crew choice: "light" forces a bare builder, "full" the standard team, "auto" lets the Director's judgement stand.
         var mode = (crewMode ?? "auto").Trim().ToLowerInvariant();
