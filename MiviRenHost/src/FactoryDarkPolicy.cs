@@ -43,7 +43,7 @@ public sealed record FactoryDarkPolicy : IEntity
 
     // === Spec perimeter — bounds what a factory spec may touch ===
 
-    /// <summary>Repo-relative path prefixes a spec may touch.</summary>
+    /// <summary>Repo-relative glob patterns a spec may not touch.</summary>
     public List<string> Perimeter { get; set; } = new();
 
     /// <summary>Whether the triage lane may REJECT an invalid spec. Default true;
@@ -62,7 +62,7 @@ public sealed record FactoryDarkPolicy : IEntity
     /// False = run any time (still subject to the stop rules and the perimeter).</summary>
     public bool WindowEnabled { get; set; }
 
-    /// <summary>Window START, as minutes since local midnight (0..1439). Eight PM = 1320.</summary>
+    /// <summary>Window START, as minutes since local midnight (0..1439). Eight PM = 1200.</summary>
     public int WindowStartMinutes { get; set; } = 20 * 60;
 
     /// <summary>Window END. Equal to start means all day; start > end crosses midnight.</summary>
@@ -74,11 +74,12 @@ public sealed record FactoryDarkPolicy : IEntity
     /// <summary>Ordered category ladder for picking the work of a shift.</summary>
     public List<string> PriorityLadder { get; set; } = new() { "fix", "check", "build", "triage" };
 
-    /// <summary>Default true — never abandon in-flight shift work across restarts.</summary>
+    /// <summary>Default true — fix and check jobs for specs already in flight come before the
+    /// rest of the ladder.</summary>
     public bool FinishInFlightFirst { get; set; } = true;
 
-    /// <summary>True = schedule the next shift once the previous one drains instead of
-    /// on the fixed cadence. Default true.</summary>
+    /// <summary>True = a shift keeps walking its current spec through the next jobs instead
+    /// of stopping after one job per slot. Default true.</summary>
     public bool ContinuousExecution { get; set; } = true;
 
     // === Self-prompting execution loop: the factory may generate its next task
@@ -113,11 +114,11 @@ public sealed record FactoryDarkPolicy : IEntity
     /// <summary>When a stop was last requested; null when never.</summary>
     public System.DateTimeOffset? StopRequestedAt { get; set; }
 
-    /// <summary>Per-shift token ceiling. A positive value takes precedence over
+    /// <summary>Per-shift token ceiling; 0 = none. Enforced alongside
     /// <see cref="ShiftBudgetUsd"/>.</summary>
     public long ShiftBudgetTokens { get; set; }
 
-    /// <summary>Per-shift USD ceiling. Used only when ShiftBudgetTokens = 0.</summary>
+    /// <summary>Per-shift USD ceiling; 0 = none. Enforced alongside ShiftBudgetTokens.</summary>
     public double ShiftBudgetUsd { get; set; }
 
     // === Stop rules — the operator is never trapped in a runaway loop ===
@@ -125,10 +126,10 @@ public sealed record FactoryDarkPolicy : IEntity
     /// <summary>Stop after N consecutive failed shifts. Default 3.</summary>
     public int MaxConsecutiveFailedShifts { get; set; } = 3;
 
-    /// <summary>Stop after N shifts that need the human. Default 5.</summary>
+    /// <summary>Stop once N specs are waiting on the human. Default 5.</summary>
     public int MaxNeedsYou { get; set; } = 5;
 
-    /// <summary>Stop the moment work tries to touch a path outside the perimeter. Default true.</summary>
+    /// <summary>Stop the moment work touches a protected perimeter path. Default true.</summary>
     public bool StopOnPerimeterViolation { get; set; } = true;
 
     // === Checkpoint settings ===
@@ -174,16 +175,17 @@ public sealed record FactoryDarkPolicy : IEntity
     /// <summary>True while the policy is armed.</summary>
     public bool Armed { get; set; }
 
-    /// <summary>Operator override that treats the policy as armed. Default false.</summary>
+    /// <summary>True when the policy was armed with readiness checks failing (a forced arm).
+    /// Default false.</summary>
     public bool ForceArmed { get; set; }
 
-    /// <summary>Run the loop end to end without any commit, remote, memory or deploy
-    /// consequence. Default false.</summary>
+    /// <summary>Run the loop end to end but never merge or deploy; validated work stays on
+    /// its branch. Default false.</summary>
     public bool Rehearsal { get; set; }
 
     // === Shift scheduling state ===
 
-    /// <summary>Per-project spec-number counter for shift spec-ids (S1, S2, ...).</summary>
+    /// <summary>Per-project counter for spec numbers (#1, #2, ...).</summary>
     public int NextSpecNumber { get; set; } = 1;
 
     /// <summary>Monotonic shift counter.</summary>
