@@ -2,9 +2,8 @@ namespace MiviRen.Host;
 
 /// <summary>
 /// One spec: a single feature or bugfix a workspace agent carries from brief to
-/// shipped PR. The factory reads this row only — GitHub stays the source of
+/// merged change. The factory reads this row only — GitHub stays the source of
 /// truth for issues and pull requests; this table holds the agent's own ledger.
-/// Mirrors <c>pr_factory_specs</c> in <c>host/migrations/001_init.sql</c>.
 /// </summary>
 public sealed record FactorySpec : MiviRen.Store.IEntity
 {
@@ -39,8 +38,7 @@ public sealed record FactorySpec : MiviRen.Store.IEntity
     /// </summary>
     public int Priority { get; set; } = 2;
     /// <summary>
-    /// Per-spec autonomy override; null inherits the project's level (and, until
-    /// project configuration exists, the shop default: supervised).
+    /// Per-spec autonomy override; null inherits the level of the project's dark policy.
     /// </summary>
     public AutonomyLevel? Autonomy { get; set; }
     public SpecStage Stage { get; set; }
@@ -51,7 +49,7 @@ public sealed record FactorySpec : MiviRen.Store.IEntity
     public SpecStep Step { get; set; }
     /// <summary>
     /// Why the spec is stopped short of done. Non-None exactly when
-    /// <c>Stage == Blocked</c>; the dashboard renders the reason verbatim, so the
+    /// <c>Stage == NeedsYou</c>; the dashboard renders the reason verbatim, so the
     /// agent always leaves an actionable one (what it needs and who owes it).
     /// </summary>
     public EscalationKind Escalation { get; set; }
@@ -119,7 +117,7 @@ public sealed record FactorySpec : MiviRen.Store.IEntity
     /// gap between them is queue wait.
     /// </summary>
     public DateTimeOffset? StartedAt { get; set; }
-    /// <summary>PR opened (the spec's whole factory journey).</summary>
+    /// <summary>Merged into the target branch (the end of the spec's factory journey).</summary>
     public DateTimeOffset? ShippedAt { get; set; }
     /// <summary>Deployed and healthy; terminal happy state.</summary>
     public DateTimeOffset? DeployedAt { get; set; }
@@ -140,7 +138,7 @@ public sealed record FactorySpecEvent : MiviRen.Store.IEntity
     public string SpecId { get; set; } = "";
     /// <summary>Per-spec monotonic order; the spec page renders oldest first.</summary>
     public int Sequence { get; set; }
-    /// <summary>info | warn | error</summary>
+    /// <summary>info | step | gate | escalation | error</summary>
     public string Level { get; set; } = "info";
     /// <summary>
     /// Message is shown to people as written, so it should read on its own without the spec row
