@@ -895,7 +895,7 @@ For approve, state what you verified per scenario.>
         spec.ValidatedTargetHead = targetHead;
         _dark.SaveSpec(spec);
 
-        // L4 merges automatically; rehearsal forces everything short of the merge.
+        // L4Plus merges automatically; rehearsal forces everything short of the merge.
         if ((spec.Autonomy ?? policy.Autonomy) == AutonomyLevel.L4Plus && !rehearsal)
             return await MergeAsync(project, policy, spec, baseBranch, rehearsal, shift, ct);
 
