@@ -171,7 +171,7 @@ public sealed class DarkFactoryService
             var current = RequirePolicy(policy.ProjectId);
             // Kill switch: a late client snapshot may not undo a stop. Disarm is a
             // control-plane write; a save still carrying the armed snapshot may not re-arm.
-            // Only an explicit arm (SetArmedAsync → MutatePolicy) clears the stop timestamp.
+            // Only an explicit arm (SetArmedAsync → MutatePolicy) re-arms after a stop.
             if (current.StopRequestedAt is { } definitiveStop
                 && (policy.StopRequestedAt is null || definitiveStop > policy.StopRequestedAt))
             {
