@@ -128,7 +128,7 @@ public sealed class DarkFactoryEngine
                     {
                         discoveryAttempted = true;
                         try { await DiscoverAsync(project, policy, shift, ct); }
-                        catch (FactoryBudgetException ex)
+                        catch (FactoryPausedException ex)
                         {
                             RecordAction(ex.Message);
                             break;
@@ -299,7 +299,7 @@ public sealed class DarkFactoryEngine
             RequeueInterrupted(spec);
             throw;
         }
-        catch (FactoryBudgetException ex)
+        catch (FactoryPausedException ex)
         {
             _dark.RecordEvent(spec, "info", ex.Message);
             _live.EndJob(spec.Id, ex.Message);
@@ -1160,7 +1160,7 @@ another round.
 
     internal readonly record struct AgentRun(
         string Text, long Tokens, double CostUsd, string Model, bool Parsed, bool IsError);
-    private sealed class FactoryBudgetException(string message) : Exception(message);
+    private sealed class FactoryPausedException(string message) : Exception(message);
 
     /// <summary>One cold CLI invocation for an ad-hoc feature. Engine failures still throw;
     /// callers decide whether a fallback is legitimate.</summary>
@@ -1214,9 +1214,9 @@ another round.
             var livePolicy = _dark.RequirePolicy(spec.ProjectId);
             var project = _dark.RequireDark(spec.ProjectId);
             if (StopRequested(livePolicy, shift))
-                throw new FactoryBudgetException("Paused: project disarmed");
+                throw new FactoryPausedException("Paused: project disarmed");
             if (BudgetExhausted(project, livePolicy, shift, out var why))
-                throw new FactoryBudgetException("Paused: " + why);
+                throw new FactoryPausedException("Paused: " + why);
             if (spec.Id.Length > 0) { spec.StepAttempts = attempt; _dark.SaveSpec(spec); _live.BeginStep(spec.Id, $"{route.Step} · attempt {attempt}/{attempts}"); }
 
             var outcome = AgentRunnerOverride is not null
@@ -1428,7 +1428,7 @@ Failure evidence:
         CancellationToken ct, FactoryShift? shift)
     {
         if (StopRequested(_dark.RequirePolicy(spec.ProjectId), shift!))
-            throw new FactoryBudgetException("Paused: operator stopped this run");
+            throw new FactoryPausedException("Paused: operator stopped this run");
         _live.BeginStep(spec.Id, label);
         return RunShellAsync(command, cwd, timeout, ct,
             line => _live.Append(spec.Id, line));
