@@ -123,11 +123,11 @@ public sealed class DarkFactoryLive
                         content.ValueKind != JsonValueKind.Array) return null;
                     foreach (var block in content.EnumerateArray())
                     {
-                        var bt = block.TryGetProperty("type", out var bt0) ? bt0.GetString() : null;
+                        var blockType = block.TryGetProperty("type", out var typeElement) ? typeElement.GetString() : null;
                         // Only the first tool call or qualifying text block in a message is shown.
                         // A tool call wins if it comes before the text.
-                        if (bt == "tool_use") return "▸ " + DescribeTool(block);
-                        if (bt == "text" && block.TryGetProperty("text", out var text))
+                        if (blockType == "tool_use") return "▸ " + DescribeTool(block);
+                        if (blockType == "text" && block.TryGetProperty("text", out var text))
                         {
                             var s = (text.GetString() ?? "").Trim().Replace('\n', ' ');
                             // Text shorter than 12 characters is skipped so the next block can be
