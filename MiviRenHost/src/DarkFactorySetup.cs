@@ -88,14 +88,14 @@ internal static class DarkFactorySetup
         if (!PortablePath(relative)) return null;
         using JsonDocument document = JsonDocument.Parse(File.ReadAllText(Path.Combine(directory, "package.json")));
         if (!document.RootElement.TryGetProperty("scripts", out JsonElement scripts) || scripts.ValueKind != JsonValueKind.Object) return null;
-        Dictionary<string, string> script = scripts.EnumerateObject().Where(p => p.Value.ValueKind == JsonValueKind.String).ToDictionary(p => p.Name, p => p.Value.GetString() ?? "", StringComparer.Ordinal);
+        Dictionary<string, string> scriptsByName = scripts.EnumerateObject().Where(p => p.Value.ValueKind == JsonValueKind.String).ToDictionary(p => p.Name, p => p.Value.GetString() ?? "", StringComparer.Ordinal);
         // A script is safe only if it, and every "npm run" script it references, contains no shell
         // metacharacters, watch flags or network/deploy commands. The visiting set stops cycles:
         // "a" calling "b" calling "a" returns false.
         bool Safe(string name, HashSet<string>? visiting = null)
         {
             visiting ??= new();
-            if (!visiting.Add(name) || !script.TryGetValue(name, out string? value) || UnsafeCommands(value))
+            if (!visiting.Add(name) || !scriptsByName.TryGetValue(name, out string? value) || UnsafeCommands(value))
                 return false;
             // All "&&" are removed first, so any single "&" left over means backgrounding or a
             // Windows separator and causes rejection.
@@ -141,7 +141,7 @@ internal static class DarkFactorySetup
         // "test:*" scripts fill in only when there is no plain "test" or aggregate script. They
         // are sorted and capped at 8 to keep the command bounded.
         if (!selected.Contains("test") && !selected.Any(n => n is "factory:gate" or "check" or "verify"))
-            selected.AddRange(script.Keys.Where(AdditionalTest).OrderBy(n => n).Take(8));
+            selected.AddRange(scriptsByName.Keys.Where(AdditionalTest).OrderBy(n => n).Take(8));
         if (selected.Count == 0) return null;
         // On Windows npm is a batch file, so "call" is needed to keep later "&&" parts running
         // after it returns.
