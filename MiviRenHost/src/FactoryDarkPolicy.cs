@@ -11,7 +11,7 @@ using MiviRen.Store;
 /// </summary>
 public sealed record FactoryDarkPolicy : IEntity
 {
-    /// <summary>Identity, <c>"{workspaceId}:{projectId}"</c>.</summary>
+    /// <summary>Identity: the project id.</summary>
     public string Id { get; set; } = "";
 
     /// <summary>Owning workspace.</summary>
@@ -38,7 +38,7 @@ public sealed record FactoryDarkPolicy : IEntity
     /// Display-only; the authoritative value is <see cref="GateCommand"/>.</summary>
     public string GateSource { get; set; } = "";
 
-    /// <summary>Plain-language default guidance, keyed by setting name.</summary>
+    /// <summary>Plain-language default guidance, keyed by guidance file name.</summary>
     public Dictionary<string, string> DefaultGuidance { get; set; } = new();
 
     // === Spec perimeter — bounds what a factory spec may touch ===
@@ -197,7 +197,7 @@ public sealed record FactoryDarkPolicy : IEntity
     /// <summary>Consecutive failed shifts.</summary>
     public int ConsecutiveFailedShifts { get; set; }
 
-    /// <summary>Set when a stop rule fires (or the human stops). Empty = running/ready.</summary>
+    /// <summary>Set when a stop rule fires. Empty = running/ready.</summary>
     public string? StoppedReason { get; set; } = "";
 
     /// <summary>When the policy was last written.</summary>
