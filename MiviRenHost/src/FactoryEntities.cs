@@ -84,9 +84,10 @@ public sealed record FactorySpec : MiviRen.Store.IEntity
     public string ValidatedGateCommand { get; set; } = "";
     /// <summary>Remote target checked at official merge time for that verified HEAD.</summary>
     public string ValidatedTargetHead { get; set; } = "";
-    /// <summary>The branch the validator re-ran the gate against ("" = not yet run).</summary>
+    /// <summary>The spec's work branch, named when the build starts ("" = not yet built).</summary>
     public string Branch { get; set; } = "";
-    /// <summary>Git worktree the build ran in; removed when the spec ships.</summary>
+    /// <summary>Git worktree the build ran in; removed when the spec ships if the project
+    /// deletes branches automatically.</summary>
     public string WorktreePath { get; set; } = "";
     /// <summary>Files touched in the last build pass (pulse + balance).</summary>
     public int ChangedFiles { get; set; }
@@ -104,7 +105,7 @@ public sealed record FactorySpec : MiviRen.Store.IEntity
     /// rounding drift.
     /// </summary>
     public double CostUsd { get; set; }
-    /// <summary>Provider::model label of the last spend (dashboard pulse).</summary>
+    /// <summary>Model of the last spend (dashboard pulse).</summary>
     public string LastModel { get; set; } = "";
     /// <summary>
     /// CreatedAt and UpdatedAt are non-nullable, so the store must set them; left unset they hold
