@@ -7,7 +7,7 @@ using MiviRen.Services;
 /// <summary>Server-side fan-in across mission services for the runtime endpoints.</summary>
 public sealed class MissionAggregateService
 {
-    private readonly MissionService _tasks;
+    private readonly MissionService _missions;
     private readonly WorkspaceLaunchService _launches;
     private readonly AgentRoleService _roles;
     private readonly AgentSessionService _sessions;
@@ -26,7 +26,7 @@ public sealed class MissionAggregateService
     private readonly CrewTaskService _crewTasks;
 
     public MissionAggregateService(
-        MissionService tasks,
+        MissionService missions,
         WorkspaceLaunchService launches,
         AgentRoleService roles,
         AgentSessionService sessions,
@@ -44,7 +44,7 @@ public sealed class MissionAggregateService
         BoardCardService board,
         CrewTaskService crewTasks)
     {
-        _tasks = tasks;
+        _missions = missions;
         _launches = launches;
         _roles = roles;
         _sessions = sessions;
@@ -66,7 +66,7 @@ public sealed class MissionAggregateService
     /// <summary>Bundle for <c>GET /api/tasks/{missionId}/runtime</c>.</summary>
     public MissionAggregate? Build(string missionId)
     {
-        var mission = _tasks.Get(missionId);
+        var mission = _missions.Get(missionId);
         if (mission is null)
         {
             return null;
@@ -162,7 +162,7 @@ public sealed class MissionAggregateService
     /// <summary>Compact list rows for <c>GET /api/cards</c>: latest first.</summary>
     public IReadOnlyList<WorkCardSummary> ListCards(string? workspaceId, string? status, string? repo)
     {
-        IEnumerable<Mission> all = workspaceId is { Length: > 0 } id ? _tasks.ByWorkspace(id) : _tasks.All();
+        IEnumerable<Mission> all = workspaceId is { Length: > 0 } id ? _missions.ByWorkspace(id) : _missions.All();
         var items = all
             .Where(m => status is null or { Length: 0 } || string.Equals(m.Status.ToString(), status.Replace("_", ""), StringComparison.OrdinalIgnoreCase))
             .Where(m => repo is null or { Length: 0 } || string.Equals(m.RepoPath, repo, StringComparison.OrdinalIgnoreCase))
