@@ -63,7 +63,7 @@ public sealed class MissionAggregateService
         _crewTasks = crewTasks;
     }
 
-    /// <summary>Bundle for <c>GET /api/tasks/{missionId}/runtime</c>.</summary>
+    /// <summary>Bundle for <c>GET /missions/{id}</c> and <c>GET /work-cards/{id}</c>.</summary>
     public MissionAggregate? Build(string missionId)
     {
         var mission = _missions.Get(missionId);
@@ -72,7 +72,7 @@ public sealed class MissionAggregateService
             return null;
         }
 
-        // Ensure a crew exists for cards created before the pipeline was wired.
+        // A mission with no crew tasks has its board cards brought in line with its live state here.
         if (_crewTasks.ByMission(missionId).Count == 0)
         {
             _board.Reconcile(missionId);
@@ -159,7 +159,7 @@ public sealed class MissionAggregateService
         return (files, added, removed);
     }
 
-    /// <summary>Compact list rows for <c>GET /api/cards</c>: latest first.</summary>
+    /// <summary>Compact list rows for <c>GET /work-cards</c>: latest first.</summary>
     public IReadOnlyList<WorkCardSummary> ListCards(string? workspaceId, string? status, string? repo)
     {
         IEnumerable<Mission> all = workspaceId is { Length: > 0 } id ? _missions.ByWorkspace(id) : _missions.All();
