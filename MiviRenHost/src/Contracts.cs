@@ -1,7 +1,7 @@
 namespace MiviRen.Host;
 
 /// <summary>
-/// POST /repos/provision-lane request body for creating an isolated git
+/// POST /solo/lanes request body for creating an isolated git
 /// worktree for a terminal. The workspace id, terminal id and repo path
 /// are positional; every other field is optional.
 /// </summary>
@@ -16,7 +16,7 @@ public record ProvisionLaneRequest(
     bool Resume = false);
 
 /// <summary>
-/// POST /repos/reconcile request body: the live view of workspaces,
+/// POST /solo/reconcile request body: the live view of workspaces,
 /// their terminals and their slots.
 /// </summary>
 public record ReconcileRequest(IReadOnlyList<ReconcileWorkspace> Live);
