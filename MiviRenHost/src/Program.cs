@@ -347,7 +347,7 @@ app.MapPost("/work-cards", async (WorkCardService cards, MissionAggregateService
 // Director intake: one turn with the Director's hireSpecialist tool
 // and workspace-local identity — the single decision surface for empty-state
 // chat (form-or-hire-or-answer). Returns the Director's decision, never a
-// card (the acceptance arrow: 0 cards when only a question is answered).
+// card (0 cards when only a question is answered).
 app.MapPost("/work-cards/intake", async (WorkspaceDirectorService director, IntakeRequest req) =>
 {
     // A whitespace-only workspaceId is rejected before path validation, so the error names the
