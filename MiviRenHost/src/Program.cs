@@ -897,8 +897,8 @@ app.MapPost("/solo/lanes", async (SoloLaneCoordinator solo, ProvisionLaneRequest
     string validatedPath;
     try { validatedPath = RepoPathGuard.Validate(req.RepoPath); }
     catch (RepoPathGuard.InvalidRepoPathException ex) { return Results.BadRequest(new { error = ex.Message }); }
-    // Validate can evidently return null, for a missing path, without throwing. A Solo lane needs
-    // a path, so null is rejected here.
+    // Validate returns null, without throwing, for a blank path. A Solo lane needs a path, so null
+    // is rejected here.
     if (validatedPath is null) return Results.BadRequest(new { error = "repoPath is required for a Solo lane." });
     return Results.Ok(await solo.ProvisionAsync(req.WorkspaceId, req.TerminalId, validatedPath, req.BaseBranch, req.CheckCommand,
         req.IsAgentLane, ct, req.SlotId, req.Resume));
