@@ -952,9 +952,9 @@ app.Lifetime.ApplicationStarted.Register(() =>
 {
     try
     {
-        var addr = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
+        var addresses = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
             .Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()?.Addresses;
-        var url = addr?.FirstOrDefault(a => a.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) ?? addr?.FirstOrDefault();
+        var url = addresses?.FirstOrDefault(a => a.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) ?? addresses?.FirstOrDefault();
         if (string.IsNullOrWhiteSpace(url)) return;
         url = url.Replace("://[::]", "://127.0.0.1").Replace("://0.0.0.0", "://127.0.0.1")
                  .Replace("://+", "://127.0.0.1").Replace("://localhost", "://127.0.0.1").TrimEnd('/');
