@@ -43,7 +43,7 @@ public sealed class GitHubConnectionService
         var status = await _github.StatusAsync(ct);
         var connection = Get(workspaceId);
         var path = !string.IsNullOrWhiteSpace(repoPath) ? repoPath : connection?.RepoPath;
-        var slug = string.IsNullOrWhiteSpace(path) ? null : await _github.DetectSlugAsync(path!, ct);
+        var slug = string.IsNullOrWhiteSpace(path) ? null : await _github.DetectSlugAsync(path, ct);
         return new GitHubOverview(status, connection, slug);
     }
 
