@@ -173,8 +173,8 @@ public sealed class RepoCommitService(
         var fence = Regex.Match(text, @"^```[a-zA-Z]*\s*\n(?<body>[\s\S]*?)\n?```\s*$");
         if (fence.Success) text = fence.Groups["body"].Value.Trim();
 
-        // Drops a first line such as "Here is the commit message:" when a blank line and a body
-        // follow it.
+        // Drops a first line such as "Here is the commit message:" when the body follows it on the
+        // next lines.
         var labeled = Regex.Match(text, @"^[^\n]*commit message[^\n]*:\s*\n+(?<body>[\s\S]+)$", RegexOptions.IgnoreCase);
         if (labeled.Success) text = labeled.Groups["body"].Value.Trim();
 
