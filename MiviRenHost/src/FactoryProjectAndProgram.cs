@@ -3,9 +3,9 @@ using MiviRen.Store;
 namespace MiviRen.Host;
 
 /// <summary>
-/// One autonomous factory process. Kind is user-driven content; the cadence and autonomy switches are managed
-/// by the lifecycle (off by default so a process never runs away from a fresh import). Projects are the unit of
-/// isolation — a factory never calls into another project's tables.
+/// One autonomous factory process. Kind tells a loop (assist) factory from a dark line; the cadence and autonomy
+/// switches are managed by the lifecycle (off by default so a process never runs away from a fresh import).
+/// Projects are the unit of isolation — a factory never calls into another project's tables.
 /// </summary>
 public sealed record FactoryProject : IEntity
 {
@@ -19,8 +19,8 @@ public sealed record FactoryProject : IEntity
     public string Name { get; set; } = "";
     public string RepoPath { get; set; } = "";
     public string TargetBranch { get; set; } = "";
-    /// <summary>Branches we create for ALS work live under this prefix (default <c>vellera/factory</c>). The factory
-    /// never edits a non-prefixed branch, so the user's hand-work is protected.</summary>
+    /// <summary>A dark line creates its spec branches under this prefix (default <c>vellera/factory</c>), so they
+    /// stay apart from the user's own branches.</summary>
     public string FactoryBranchPrefix { get; set; } = "vellera/factory";
     /// <summary>
     /// Left null by default; each project has to be given its own check command.
@@ -29,8 +29,8 @@ public sealed record FactoryProject : IEntity
     public FactoryState State { get; set; }
     /// <summary>
     /// Routing strategy applied to tool/agent calls scoped to this project's loops:
-    /// <c>balanced</c> uses the strongest configured model, <c>cheap_first</c> prefers the local CLI / cheapest
-    /// model that can handle the loop's <see cref="FactoryLoopProgram.Kind"/>, <c>strong</c> pins the operator's preferred model.
+    /// <c>cheap_first</c> picks the economy models, <c>strong</c> the quality models and <c>balanced</c> the
+    /// balanced mix, each by role. A role's pinned model in the routing rules wins over the strategy.
     /// </summary>
     public string RoutingStrategy { get; set; } = "balanced";
     /// <summary>
@@ -50,19 +50,16 @@ public sealed record FactoryProject : IEntity
     /// </summary>
     public bool SafetyDefaultsApplied { get; set; }
     /// <summary>
-    /// Max concurrent factory loops AT ONCE for this project (engine loops, status report, audit, causal digest, preflight).
-    /// Doesn't affect bug-batch parallelism — that's
-    /// <see cref="BugBatchSize"/> × <see cref="BugFixConcurrency"/>.
+    /// Max concurrent factory loops AT ONCE for this project: the supervisor claims no further queued work item
+    /// while this many are running.
     /// </summary>
     public int MaxConcurrentLoops { get; set; } = 1;
     /// <summary>
-    /// Per-tick parallelism for the engine's bug-fix batches. When a tick finds N new audit findings, it processes
-    /// up to <c>BugBatchSize</c> of them this tick. Set to 1 to fall back to single-finding-per-tick;
-    /// 10 (the default) parallelizes a typical day's audit backlog into ~2-3 ticks.
+    /// Bug-fix batch size, held to 1..50 (default 10). It is stored with the project; no loop reads it yet.
     /// </summary>
     public int BugBatchSize { get; set; } = 10;
     /// <summary>
-    /// Max concurrent specialist runs during a single bug-fix tick. 1 (the default) = sequential even inside a batch.
+    /// Bug-fix concurrency, held to 1..10 (default 1). It is stored with the project; no loop reads it yet.
     /// </summary>
     public int BugFixConcurrency { get; set; } = 1;
     /// <summary>
@@ -73,14 +70,14 @@ public sealed record FactoryProject : IEntity
     public List<string> ExcludedModels { get; set; } = [];
     /// <summary>
     /// Lights-out switch (default off — "passes CI → merge straight to the target
-    /// branch" needs the user's explicit opt-in, not a fresh-import surprise). When ON: the factory's
-    /// <c>merge-green</c> program actually runs, and ALS-mode projects land their agent branches on the <b>target</b>
-    /// branch (e.g. <c>main</c>) instead of the integration branch. When OFF: the merge-green program skips silently.
+    /// branch" needs the user's explicit opt-in, not a fresh-import surprise). When ON: a finished loop that needs
+    /// no approval has its work cards merged into the <b>target</b> branch (e.g. <c>main</c>), whatever the work
+    /// item's own AutoMerge says. When OFF: the work item's AutoMerge, else <see cref="AutoMerge"/>, decides.
     /// </summary>
     public bool LightsOut { get; set; }
     /// <summary>
-    /// When true: after each protected-branch commit, the factory automatically opens a PR.
-    /// Used in conjunction with <see cref="LightsOut"/> to produce fully autonomous fast iteration on main.
+    /// When true: a finished loop that needs no approval has its work cards merged into the target branch, unless
+    /// the work item sets its own AutoMerge. <see cref="LightsOut"/> merges that way whatever this says.
     /// </summary>
     public bool AutoMerge { get; set; }
     /// <summary>
@@ -131,10 +128,11 @@ public sealed record FactoryLoopProgram : IEntity
     /// </summary>
     public bool RequireApproval { get; set; } = true;   // writes need explicit approval unless loosened deliberately
     /// <summary>
-    /// How this loop fans out when the engine dispatches it: <c>"single"</c> runs the loop as one
-    /// specialist; <c>"full"</c> (default) runs it through the multi-agent crew
-    /// (planner → retriever → coder/writer → reviewer).
-    /// <c>"custom:&lt;csv of tags&gt;"</c> composes a crew from arbitrary skill tags.
+    /// How this loop fans out when the supervisor dispatches it: <c>"single"</c> runs the loop as one
+    /// builder; <c>"full"</c> (default) runs it through the default multi-agent crew.
+    /// <c>"custom:&lt;csv of tags&gt;"</c> composes a crew from role names or tags (see
+    /// <see cref="FactoryService.RoleOf"/>); tags that name no role are dropped, and with none left the default
+    /// crew runs.
     /// </summary>
     public string CrewMode { get; set; } = "full";
     /// <summary>
