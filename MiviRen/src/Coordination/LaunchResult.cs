@@ -3,5 +3,5 @@ using MiviRen.Store;
 
 namespace MiviRen.Coordination;
 
-/// <summary>What StartAsync creates: the launched workspace (with its director session + grid) and the mission.</summary>
+/// <summary>What <see cref="WorkspaceLauncher.CreateLaunch"/> creates: the launch and, when its preset creates one, the mission.</summary>
 public record LaunchResult(WorkspaceLaunch Launch, Mission Mission);
