@@ -7,8 +7,8 @@ namespace MiviRen.Coordination;
 /// <summary>
 /// One member of a dispatched team: a role
 /// and the provider/model it runs on, with an optional per-member name. A member becomes a
-/// worker chat in the work pane, carrying this seat's <see cref="Provider"/> rather than the
-/// globally configured one (<c>WorkerDispatcher.StartMemberAsync</c>).
+/// crew role, carrying this seat's <see cref="Provider"/> rather than the
+/// globally configured one (<see cref="SwarmCoordinator.CreateSwarmRoles"/>).
 /// </summary>
 public record TeamMemberSpec(
     RoleKind Role,
