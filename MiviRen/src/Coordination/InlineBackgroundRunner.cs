@@ -3,9 +3,7 @@ namespace MiviRen.Coordination;
 /// <summary>
 /// A <see cref="IBackgroundRunner"/> for hosts without a deferred scheduler — specifically the
 /// headless integration tests, which need dispatch to have actually run by the next line they
-/// execute. Synchronous back-to-back dispatch also happens to dodge
-/// <c>ProcessAgentProvider.ActiveSlots</c>' compare-then-add race, which only shows up when two
-/// dispatches are in flight at the same instant.
+/// execute.
 /// </summary>
 public sealed class InlineBackgroundRunner : IBackgroundRunner
 {
