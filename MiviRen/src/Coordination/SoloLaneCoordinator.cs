@@ -300,7 +300,7 @@ public sealed class SoloLaneCoordinator
         return cleaned.Length > 12 ? cleaned[^12..] : cleaned;
     }
 
-    // Accepts at most one extra <sep><id> segment: release-era mission lanes carried per-task ids in
+    // Accepts an optional tail after a - or / separator: release-era mission lanes carried per-task ids in
     // their branch names (…_<shortWs>/<taskShort>), so archived prefix refs and stale worktree records
     // must still match. The owned-prefix check remains the primary gate; this only keeps legacy refs
     // within the same shape rather than widening to arbitrary namespaces.
