@@ -140,12 +140,9 @@ public sealed class WorkCardService
 }
 
     /// <summary>
-    /// A factory card that should begin immediately: same <c>Draft → Ready</c>
-    /// transition as the UI's quick-run. Only cards stamped from a factory work
-    /// item may use it.
-    ///
-    /// <c>Ready</c>, not <c>Running</c>: execution begins when the plan is
-    /// approved.
+    /// A factory card that should begin immediately: the same launch start as the
+    /// UI's quick-run, which runs the crew in the background. Only cards stamped
+    /// from a factory work item may use it.
     /// </summary>
     public Mission StartFactoryWork(string missionId)
     {
