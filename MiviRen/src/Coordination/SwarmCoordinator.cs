@@ -1946,8 +1946,9 @@ public sealed class SwarmCoordinator
                 _roles.SetStatus(task.WorkspaceId, r.Id, RoleStatus.Idle);
     }
 
-    /// <summary>Where the Director's status settles once a message is handled: closed-out tasks
-    /// go back to Complete; everything else goes back to waiting on the line.</summary>
+    /// <summary>Where the Director's status settles once a message is handled: approved or merged
+    /// tasks go to Complete, rejected, failed or canceled ones to Idle, Draft and Planned ones keep
+    /// the prior status; everything else goes back to waiting on the line.</summary>
     private static RoleStatus RestPosture(Mission task, RoleStatus prior) =>
         task.Status switch
         {
@@ -2057,7 +2058,7 @@ public sealed class SwarmCoordinator
     private static string BuildHeartbeat(Mission task, string? scope) =>
         "Heads-down on this…";
 
-    /// <summary>First meaningful line of an agent's output, trimmed — for one-line progress updates.</summary>
+    /// <summary>An agent's output flattened to one line, trimmed — for one-line progress updates.</summary>
     private static string Digest(string? s, int max)
     {
         // All non-empty lines are joined with spaces, with leading list and heading markers
