@@ -168,7 +168,7 @@ public sealed class DirectorDecisionExecutor
             return new DecisionOutcome(DecisionFlow.Continue);
         }
 
-        // An existing task is reused only while it is still Queued. Any other TaskId yields a
+        // An existing task is reused only while it is still Pending. Any other TaskId yields a
         // brand-new task, so a re-assign of a running task creates a second card.
         var task = ResolveOrCreateTask(mission, d, role);
         task.AssignedRoleId = agent.Id;
