@@ -153,8 +153,7 @@ public sealed class DirectorDecisionExecutor
         {
             // No agent of that role on the roster. If one exists but is busy,
             // the loop waits; only block when the role genuinely isn't there.
-            var existsMaybeBusy = HasRole(mission.Id, role);
-            if (existsMaybeBusy) return new DecisionOutcome(DecisionFlow.Wait);
+            if (HasRole(mission.Id, role)) return new DecisionOutcome(DecisionFlow.Wait);
 
             // The Boss wanted work done and no one on the crew can take it. Say
             // so honestly (the card carries the reason) and let the Director
