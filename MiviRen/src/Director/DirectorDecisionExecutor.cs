@@ -666,7 +666,7 @@ public sealed class DirectorDecisionExecutor
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return new WorkerOutcome(task.Id, RoleKind.Builder, roleId, WorkerEnvelope.FromProse(ex.Message), null, null, null, null, null, null, null, true, ex.Message);
+            return new WorkerOutcome(task.Id, RoleKind.Builder, roleId, WorkerEnvelope.FromProse(ex.Message), Failed: true, FailMessage: ex.Message);
         }
     }
 
@@ -686,7 +686,7 @@ public sealed class DirectorDecisionExecutor
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return new WorkerOutcome(task.Id, RoleKind.Scout, roleId, WorkerEnvelope.FromProse(ex.Message), null, null, null, null, null, null, null, true, ex.Message);
+            return new WorkerOutcome(task.Id, RoleKind.Scout, roleId, WorkerEnvelope.FromProse(ex.Message), Failed: true, FailMessage: ex.Message);
         }
     }
 
@@ -709,7 +709,7 @@ public sealed class DirectorDecisionExecutor
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return new WorkerOutcome(task.Id, RoleKind.Reviewer, reviewer.Id, WorkerEnvelope.FromProse(ex.Message), null, null, null, null, null, null, null, true, ex.Message);
+            return new WorkerOutcome(task.Id, RoleKind.Reviewer, reviewer.Id, WorkerEnvelope.FromProse(ex.Message), Failed: true, FailMessage: ex.Message);
         }
     }
 
@@ -731,7 +731,7 @@ public sealed class DirectorDecisionExecutor
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return new WorkerOutcome(task.Id, RoleKind.Tester, tester.Id, WorkerEnvelope.FromProse(ex.Message), null, null, null, null, null, null, null, true, ex.Message);
+            return new WorkerOutcome(task.Id, RoleKind.Tester, tester.Id, WorkerEnvelope.FromProse(ex.Message), Failed: true, FailMessage: ex.Message);
         }
     }
 
