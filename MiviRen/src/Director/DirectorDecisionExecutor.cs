@@ -896,7 +896,7 @@ public sealed class DirectorDecisionExecutor
             role, d.ExpectedOutput ?? d.Reason, boardVisible: true);
     }
 
-    /// Director-named first, instruction-derived only as a labelled fallback.
+    /// Director-named first, instruction-derived only as a fallback.
     private static string CardTitle(DirectorDecision d) =>
         ShortTitle(d.Title ?? d.ExpectedOutput ?? d.Reason);
 
