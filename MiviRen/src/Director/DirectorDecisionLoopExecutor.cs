@@ -73,13 +73,13 @@ public sealed class DirectorDecisionLoopExecutor
             _events.Record("swarm.failed", "Director loop failed: " + ex.Message, mission.WorkspaceId, null, missionId);
             _missions.SetStatus(missionId, MissionStatus.Failed);
             StopRunningRoles(missionId);
-            var dir = _roles.OfKind(missionId, RoleKind.Director);
-            if (dir is not null)
+            var director = _roles.OfKind(missionId, RoleKind.Director);
+            if (director is not null)
             {
                 _messages.Send(mission.WorkspaceId, mission.LaunchId, missionId,
                     MessageType.Answer, "Hit a snag",
                     $"Something broke while I was running this: {Clip(ex.Message, 240)}. I've paused — check the event log.",
-                    fromRoleId: dir.Id);
+                    fromRoleId: director.Id);
             }
         }
     }
@@ -232,11 +232,11 @@ public sealed class DirectorDecisionLoopExecutor
     private void Escalate(string missionId, string message)
     {
         var mission = _missions.Require(missionId);
-        var dir = _roles.OfKind(missionId, RoleKind.Director);
-        if (dir is not null)
+        var director = _roles.OfKind(missionId, RoleKind.Director);
+        if (director is not null)
         {
             _messages.Send(mission.WorkspaceId, mission.LaunchId, missionId,
-                MessageType.Question, "I need your call", message, fromRoleId: dir.Id);
+                MessageType.Question, "I need your call", message, fromRoleId: director.Id);
         }
         _missions.SetStatus(missionId, MissionStatus.Blocked);
         _events.Record("director.escalated", "Director escalated to the user.", mission.WorkspaceId, null, missionId);
@@ -246,11 +246,11 @@ public sealed class DirectorDecisionLoopExecutor
     {
         var mission = _missions.Require(missionId);
         StopRunningRoles(missionId);
-        var dir = _roles.OfKind(missionId, RoleKind.Director);
-        if (dir is not null)
+        var director = _roles.OfKind(missionId, RoleKind.Director);
+        if (director is not null)
         {
             _messages.Send(mission.WorkspaceId, mission.LaunchId, missionId,
-                MessageType.Answer, "Automation stopped", message, fromRoleId: dir.Id);
+                MessageType.Answer, "Automation stopped", message, fromRoleId: director.Id);
         }
         _missions.SetStatus(missionId, MissionStatus.Failed);
         _events.Record("director.internal_failure", message, mission.WorkspaceId, null, missionId);
