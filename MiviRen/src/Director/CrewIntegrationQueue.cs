@@ -131,5 +131,5 @@ public sealed class CrewIntegrationQueue
     private string? RepoPathOf(Mission mission)
         => !string.IsNullOrWhiteSpace(mission.RepoPath)
             ? mission.RepoPath
-            : mission.LaunchId is { } lid ? _launches.Get(lid)?.RepoPath : null;
+            : mission.LaunchId is { } launchId ? _launches.Get(launchId)?.RepoPath : null;
 }

@@ -1019,7 +1019,7 @@ public sealed class DirectorDecisionExecutor
     private string? RepoPathOf(Mission mission)
         => !string.IsNullOrWhiteSpace(mission.RepoPath)
             ? mission.RepoPath
-            : mission.LaunchId is { } lid ? _launches.Get(lid)?.RepoPath : null;
+            : mission.LaunchId is { } launchId ? _launches.Get(launchId)?.RepoPath : null;
 
     private static IReadOnlyList<string> ParseFiles(string diff)
     {
