@@ -4,7 +4,7 @@ namespace MiviRen.Director;
 
 /// <summary>
 /// Backstop against wasted loops. Tracks the mission's state fingerprint tick to
-/// tick; <c>threshold</c> consecutive identical fingerprints mean the Director (or
+/// tick; <c>threshold</c> repeats in a row of the same fingerprint mean the Director (or
 /// its crew) isn't making headway, the mission stops. This catches a crew that
 /// ticks without progress.
 /// </summary>
