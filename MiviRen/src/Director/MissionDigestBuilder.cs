@@ -136,13 +136,13 @@ public sealed class MissionDigestBuilder
         if (tasks.Any(t => t.Status == CrewTaskStatus.Blocked)) return "build";
         if (tasks.Any(t => t.Status is CrewTaskStatus.Testing or CrewTaskStatus.NeedsTest)) return "test";
         if (tasks.Any(t => t.Status is CrewTaskStatus.NeedsReview or CrewTaskStatus.Reviewing)) return "review";
-        // The pattern binds as (Builder and Assigned) or Running, so any Running task reaches
-        // "build" here whatever its role.
+        // The `or` belongs to the pattern, so this reads Builder and (Assigned or Running); an
+        // assigned or running task of another role does not reach "build" here.
         if (tasks.Any(t => t.Role == RoleKind.Builder && t.Status is CrewTaskStatus.Assigned or CrewTaskStatus.Running)) return "build";
-        // Same binding as above: any Assigned task that is not a Builder's lands in "scout".
+        // Same binding as above: Scout and (Assigned or Running).
         if (tasks.Any(t => t.Role == RoleKind.Scout && t.Status is CrewTaskStatus.Assigned or CrewTaskStatus.Running)) return "scout";
-        // Reached only when no task is blocked, testing, reviewing or running; an empty list
-        // already returned "intake" above.
+        // Reached only when no task is blocked, testing or reviewing and no builder or scout task
+        // is assigned or running; an empty list already returned "intake" above.
         if (tasks.All(t => t.Status is CrewTaskStatus.Completed or CrewTaskStatus.Integrated)) return "synthesize";
         return "build";
     }
