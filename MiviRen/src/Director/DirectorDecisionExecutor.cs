@@ -284,7 +284,7 @@ public sealed class DirectorDecisionExecutor
         if (builder is null) return new DecisionOutcome(DecisionFlow.Wait);
 
         var worktree = task.WorktreeId is { } wid ? _worktrees.Get(wid) : null;
-        // Feedback is read before Blockers is cleared two lines down. Reversing that order would
+        // Feedback is read before Blockers is cleared further down. Reversing that order would
         // send the builder an empty feedback string.
         var feedback = !string.IsNullOrWhiteSpace(d.ExpectedOutput)
             ? d.ExpectedOutput : string.Join("; ", task.Blockers);
