@@ -608,8 +608,8 @@ public sealed class DirectorDecisionExecutor
         // branch via the CrewIntegrationQueue. Non-builder work just rests.
         if (task.Role == RoleKind.Builder)
         {
-            // The task is already Completed and saved before the merge. A conflict changes the
-            // board card only, not the task status.
+            // The task is already Completed and saved before the merge. On a conflict this method
+            // changes only the board card; the integration queue itself marks the task Blocked.
             var result = await _integration.IntegrateAsync(mission.Id, task, ct);
             // A conflict is a decision, not a crash path: keep the task
             // reviewable so a builder can rework it against the current mission
