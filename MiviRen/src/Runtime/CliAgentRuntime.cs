@@ -21,8 +21,8 @@ public abstract class CliAgentRuntime : IAgentRuntime
     private readonly IUsageRecorder _usage;
     private readonly IAgentProgress _progress;
     private readonly SwarmEventService _events;
-    // Bounds for the per-role progress dedup caches. Keys are WorkspaceId+RoleId; without eviction a
-    // long-lived server churns workspaces and the maps grow without limit. ~1000 covers many
+    // Bounds for the per-role caches (last note by role id, session by role id + working directory);
+    // without eviction a long-lived server churns workspaces and the maps grow without limit. ~1000 covers many
     // concurrent missions' worth of roles with room to spare — a per-key cache of one entry has no
     // principled TTL, so a coarse cap is the right shape.
     private const int MaxCacheEntries = 1000;
@@ -90,7 +90,7 @@ public abstract class CliAgentRuntime : IAgentRuntime
     // first line (or finishes), so a login-required response recorded for a role is still visible
     // when that same role's next subprocess starts.
     private readonly SemaphoreSlim _authGate = new(1, 1);
-    // Maps "<role>|<workspace>" -> the provider's session id for that role's most recent run, so a
+    // Maps "<role>|<working directory>" -> the provider's session id for that role's most recent run, so a
     // role's next invocation RESUMES its prior conversation instead of restarting cold. A reviewer
     // sent back with a fix then arrives with its earlier findings in context and re-checks the new
     // diff rather than redoing the whole review — far fewer tokens, and a coherent dialogue rather
@@ -915,7 +915,7 @@ public abstract class CliAgentRuntime : IAgentRuntime
     /// Keeps a per-key in-memory cache from growing forever: once it exceeds
     /// <see cref="MaxCacheEntries"/>, entries other than the one just written are dropped until it is
     /// back under the cap. Without this, a busy server creating many workspaces would leak an entry
-    /// per workspace-role pair indefinitely.
+    /// per role (or role and working directory) indefinitely.
     /// </summary>
     private static void BoundCache<TKey, TVal>(ConcurrentDictionary<TKey, TVal> map, TKey keep) where TKey : notnull
     {
