@@ -9,7 +9,7 @@ using MiviRen.Services;
 namespace MiviRen.Runtime;
 
 /// <summary>
-/// Base runtime that drives a coding-agent CLI subprocess (Claude Code or Codex) through the
+/// Base runtime that drives a coding-agent CLI subprocess (Claude Code, Codex or Grok) through the
 /// agent lifecycle. Each stage is a prompted invocation of the CLI in the role's working directory:
 /// the planning, recon, review and direct-task prompts ask for read-only work, while the Builder and
 /// attempt stages make real changes that are then staged, committed and diffed through the git service.
@@ -765,7 +765,7 @@ public abstract class CliAgentRuntime : IAgentRuntime
     }
 
     /// <summary>A protocol-neutral view of one assistant stream event: either a tool call being made
-    /// (isTool) or plain text. Both CLIs speak similar events but NEST them differently, so each
+    /// (isTool) or plain text. The CLIs speak similar events but NEST them differently, so each
     /// provider's ExtractStreamEvents builds these from its own stream JSON.</summary>
     protected readonly record struct StreamEvent(bool IsTool, string Text);
 
