@@ -47,10 +47,10 @@ public sealed class CodexCliAgentRuntime(
     }
 
     /// <summary>
-    /// Translate a configured display value like `gpt-5.5 (xhigh)` or `
-    /// gpt-5.3-codex (high)` into Codex CLI invocation flags. `high`/`xhigh` map to
-    /// reasoning effort; any other parenthetical raises model tier. Never forward the
-    /// human display suffix to Codex.
+    /// Translate a configured model value into Codex CLI invocation flags: a value like
+    /// `codex:sol:high` gives the model and the reasoning effort (see
+    /// <see cref="AgentCli.CodexModelArg"/> and <see cref="AgentCli.CodexReasoningArg"/>);
+    /// any other value is passed as the model name, and `default`/`codex-default` send none.
     /// </summary>
     internal static List<string> BuildCodexArgs(string model, string? resumeId, bool skipPermissions, bool ignoreUserConfig = false, string? reasoningOverride = null)
     {
