@@ -4,7 +4,7 @@ namespace MiviRen.Runtime;
 
 /// <summary>
 /// Test-only <see cref="IAgentProgress"/>: the seam exists so the runtime can stay
-/// ignorant of SignalR, and this is the seam. Does nothing.
+/// ignorant of where progress goes (the host wires <see cref="AgentProgressService"/>). Does nothing.
 /// </summary>
 public sealed class NullAgentProgress : IAgentProgress
 {
