@@ -56,29 +56,29 @@ public sealed class CodexCliAgentRuntime(
     {
         // Order matters: `resume` has to follow the global flags, and the session id plus the
         // trailing "-" (prompt read from stdin) come last.
-        var a = new List<string> { "exec" };
+        var args = new List<string> { "exec" };
         if (ignoreUserConfig)
-            a.Add("--ignore-user-config");
+            args.Add("--ignore-user-config");
         if (!string.IsNullOrWhiteSpace(resumeId))
-            a.Add("resume");
-        a.Add("--json");
+            args.Add("resume");
+        args.Add("--json");
 
         var modelArg = AgentCli.CodexModelArg(model);
-        if (modelArg.Length > 0) { a.Add("--model"); a.Add(modelArg); }
+        if (modelArg.Length > 0) { args.Add("--model"); args.Add(modelArg); }
         // A non-null override always wins, even over a display suffix, so the reasoning retry can
         // force "low" whatever the configured value is.
         var reasoningArg = reasoningOverride ?? AgentCli.CodexReasoningArg(model);
-        if (reasoningArg.Length > 0) { a.Add("-c"); a.Add("model_reasoning_effort=" + reasoningArg); }
+        if (reasoningArg.Length > 0) { args.Add("-c"); args.Add("model_reasoning_effort=" + reasoningArg); }
 
         // The read-only sandbox goes only on fresh runs; a resumed run without the bypass flag
         // gets no sandbox flag.
-        if (skipPermissions) a.Add("--dangerously-bypass-approvals-and-sandbox");
-        else if (string.IsNullOrWhiteSpace(resumeId)) { a.Add("--sandbox"); a.Add("read-only"); }
+        if (skipPermissions) args.Add("--dangerously-bypass-approvals-and-sandbox");
+        else if (string.IsNullOrWhiteSpace(resumeId)) { args.Add("--sandbox"); args.Add("read-only"); }
 
         if (!string.IsNullOrWhiteSpace(resumeId))
-            a.Add(resumeId!);
-        a.Add("-");
-        return a;
+            args.Add(resumeId!);
+        args.Add("-");
+        return args;
     }
 
     internal static bool IsMcpBootstrapFailure(string? diagnostic)

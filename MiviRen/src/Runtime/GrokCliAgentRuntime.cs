@@ -24,11 +24,11 @@ public sealed class GrokCliAgentRuntime(
     protected override List<string> BuildArgs(string model, string? resumeId, bool skipPermissions)
     {
         // `-p` with no argument makes the CLI read the prompt from stdin.
-        var a = new List<string> { "-p", "--output-format", "streaming-json" };
+        var args = new List<string> { "-p", "--output-format", "streaming-json" };
         var grokModel = AgentCli.GrokModelArg(model);
-        if (grokModel.Length > 0) { a.Add("--model"); a.Add(grokModel); }
-        if (skipPermissions) a.Add("--always-approve");
-        return a;
+        if (grokModel.Length > 0) { args.Add("--model"); args.Add(grokModel); }
+        if (skipPermissions) args.Add("--always-approve");
+        return args;
     }
 
     protected override (string Text, TokenUsage Usage, string? Model, string? SessionId) ParseOutput(string stdout)
