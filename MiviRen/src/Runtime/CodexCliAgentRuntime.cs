@@ -65,7 +65,7 @@ public sealed class CodexCliAgentRuntime(
 
         var modelArg = AgentCli.CodexModelArg(model);
         if (modelArg.Length > 0) { args.Add("--model"); args.Add(modelArg); }
-        // A non-null override always wins, even over a display suffix, so the reasoning retry can
+        // A non-null override always wins, even over an effort in the model value, so the reasoning retry can
         // force "low" whatever the configured value is.
         var reasoningArg = reasoningOverride ?? AgentCli.CodexReasoningArg(model);
         if (reasoningArg.Length > 0) { args.Add("-c"); args.Add("model_reasoning_effort=" + reasoningArg); }
