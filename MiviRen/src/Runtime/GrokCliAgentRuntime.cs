@@ -137,7 +137,7 @@ public sealed class GrokCliAgentRuntime(
         return new TokenUsage(input, cacheCreation, cacheRead, output, cost);
     }
 
-    private static System.Collections.Generic.IEnumerable<string> TextBlocks(string[] lines)
+    private static IEnumerable<string> TextBlocks(string[] lines)
     {
         foreach (var raw in lines)
         {
