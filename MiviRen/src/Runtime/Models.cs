@@ -23,7 +23,7 @@ public record AgentJob(
         // Paths are made absolute and stripped of a trailing separator so "repo" and "repo/"
         // compare equal.
         static string Normalize(string p) =>
-            System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(p));
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(p));
         if (string.IsNullOrWhiteSpace(workingDir) || string.IsNullOrWhiteSpace(repoPath)) return false;
         try
         {
