@@ -9,7 +9,7 @@ namespace MiviRen.Models;
 /// </summary>
 public record Mission : IEntity
 {
-    /// <summary>Stable mission identifier (UUID assigned at creation).</summary>
+    /// <summary>Stable mission identifier ("mission_" plus 12 hex digits, assigned at creation).</summary>
     public string Id { get; set; } = "";
 
     /// <summary>Workspace this mission belongs to. Missions are workspace-scoped.</summary>
@@ -93,9 +93,9 @@ public record Mission : IEntity
     public string? TargetBranch { get; set; }
 
     /// <summary>
-    /// Operator's explicit upstream branch choice (e.g. "main" or "develop").
-    /// OrchestrationService reads this at delivery start, captures it as BaseBranch,
-    /// verifies the source is fresh, and never silently chooses a different branch.
+    /// The branch the mission branch was cut from (e.g. "main" or "develop"): TargetBranch when
+    /// set, otherwise the repo's current branch, or "main" with no repo. Recorded when the
+    /// mission branch is created.
     /// </summary>
     public string? BaseBranch { get; set; }
 
@@ -116,7 +116,7 @@ public record Mission : IEntity
     public string? CrewPresetId { get; set; }
 
     /// <summary>
-    /// Per-role model overrides. Keys: roleId, Value: model spec.
+    /// Per-role model overrides. Keys: the lower-cased role kind (e.g. "builder"), Value: model spec.
     /// </summary>
     public Dictionary<string, string> RoleModels { get; set; } = new();
 
@@ -125,10 +125,10 @@ public record Mission : IEntity
     /// </summary>
     public OrchestrationStrategy RoutingStrategy { get; set; }
 
-    /// <summary>Derived workload size. Stored for workspace capacity display.</summary>
+    /// <summary>Workload size; model routing reads it when picking the Builder's model.</summary>
     public MissionWeight Weight { get; set; }
 
-    /// <summary>Credential requirements and preflight result.</summary>
+    /// <summary>Safe or SkipPermissions; only Safe queues the plan's required approvals.</summary>
     public LaunchSafety Safety { get; set; }
 
     /// <summary>
