@@ -9,7 +9,7 @@ namespace MiviRen.Models;
 public record PullRequestRecord : IEntity
 {
     /// <summary>
-    /// Same empty-string default as Mission.Id; the store assigns or checks the real value.
+    /// Same empty-string default as Mission.Id; PullRequestService assigns the real value.
     /// </summary>
     public string Id { get; set; } = "";
 
@@ -51,7 +51,6 @@ public record PullRequestRecord : IEntity
 
     /// <summary>
     /// Execution safety boundary copied from Mission.TargetBranch/base branch.
-    /// Kept separate from MergedCommit because base != integration.
     /// </summary>
     public string TargetBranch { get; set; } = "";
 
@@ -70,8 +69,8 @@ public record PullRequestRecord : IEntity
     public DateTimeOffset CreatedAt { get; set; }
 
     /// <summary>
-    /// Provider-observed merge/integration completion time. This is not the
-    /// same as local MissionBranch isolation and must not imply MergedCommit.
+    /// When the record was marked merged: after the operator's merge, or when the
+    /// provider reports the PR merged. This is not the same as local MissionBranch isolation.
     /// </summary>
     public DateTimeOffset? MergedAt { get; set; }
 }
