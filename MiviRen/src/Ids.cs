@@ -3,7 +3,7 @@ using System;
 namespace MiviRen;
 
 /// <summary>
-/// Stable, human-scannable ids ("<prefix>_<12 hex>") for missions / sessions / queues / roles.
+/// Stable, human-scannable ids ("<prefix>_<12 hex>") for missions / sessions / roles and the other stored records.
 /// 48 bits keeps collisions negligible inside a single workspace's lifetime.
 /// </summary>
 public static class Ids
