@@ -153,7 +153,7 @@ namespace MiviRen.Services
             var lines = content.Split('\n');
             var hit = new List<string>();
             var inSection = false;
-            var sectionActive = false;
+            var sawSection = false;
             foreach (var raw in lines)
             {
                 var line = raw.TrimEnd().TrimStart();
@@ -168,9 +168,9 @@ namespace MiviRen.Services
                     if (sectionKeywords.Any(k => headLower.Contains(k)))
                     {
                         inSection = true;
-                        sectionActive = true;
+                        sawSection = true;
                     }
-                    else if (sectionActive)
+                    else if (sawSection)
                     {
                         inSection = false;
                     }
@@ -180,7 +180,7 @@ namespace MiviRen.Services
                 {
                     // With no matching header anywhere, every bullet in the document is collected,
                     // so the same bullets can land in steps, risks and files at once.
-                    if (inSection || !sectionActive)
+                    if (inSection || !sawSection)
                     {
                         var item = line.TrimStart('-', '*', '•', ' ');
                         // Drop a leading number prefix ("1. " or "2) ").
