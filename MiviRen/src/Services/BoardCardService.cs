@@ -329,18 +329,18 @@ public sealed class BoardCardService
 
     private int NextOrder(string missionId, BoardStage stage)
     {
-        var orders = _store.Query<BoardCard>(
+        var laneCards = _store.Query<BoardCard>(
             c => c.MissionId == missionId && c.Stage == stage && !c.Archived);
         // New cards go after the lane's current highest Order; an empty lane starts at 0.
-        return orders.Count == 0 ? 0 : orders.Max(c => c.Order) + 1;
+        return laneCards.Count == 0 ? 0 : laneCards.Max(c => c.Order) + 1;
     }
 
     private int NextSeq(string missionId)
     {
-        var seqs = _store.Query<BoardCard>(c => c.MissionId == missionId && !c.Archived);
+        var liveCards = _store.Query<BoardCard>(c => c.MissionId == missionId && !c.Archived);
         // Uses the highest live SeqNo plus one, so archiving the top card lets its number be
         // handed out again.
-        return seqs.Count == 0 ? 1 : seqs.Max(c => c.SeqNo) + 1;
+        return liveCards.Count == 0 ? 1 : liveCards.Max(c => c.SeqNo) + 1;
     }
 
     /// <summary>
