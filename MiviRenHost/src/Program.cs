@@ -234,27 +234,27 @@ app.MapPost("/launches/{id}/start", (WorkspaceLauncher launcher, string id) =>
     Results.Ok(launcher.StartLaunch(id)));
 
 // One-time standby entry: assigned roles, no agent turns, photo-ready snapshot.
-app.MapPost("/missions/{id}/standby", (SwarmCoordinator coordinator, MissionService tasks, MissionAggregateService agg, string id) =>
+app.MapPost("/missions/{id}/standby", (SwarmCoordinator coordinator, MissionService missions, MissionAggregateService agg, string id) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     coordinator.EnterStandby(id);
     return Results.Ok(agg.Build(id));
 });
 
 // Role table changes from launch-prep chat intent ("please just add
 // a reviewer"): full mission read, or 409 when the crew lifecycle can't take it.
-app.MapPost("/missions/{id}/roles", (SwarmCoordinator coordinator, MissionService tasks, MissionAggregateService agg,
+app.MapPost("/missions/{id}/roles", (SwarmCoordinator coordinator, MissionService missions, MissionAggregateService agg,
     string id, AddRoleRequest req) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     try { coordinator.AddCrewMember(id, req.Role); }
     catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
     return Results.Ok(agg.Build(id));
 });
-app.MapDelete("/missions/{id}/roles/{roleId}", (SwarmCoordinator coordinator, MissionService tasks, MissionAggregateService agg,
+app.MapDelete("/missions/{id}/roles/{roleId}", (SwarmCoordinator coordinator, MissionService missions, MissionAggregateService agg,
     string id, string roleId) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     try { coordinator.RemoveCrewMember(id, roleId); }
     catch (InvalidOperationException ex) { return Results.Conflict(new { error = ex.Message }); }
     return Results.Ok(agg.Build(id));
@@ -268,10 +268,10 @@ app.MapGet("/launches/{id}", (WorkspaceLaunchService launches, string id) =>
 app.MapGet("/missions/{id}", (MissionAggregateService agg, string id) =>
     agg.Build(id) is { } aggregate ? Results.Ok(aggregate) : Results.NotFound());
 
-app.MapPost("/missions/{id}/messages", async (SwarmCoordinator coordinator, MissionService tasks, MissionAggregateService agg,
+app.MapPost("/missions/{id}/messages", async (SwarmCoordinator coordinator, MissionService missions, MissionAggregateService agg,
     string id, MessageRequest req) =>
 {
-    var mission = tasks.Get(id);
+    var mission = missions.Get(id);
     if (mission is null) return Results.NotFound();
     // The same endpoint has two meanings. For a mission in standby the body is the brief and
     // starts the run; otherwise it is a reply sent to the Director.
@@ -282,10 +282,10 @@ app.MapPost("/missions/{id}/messages", async (SwarmCoordinator coordinator, Miss
     return Results.Ok(agg.Build(id));
 });
 
-app.MapPost("/missions/{id}/decision", async (SwarmCoordinator coordinator, MissionService tasks, MissionAggregateService agg,
+app.MapPost("/missions/{id}/decision", async (SwarmCoordinator coordinator, MissionService missions, MissionAggregateService agg,
     string id, DecisionRequest req) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     // A decision with no squash flag squashes by default; /work-cards/{id}/merge defaults the same
     // way.
     // A decision the mission's state refuses (approve_merge before awaiting_operator) is a 409.
@@ -294,25 +294,25 @@ app.MapPost("/missions/{id}/decision", async (SwarmCoordinator coordinator, Miss
     return Results.Ok(agg.Build(id));
 });
 
-app.MapPost("/missions/{id}/create-pr", async (SwarmCoordinator coordinator, MissionService tasks, MissionAggregateService agg,
+app.MapPost("/missions/{id}/create-pr", async (SwarmCoordinator coordinator, MissionService missions, MissionAggregateService agg,
     string id) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     await coordinator.EnsurePullRequestAsync(id);
     return Results.Ok(agg.Build(id));
 });
 
-app.MapPost("/missions/{id}/keep-branch", (SwarmCoordinator coordinator, MissionService tasks, MissionAggregateService agg, string id) =>
+app.MapPost("/missions/{id}/keep-branch", (SwarmCoordinator coordinator, MissionService missions, MissionAggregateService agg, string id) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     coordinator.KeepMissionBranch(id);
     return Results.Ok(agg.Build(id));
 });
 
-app.MapPost("/missions/{id}/cleanup", async (SwarmCoordinator coordinator, MissionService tasks, MissionAggregateService agg,
+app.MapPost("/missions/{id}/cleanup", async (SwarmCoordinator coordinator, MissionService missions, MissionAggregateService agg,
     string id, CleanupRequest req) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     var result = await coordinator.CleanupAsync(id,
         new SwarmCoordinator.CleanupOptions(req.RoleWorktrees, req.RoleBranches, req.MissionWorktree, req.MissionBranch),
         req.ConfirmedDirty);
@@ -363,8 +363,8 @@ app.MapPost("/work-cards/intake", async (WorkspaceDirectorService director, Inta
 app.MapGet("/work-cards/{id}", (MissionAggregateService agg, string id) =>
     agg.Build(id) is { } aggregate ? Results.Ok(aggregate) : Results.NotFound());
 
-app.MapGet("/work-cards/{id}/timeline", (MissionService tasks, SwarmEventService events, string id) =>
-    tasks.Get(id) is null
+app.MapGet("/work-cards/{id}/timeline", (MissionService missions, SwarmEventService events, string id) =>
+    missions.Get(id) is null
         ? Results.NotFound()
         : Results.Ok(events.ByTask(id)));
 
@@ -372,75 +372,75 @@ app.MapGet("/work-cards/{id}/graph", (CrewGraphService graph, string id) =>
     graph.Build(id) is { } built ? Results.Ok(built) : Results.NotFound());
 
 // Per-card planning flow: plan -> revise -> approve
-app.MapPost("/work-cards/{id}/plan", (WorkCardService cards, MissionService tasks, MissionAggregateService agg, string id) =>
+app.MapPost("/work-cards/{id}/plan", (WorkCardService cards, MissionService missions, MissionAggregateService agg, string id) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     // Planning runs in the background, so the aggregate returned here shows the state before the
     // plan exists; clients poll to see it.
     cards.PlanInBackground(id);
     return Results.Ok(agg.Build(id));
 });
 
-app.MapPost("/work-cards/{id}/revise-plan", (WorkCardService cards, MissionService tasks, MissionAggregateService agg,
+app.MapPost("/work-cards/{id}/revise-plan", (WorkCardService cards, MissionService missions, MissionAggregateService agg,
     string id, RevisePlanRequest req) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     cards.RevisePlanInBackground(id, req.Notes ?? "");
     return Results.Ok(agg.Build(id));
 });
 
-app.MapPost("/work-cards/{id}/approve-plan", (WorkCardService cards, MissionService tasks, MissionAggregateService agg, string id, ApprovePlanRequest? req) =>
+app.MapPost("/work-cards/{id}/approve-plan", (WorkCardService cards, MissionService missions, MissionAggregateService agg, string id, ApprovePlanRequest? req) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     // If there is no body or no ApprovedBy value, the approval is recorded as "operator". The
     // approval-request endpoints do the same.
     cards.ApprovePlan(id, req?.ApprovedBy ?? "operator");
     return Results.Ok(agg.Build(id));
 });
 
-app.MapPost("/work-cards/{id}/events", (WorkCardService cards, MissionService tasks, MissionAggregateService agg, string id, AppendEventRequest req) =>
+app.MapPost("/work-cards/{id}/events", (WorkCardService cards, MissionService missions, MissionAggregateService agg, string id, AppendEventRequest req) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     cards.AppendEvent(id, req.Type, req.Message, req.PayloadJson);
     return Results.Ok(agg.Build(id));
 });
 
-app.MapPost("/work-cards/{id}/director-message", async (WorkCardService cards, MissionService tasks, MissionAggregateService agg,
+app.MapPost("/work-cards/{id}/director-message", async (WorkCardService cards, MissionService missions, MissionAggregateService agg,
     string id, MessageRequest req) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     await cards.DirectorMessageAsync(id, req.Body);
     return Results.Ok(agg.Build(id));
 });
 
-app.MapPost("/work-cards/{id}/request-changes", async (WorkCardService cards, MissionService tasks, MissionAggregateService agg,
+app.MapPost("/work-cards/{id}/request-changes", async (WorkCardService cards, MissionService missions, MissionAggregateService agg,
     string id, RequestChangesRequest req) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     await cards.RequestChangesAsync(id, req.Body);
     return Results.Ok(agg.Build(id));
 });
 
 // Operator decision on a card; returns the card's aggregate read.
-app.MapPost("/work-cards/{id}/decision", async (WorkCardService cards, MissionService tasks, MissionAggregateService agg,
+app.MapPost("/work-cards/{id}/decision", async (WorkCardService cards, MissionService missions, MissionAggregateService agg,
     string id, DecisionRequest req) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     await cards.DecideAsync(id, req.Decision, req.Reason);
     return Results.Ok(agg.Build(id));
 });
 
-app.MapPost("/work-cards/{id}/create-pr", async (WorkCardService cards, MissionService tasks, MissionAggregateService agg, string id) =>
+app.MapPost("/work-cards/{id}/create-pr", async (WorkCardService cards, MissionService missions, MissionAggregateService agg, string id) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     await cards.CreatePrAsync(id);
     return Results.Ok(agg.Build(id));
 });
 
-app.MapPost("/work-cards/{id}/merge", async (WorkCardService cards, MissionService tasks, MissionAggregateService agg,
+app.MapPost("/work-cards/{id}/merge", async (WorkCardService cards, MissionService missions, MissionAggregateService agg,
     string id, MergeCardRequest? req) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     await cards.MergeAsync(id, req?.Reason, req?.Squash ?? true);
     return Results.Ok(agg.Build(id));
 });
@@ -448,9 +448,9 @@ app.MapPost("/work-cards/{id}/merge", async (WorkCardService cards, MissionServi
 // Board housekeeping (outcome + archive): move an operator-owned card off the main column. The
 // card + mission rows persist so the outcome, timeline and handoff stay inspectable - an
 // in-flight run is never killed; 409 says to finish or cancel it first.
-app.MapDelete("/work-cards/{id}", (WorkCardService cards, MissionService tasks, string id) =>
+app.MapDelete("/work-cards/{id}", (WorkCardService cards, MissionService missions, string id) =>
 {
-    if (tasks.Get(id) is null) return Results.NotFound();
+    if (missions.Get(id) is null) return Results.NotFound();
     // Archive throws InvalidOperationException for a card whose run is still in flight; that
     // becomes 409 and the card is left untouched.
     try { cards.Archive(id); }
@@ -465,9 +465,9 @@ app.MapDelete("/work-cards", (WorkCardService cards, string? workspaceId) =>
         : Results.BadRequest(new { error = "workspaceId is required" }));
 
 // Manual board notes.
-app.MapPost("/work-cards/{id}/board", (BoardCardService board, MissionService tasks, MissionAggregateService agg, string id, CreateBoardCardRequest req) =>
+app.MapPost("/work-cards/{id}/board", (BoardCardService board, MissionService missions, MissionAggregateService agg, string id, CreateBoardCardRequest req) =>
 {
-    var mission = tasks.Get(id);
+    var mission = missions.Get(id);
     if (mission is null) return Results.NotFound();
     board.Create(mission.WorkspaceId, id, req.Title, req.Detail ?? "", req.Stage,
         req.AssignedRoleId, null, BoardCardOrigin.Operator);

@@ -18,7 +18,7 @@ namespace MiviRen.Coordination;
 /// </summary>
 public sealed class SwarmCoordinator
 {
-    private readonly MissionService _tasks;
+    private readonly MissionService _missions;
     private readonly WorkspaceLaunchService _launches;
     private readonly LaunchPresetService _presets;
     private readonly AgentRoleService _roles;
@@ -52,7 +52,7 @@ public sealed class SwarmCoordinator
     public const int MaxBuildRounds = 2;
 
     public SwarmCoordinator(
-        MissionService tasks,
+        MissionService missions,
         WorkspaceLaunchService launches,
         LaunchPresetService presets,
         AgentRoleService roles,
@@ -73,7 +73,7 @@ public sealed class SwarmCoordinator
         MiviRen.Director.DirectorDecisionLoopExecutor? directorLoop = null,
         MiviRen.Director.CrewOptions? crewOptions = null)
     {
-        _tasks = tasks;
+        _missions = missions;
         _launches = launches;
         _presets = presets;
         _roles = roles;
@@ -102,7 +102,7 @@ public sealed class SwarmCoordinator
     /// </summary>
     public void EnterStandby(string missionId)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         var roles = CreateSwarmRoles(missionId);
         var director = RequireRole(missionId, RoleKind.Director);
         var crew = roles.Where(r => r.Role != RoleKind.Director).ToList();
@@ -146,7 +146,7 @@ public sealed class SwarmCoordinator
     /// </summary>
     public Task SubmitBriefAndStartAsync(string missionId, string brief)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var director = _roles.OfKind(missionId, RoleKind.Director);
         _messages.Send(mission.WorkspaceId, mission.LaunchId, missionId, MessageType.Question, "Mission", brief.Trim(), toRoleId: director?.Id);
 
@@ -158,7 +158,7 @@ public sealed class SwarmCoordinator
 
     private async Task RouteOpeningAsync(string missionId, string brief, CancellationToken ct = default)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var director = RequireRole(missionId, RoleKind.Director);
 
         LeadReply reply;
@@ -184,7 +184,7 @@ public sealed class SwarmCoordinator
             // for the worktree slug and the Director's lines.
             mission.Brief = brief.Trim();
             mission.Title = Headline(brief);
-            _tasks.Update(mission);
+            _missions.Update(mission);
             await StartMissionAsync(missionId, ct);
             return;
         }
@@ -211,7 +211,7 @@ public sealed class SwarmCoordinator
     /// </summary>
     private async Task RunDirectAsync(string missionId, AgentRole director, string request, RoleKind? preferredRole = null, CancellationToken ct = default)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         // If the preferred role isn't crewed, or none was named, the Director runs it itself.
         var executor = (preferredRole is { } wanted ? _roles.OfKind(missionId, wanted) : null) ?? director;
         var delegated = executor.Id != director.Id;
@@ -242,7 +242,7 @@ public sealed class SwarmCoordinator
             "Done", report, fromRoleId: executor.Id);
 
         if (delegated) _roles.SetStatus(mission.WorkspaceId, executor.Id, RoleStatus.Complete);
-        var cur = _tasks.Require(missionId);
+        var cur = _missions.Require(missionId);
         // A Draft mission (still on standby) returns the Director to Idle. Otherwise it goes back
         // to Waiting on the line.
         _roles.SetStatus(mission.WorkspaceId, director.Id, cur.Status == MissionStatus.Draft ? RoleStatus.Idle : RoleStatus.Waiting);
@@ -265,11 +265,11 @@ public sealed class SwarmCoordinator
 
     public async Task<Mission> StartMissionAsync(string missionId, CancellationToken ct = default)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         try
         {
             _events.Record("swarm.started", "Swarm coordinator started.", task.WorkspaceId, task.LaunchId, missionId);
-            _tasks.SetStatus(missionId, MissionStatus.Running);
+            _missions.SetStatus(missionId, MissionStatus.Running);
 
             // The crew assembles from the launch's team: a custom team's roster or the
             // baseline Director + Builder + Reviewer + Tester.
@@ -298,8 +298,8 @@ public sealed class SwarmCoordinator
                     task.WorkspaceId, task.LaunchId, missionId);
                 _roles.SetStatus(task.WorkspaceId, director.Id, RoleStatus.Blocked);
                 PostDirector(task, director, "Can't start — not a git repository", $"This folder isn't a git repository, and a crew works by committing its changes to a branch — so I can't run here without one. Run `git init` in {repoPath} and make at least one commit, then start the crew again. Nothing ran, so this cost nothing.");
-                _tasks.SetStatus(missionId, MissionStatus.Failed);
-                return _tasks.Require(missionId);
+                _missions.SetStatus(missionId, MissionStatus.Failed);
+                return _missions.Require(missionId);
             }
 
             // Only the Director is online at kickoff — every named crew hand goes Running only
@@ -310,7 +310,7 @@ public sealed class SwarmCoordinator
             {
                 // The Director's Decision Loop owns the flow from here.
                 await _directorLoop!.RunAsync(missionId, ct);
-                return _tasks.Require(missionId);
+                return _missions.Require(missionId);
             }
 
             // Recon pass: if a Scout was assembled, send them in to map the codebase first and
@@ -338,19 +338,19 @@ public sealed class SwarmCoordinator
             var context = BuildContext(plan.Content, scoutFindings);
             await FinishAsync(missionId, director, context, ct);
 
-            return _tasks.Require(missionId);
+            return _missions.Require(missionId);
         }
         catch (OperationCanceledException)
         {
             // A cancellation returns the crew to Idle without changing the mission status.
             // SubmitOperatorDecisionAsync sets Canceled.
-            MarkCrewStopped(_tasks.Require(missionId));
-            return _tasks.Require(missionId);
+            MarkCrewStopped(_missions.Require(missionId));
+            return _missions.Require(missionId);
         }
         catch (Exception ex)
         {
             _events.Record("swarm.failed", "Crew run failed: " + ex.Message, task.WorkspaceId, task.LaunchId, missionId);
-            _tasks.SetStatus(missionId, MissionStatus.Failed);
+            _missions.SetStatus(missionId, MissionStatus.Failed);
             // Only active hands are marked. The Director becomes Blocked and everyone else Failed.
             foreach (var role in _roles.ByTask(missionId))
                 if (role.Status is RoleStatus.Running or RoleStatus.Assigned or RoleStatus.Waiting)
@@ -359,7 +359,7 @@ public sealed class SwarmCoordinator
             if (directorRole is not null)
                 PostDirector(task, directorRole, "Hit a snag",
                     $"Something broke: {Trim(ex.Message, 300)}. Paused — check the event log.");
-            return _tasks.Require(missionId);
+            return _missions.Require(missionId);
         }
     }
 
@@ -371,11 +371,11 @@ public sealed class SwarmCoordinator
     /// </summary>
     public async Task<Mission> RunApprovedPlanAsync(string missionId, CancellationToken ct = default)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         try
         {
             _events.Record("swarm.started", "Crew started from an approved plan.", task.WorkspaceId, task.LaunchId, missionId);
-            _tasks.SetStatus(missionId, MissionStatus.Running);
+            _missions.SetStatus(missionId, MissionStatus.Running);
 
             // Unlike StartMissionAsync, the roster is created only when none exists.
             if (_roles.ByTask(missionId).Count == 0)
@@ -391,8 +391,8 @@ public sealed class SwarmCoordinator
                     task.WorkspaceId, task.LaunchId, missionId);
                 _roles.SetStatus(task.WorkspaceId, director.Id, RoleStatus.Blocked);
                 PostDirector(task, director, "Can't start — not a git repository", $"This folder isn't a git repository, and a crew works by committing to a branch — so I can't run here. Run `git init` in {repoPath} and make at least one commit, then approve again. Nothing ran, so this cost nothing.");
-                _tasks.SetStatus(missionId, MissionStatus.Failed);
-                return _tasks.Require(missionId);
+                _missions.SetStatus(missionId, MissionStatus.Failed);
+                return _missions.Require(missionId);
             }
 
             _roles.SetStatus(task.WorkspaceId, director.Id, RoleStatus.Running);
@@ -401,7 +401,7 @@ public sealed class SwarmCoordinator
             {
                 // The Director's Decision Loop takes the approved plan from here.
                 await _directorLoop!.RunAsync(missionId, ct);
-                return _tasks.Require(missionId);
+                return _missions.Require(missionId);
             }
 
             PostDirector(task, director, "Plan approved — moving", "Plan's approved. Kicking the crew off now.");
@@ -415,17 +415,17 @@ public sealed class SwarmCoordinator
             var context = BuildContext(plan?.Content ?? "", scoutFindings);
             await FinishAsync(missionId, director, context, ct);
 
-            return _tasks.Require(missionId);
+            return _missions.Require(missionId);
         }
         catch (OperationCanceledException)
         {
-            MarkCrewStopped(_tasks.Require(missionId));
-            return _tasks.Require(missionId);
+            MarkCrewStopped(_missions.Require(missionId));
+            return _missions.Require(missionId);
         }
         catch (Exception ex)
         {
             _events.Record("swarm.failed", "Crew run failed: " + ex.Message, task.WorkspaceId, task.LaunchId, missionId);
-            _tasks.SetStatus(missionId, MissionStatus.Failed);
+            _missions.SetStatus(missionId, MissionStatus.Failed);
             foreach (var role in _roles.ByTask(missionId))
                 if (role.Status is RoleStatus.Running or RoleStatus.Assigned or RoleStatus.Waiting)
                     _roles.SetStatus(task.WorkspaceId, role.Id, role.Role == RoleKind.Director ? RoleStatus.Blocked : RoleStatus.Failed);
@@ -433,13 +433,13 @@ public sealed class SwarmCoordinator
             if (directorRole is not null)
                 PostDirector(task, directorRole, "Hit a snag",
                     $"Something broke: {Trim(ex.Message, 300)}. Paused — check the event log.");
-            return _tasks.Require(missionId);
+            return _missions.Require(missionId);
         }
     }
 
     private async Task FinishAsync(string missionId, AgentRole director, string context, CancellationToken ct)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         // With no Builder the loop is skipped, and a synthetic result reports 0 rounds and
         // converged. Readiness is still evaluated from whatever gates already exist.
         var loop = _roles.OfKind(missionId, RoleKind.Builder) is null
@@ -463,9 +463,9 @@ public sealed class SwarmCoordinator
                     // clearing it.
                     if (!string.IsNullOrWhiteSpace(headSha))
                     {
-                        var current = _tasks.Require(missionId);
+                        var current = _missions.Require(missionId);
                         current.MissionBranchHead = headSha;
-                        _tasks.Update(current);
+                        _missions.Update(current);
                     }
                 }
             }
@@ -510,7 +510,7 @@ public sealed class SwarmCoordinator
     /// </summary>
     private async Task<BuildLoopResult> RunBuildLoopAsync(string missionId, AgentRole director, string context, CancellationToken ct)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var builders = _roles.ByTask(missionId).Where(r => r.Role == RoleKind.Builder).ToList();
         var builder = builders[0];
         var reviewer = _roles.OfKind(missionId, RoleKind.Reviewer);
@@ -767,7 +767,7 @@ public sealed class SwarmCoordinator
         string missionId, AgentRole director, IReadOnlyList<AgentRole> builders, IReadOnlyList<string> subtasks,
         Worktree integration, string context, CancellationToken ct)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var repoPath = ResolveLaunch(mission)?.RepoPath;
         var hasRepo = !string.IsNullOrWhiteSpace(repoPath);
         var worktrees = new List<Worktree>();
@@ -896,7 +896,7 @@ public sealed class SwarmCoordinator
 
     private async Task<Worktree> CreateBuilderSubWorktreeAsync(string missionId, int index, string baseBranch, CancellationToken ct)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var repoPath = ResolveLaunch(mission)?.RepoPath;
         var branch = BuilderBranchOf(mission, index);
         string path;
@@ -916,7 +916,7 @@ public sealed class SwarmCoordinator
     private void CompleteBuilderPart(AgentSession session, AgentRole builder, BuilderResult build,
         int part, int total, AgentRole director)
     {
-        var mission = _tasks.Require(session.MissionId);
+        var mission = _missions.Require(session.MissionId);
         var summary = _artifacts.Create(mission.WorkspaceId, mission.LaunchId, mission.Id,
             session.Id, session.RoleId, ArtifactType.Summary, $"{builder.Name} — part {part}/{total}", build.Summary);
         if (!string.IsNullOrWhiteSpace(build.Diff))
@@ -936,30 +936,30 @@ public sealed class SwarmCoordinator
     /// </summary>
     public async Task<Mission> RerunAsync(string missionId, CancellationToken ct = default)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         try
         {
             var director = RequireRole(missionId, RoleKind.Director);
             _events.Record("swarm.rerun", "Crew re-run requested.", task.WorkspaceId, task.LaunchId, missionId);
-            _tasks.SetStatus(missionId, MissionStatus.Running);
+            _missions.SetStatus(missionId, MissionStatus.Running);
             _roles.SetStatus(task.WorkspaceId, director.Id, RoleStatus.Running);
             PostDirector(task, director, "Picking it back up", "On it — re-running with your latest notes.");
             _roles.SetStatus(task.WorkspaceId, director.Id, RoleStatus.Waiting);
 
             var context = RebuildContext(missionId);
             await FinishAsync(missionId, director, context, ct); // build → review → test gate loop
-            return _tasks.Require(missionId);
+            return _missions.Require(missionId);
         }
         catch (OperationCanceledException)
         {
-            MarkCrewStopped(_tasks.Require(missionId));
-            return _tasks.Require(missionId);
+            MarkCrewStopped(_missions.Require(missionId));
+            return _missions.Require(missionId);
         }
         catch (Exception ex)
         {
             _events.Record("swarm.failed", "Crew re-run failed: " + ex.Message, task.WorkspaceId, task.LaunchId, missionId);
-            _tasks.SetStatus(missionId, MissionStatus.Failed);
-            return _tasks.Require(missionId);
+            _missions.SetStatus(missionId, MissionStatus.Failed);
+            return _missions.Require(missionId);
         }
     }
 
@@ -982,7 +982,7 @@ public sealed class SwarmCoordinator
     /// </summary>
     public async Task<Mission> ReplyAsDirectorAsync(string missionId, string userMessage, CancellationToken ct = default)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         var director = _roles.OfKind(missionId, RoleKind.Director);
         _messages.Send(task.WorkspaceId, task.LaunchId, missionId, MessageType.Question, "Message to Director", userMessage, toRoleId: director?.Id);
         // A mission already delivered isn't reworked in place — asking for more is a NEW piece
@@ -994,7 +994,7 @@ public sealed class SwarmCoordinator
                     "Mission already delivered",
                     "This mission already shipped — start a new mission for further changes.",
                     fromRoleId: director.Id);
-            return _tasks.Require(missionId);
+            return _missions.Require(missionId);
         }
 
         // The Director's Decision Loop takes the operator's message in the background.
@@ -1002,11 +1002,11 @@ public sealed class SwarmCoordinator
         {
             _runner.Run(missionId, token =>
                 _directorLoop!.ResumeAsync(missionId, userMessage, token));
-            return _tasks.Require(missionId);
+            return _missions.Require(missionId);
         }
 
         if (director is null)
-            return _tasks.Require(missionId);
+            return _missions.Require(missionId);
 
         var prior = director.Status;
         _roles.SetStatus(task.WorkspaceId, director.Id, RoleStatus.Running);
@@ -1029,7 +1029,7 @@ public sealed class SwarmCoordinator
             // Direct asks run under their own runner key so they don't replace a crew run on the
             // main key, and Cancel stops both.
             _runner.Run(missionId + ":direct", token => RunDirectAsync(missionId, director, userMessage, reply.DirectRole, token));
-            return _tasks.Require(missionId);
+            return _missions.Require(missionId);
         }
 
         if (reply.Route == DirectorRoute.Mission)
@@ -1039,15 +1039,15 @@ public sealed class SwarmCoordinator
 
             // A change request reruns only from Blocked or AwaitingOperator. Otherwise it stays a
             // board follow-up until a run picks up the directive.
-            if (IsRerunnable(_tasks.Require(missionId).Status))
+            if (IsRerunnable(_missions.Require(missionId).Status))
             {
                 _runner.Run(missionId, token => RerunAsync(missionId, token));
-                return _tasks.Require(missionId);
+                return _missions.Require(missionId);
             }
         }
 
-        _roles.SetStatus(task.WorkspaceId, director.Id, RestPosture(_tasks.Require(missionId), prior));
-        return _tasks.Require(missionId);
+        _roles.SetStatus(task.WorkspaceId, director.Id, RestPosture(_missions.Require(missionId), prior));
+        return _missions.Require(missionId);
     }
 
     /// <summary>Tasks stopped at a gate or waiting on the operator — a change request re-runs
@@ -1071,7 +1071,7 @@ public sealed class SwarmCoordinator
     /// </summary>
     public IReadOnlyList<AgentRole> CreateSwarmRoles(string missionId)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         // Idempotent: an existing roster is returned unchanged, even if the team spec has changed
         // since.
         if (_roles.ByTask(missionId).Count > 0)
@@ -1112,7 +1112,7 @@ public sealed class SwarmCoordinator
     /// </summary>
     public AgentRole AddCrewMember(string missionId, RoleKind role)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         if (role == RoleKind.Director)
             throw new InvalidOperationException("The Director is a singleton — you can't add another.");
 
@@ -1142,7 +1142,7 @@ public sealed class SwarmCoordinator
     /// pulled.</summary>
     public void RemoveCrewMember(string missionId, string roleId)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         var member = _roles.Require(roleId);
         if (member.MissionId != missionId)
             throw new InvalidOperationException("That crew member isn't on this mission.");
@@ -1167,7 +1167,7 @@ public sealed class SwarmCoordinator
     /// </summary>
     public async Task<string> RunScoutsAsync(string missionId, CancellationToken ct = default)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         var director = RequireRole(missionId, RoleKind.Director);
         var builder = _roles.OfKind(missionId, RoleKind.Builder);
         var scouts = _roles.ByTask(missionId).Where(r => r.Role == RoleKind.Scout).ToList();
@@ -1213,7 +1213,7 @@ public sealed class SwarmCoordinator
 
     public async Task<Artifact> CreateDirectorPlanAsync(string missionId, string recon = "", CancellationToken ct = default)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         var director = RequireRole(missionId, RoleKind.Director);
         _roles.SetStatus(task.WorkspaceId, director.Id, RoleStatus.Running);
         var plan = await _runtime.CreatePlanAsync(JobFor(director, task, "", recon), task, ct);
@@ -1221,7 +1221,7 @@ public sealed class SwarmCoordinator
             ArtifactType.Plan, plan.Title, plan.Content);
         // Planned is set before the board is materialized, so the card tree reflects a planned
         // mission.
-        _tasks.SetStatus(missionId, MissionStatus.Planned);
+        _missions.SetStatus(missionId, MissionStatus.Planned);
 
         // The plan is the single source for the card tree: parse and persist the
         // operator-approvable snapshot alongside the artifact, then materialize it on the board.
@@ -1235,7 +1235,7 @@ public sealed class SwarmCoordinator
     /// <summary>Hand implementation to the Builder (no separate Coder role).</summary>
     public AgentRole AssignBuilder(string missionId)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         var director = RequireRole(missionId, RoleKind.Director);
         var builder = RequireRole(missionId, RoleKind.Builder);
         _roles.SetStatus(task.WorkspaceId, builder.Id, RoleStatus.Assigned);
@@ -1248,7 +1248,7 @@ public sealed class SwarmCoordinator
 
     public async Task<Worktree> CreateBuilderWorktreeAsync(string missionId, string builderRoleId, CancellationToken ct = default)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var repoPath = ResolveLaunch(mission)?.RepoPath;
         // Mission branch name: "vellera/mission/<id>-<slug>", for example
         // "vellera/mission/m1-fix-login-bug".
@@ -1280,14 +1280,14 @@ public sealed class SwarmCoordinator
         // them without re-deriving them.
         mission.BaseBranch = baseBranch;
         mission.MissionBranch = branch;
-        _tasks.Update(mission);
+        _missions.Update(mission);
 
         return _worktrees.Create(mission.WorkspaceId, mission.LaunchId, missionId, sessionId: null, path, branch, baseBranch);
     }
 
     public AgentSession StartBuilderSession(string missionId, string builderRoleId, string worktreeId)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         // A builder session is refused without a persisted worktree record, so every builder run
         // is tied to an isolated checkout.
         if (string.IsNullOrWhiteSpace(worktreeId) || _worktrees.Get(worktreeId) is null)
@@ -1307,7 +1307,7 @@ public sealed class SwarmCoordinator
     {
         var session = _sessions.Require(builderSessionId);
         var missionId = session.MissionId;
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var summaryArtifact = _artifacts.Create(mission.WorkspaceId, mission.LaunchId, missionId,
             session.Id, session.RoleId, ArtifactType.Summary, "Builder summary", summary);
         // An empty diff is stored as "(no changes)" so the artifact never has empty content.
@@ -1324,13 +1324,13 @@ public sealed class SwarmCoordinator
             "Patch ready", "Change is ready — handing it over for review (full write-up's attached).",
             fromRoleId: session.RoleId, toRoleId: director.Id, fromSessionId: session.Id, artifactRefs: new[] { summaryArtifact.Id });
         // ReviewReady is set even when no reviewer exists. EvaluateReadiness later moves it on.
-        _tasks.SetStatus(missionId, MissionStatus.ReviewReady);
+        _missions.SetStatus(missionId, MissionStatus.ReviewReady);
     }
 
     /// <summary>Director asks the Reviewer to look at the change in the Builder's worktree.</summary>
     public ReviewGate RequestReview(string missionId, string builderSessionId)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var director = RequireRole(missionId, RoleKind.Director);
         var reviewer = RequireRole(missionId, RoleKind.Reviewer);
         var builder = RequireRole(missionId, RoleKind.Builder);
@@ -1344,7 +1344,7 @@ public sealed class SwarmCoordinator
 
     public ReviewGate SubmitReview(string missionId, ReviewResult result)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var reviewer = RequireRole(missionId, RoleKind.Reviewer);
         // Always submits against the most recent gate, so RequestReview must have been called for
         // this round.
@@ -1370,7 +1370,7 @@ public sealed class SwarmCoordinator
         // unblock it here; EvaluateReadiness does.
         if (result.Status != GateStatus.Passed)
         {
-            _tasks.SetStatus(missionId, MissionStatus.Blocked);
+            _missions.SetStatus(missionId, MissionStatus.Blocked);
         }
 
         return gate;
@@ -1378,7 +1378,7 @@ public sealed class SwarmCoordinator
 
     public TestGate RequestTests(string missionId, string builderSessionId)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var director = RequireRole(missionId, RoleKind.Director);
         var tester = RequireRole(missionId, RoleKind.Tester);
         _ = RequireRole(missionId, RoleKind.Builder);
@@ -1388,13 +1388,13 @@ public sealed class SwarmCoordinator
         _messages.Send(mission.WorkspaceId, mission.LaunchId, missionId, MessageType.Answer,
             "Ack", "Sure — I'll track down the project's test suite and run it end to end, then report back what passed and what didn't. Kicking it off now.",
             fromRoleId: tester.Id, toRoleId: director.Id);
-        _tasks.SetStatus(missionId, MissionStatus.TestReady);
+        _missions.SetStatus(missionId, MissionStatus.TestReady);
         return _testGates.Create(mission.WorkspaceId, mission.LaunchId, missionId, tester.Id, builderSessionId, "tester-selected");
     }
 
     public TestGate SubmitTestResult(string missionId, TestResult result)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var tester = RequireRole(missionId, RoleKind.Tester);
         var gate = _testGates.LatestForTask(missionId)
                    ?? throw new InvalidOperationException("No test gate to submit. Call RequestTests first.");
@@ -1414,14 +1414,14 @@ public sealed class SwarmCoordinator
 
         // Only Failed blocks, matching the pass rule in the gate loop.
         if (result.Status == GateStatus.Failed)
-            _tasks.SetStatus(missionId, MissionStatus.Blocked);
+            _missions.SetStatus(missionId, MissionStatus.Blocked);
 
         return gate;
     }
 
     public bool EvaluateReadiness(string missionId)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         var review = _reviews.LatestForTask(missionId);
         var tests = _testGates.LatestForTask(missionId);
 
@@ -1437,7 +1437,7 @@ public sealed class SwarmCoordinator
         // success path. ApproveMerge requires that status.
         if (reviewOk && testsOk)
         {
-            _tasks.SetStatus(missionId, MissionStatus.AwaitingOperator);
+            _missions.SetStatus(missionId, MissionStatus.AwaitingOperator);
             _events.Record("swarm.awaiting_operator", "Review + tests satisfied; awaiting operator decision.",
                 task.WorkspaceId, task.LaunchId, missionId);
         }
@@ -1452,7 +1452,7 @@ public sealed class SwarmCoordinator
     /// </summary>
     public async Task<string?> AutomaticDeliveryProblemAsync(string missionId, CancellationToken ct = default)
     {
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var repoPath = ResolveLaunch(mission)?.RepoPath ?? mission.RepoPath;
         // Checks run from cheapest to most specific: repository, then integration record and
         // recorded head, then a clean worktree, then an unmoved HEAD. The first problem found is
@@ -1484,7 +1484,7 @@ public sealed class SwarmCoordinator
         var problem = await AutomaticDeliveryProblemAsync(missionId, ct);
         if (problem is not null) throw new InvalidOperationException(problem);
 
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var repoPath = ResolveLaunch(mission)?.RepoPath ?? mission.RepoPath;
         // The target's HEAD is captured now so the merge can refuse to proceed if the target moves
         // before it runs. The target is the branch the merge lands on: the integration's base, or
@@ -1504,7 +1504,7 @@ public sealed class SwarmCoordinator
         // requests never open a duplicate.
         if (existing is not null && existing.Status is not Models.PullRequestStatus.Closed) return existing;
 
-        var mission = _tasks.Require(missionId);
+        var mission = _missions.Require(missionId);
         var repoPath = ResolveLaunch(mission)?.RepoPath ?? mission.RepoPath;
 
         var integration = IntegrationWorktree(mission);
@@ -1561,8 +1561,8 @@ public sealed class SwarmCoordinator
         if (record is null || record.Status == PullRequestStatus.Merged) return null;
 
         _pullRequests.MarkMerged(record.Id);
-        var task = _tasks.Require(record.MissionId);
-        if (task.Status != MissionStatus.Merged) _tasks.SetStatus(task.Id, MissionStatus.Merged);
+        var task = _missions.Require(record.MissionId);
+        if (task.Status != MissionStatus.Merged) _missions.SetStatus(task.Id, MissionStatus.Merged);
 
         var director = _roles.OfKind(task.Id, RoleKind.Director);
         if (director is not null)
@@ -1571,7 +1571,7 @@ public sealed class SwarmCoordinator
             PostDirector(task, director, "Merged on GitHub ✓",
                 $"Your pull request for \"{task.Title}\" was merged on GitHub — marking this card done. Pull `{record.TargetBranch}` locally to get the change.");
         }
-        return _tasks.Require(task.Id);
+        return _missions.Require(task.Id);
     }
 
     /// <summary>Reflects a PR closed on GitHub without merging: marks the PR record closed, blocks
@@ -1585,10 +1585,10 @@ public sealed class SwarmCoordinator
         if (record is null || record.Status is PullRequestStatus.Merged or PullRequestStatus.Closed) return null;
 
         _pullRequests.MarkClosed(record.Id);
-        var task = _tasks.Require(record.MissionId);
+        var task = _missions.Require(record.MissionId);
         if (task.Status is MissionStatus.Running or MissionStatus.ReviewReady or MissionStatus.TestReady
             or MissionStatus.Blocked or MissionStatus.AwaitingOperator && task.Status != MissionStatus.Blocked)
-            _tasks.SetStatus(task.Id, MissionStatus.Blocked);
+            _missions.SetStatus(task.Id, MissionStatus.Blocked);
 
         var director = _roles.OfKind(task.Id, RoleKind.Director);
         if (director is not null)
@@ -1597,7 +1597,7 @@ public sealed class SwarmCoordinator
             PostDirector(task, director, "PR closed on GitHub",
                 $"Heads up — the pull request for \"{task.Title}\" was closed on GitHub without merging. Nothing landed; the branch `{record.Branch}` is still here. Tell me what's next — revise the approach, re-run, or drop it.");
         }
-        return _tasks.Require(task.Id);
+        return _missions.Require(task.Id);
     }
 
     // ----- Operator decision + delivery ----------------------------------------
@@ -1605,7 +1605,7 @@ public sealed class SwarmCoordinator
     public async Task<Mission> SubmitOperatorDecisionAsync(string missionId, DecisionKind decision, string? reason = null,
         CancellationToken ct = default, bool squash = true, string? message = null, string? expectedTargetHead = null, string? expectedSourceHead = null)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         // Every decision is recorded before it is acted on, including ones that throw or do
         // nothing. EvaluateReadiness relies on the recorded SkipTests.
         _decisions.Record(task.WorkspaceId, task.LaunchId, missionId, decision, reason);
@@ -1620,7 +1620,7 @@ public sealed class SwarmCoordinator
                     throw new InvalidOperationException("Cannot approve merge: mission is not awaiting operator (review/test gates not satisfied).");
                 await ApproveAndMergeAsync(task, director, squash, message, ct, expectedTargetHead, expectedSourceHead); break;
             case DecisionKind.RequestChanges:
-                _tasks.SetStatus(missionId, MissionStatus.Blocked);
+                _missions.SetStatus(missionId, MissionStatus.Blocked);
                 var closedPr = CloseUnmergedPr(missionId);
                 if (director is not null)
                 {
@@ -1634,7 +1634,7 @@ public sealed class SwarmCoordinator
                 _events.Record("swarm.delivery.discarded", $"Operator discarded the mission; removing Vellera-owned worktrees/branches under {MissionPrefixOf(task)}.", task.WorkspaceId, task.LaunchId, missionId);
                 var closedOnDiscard = CloseUnmergedPr(missionId);
                 await DiscardWorktreesAsync(task, ct);
-                _tasks.SetStatus(missionId, MissionStatus.Rejected);
+                _missions.SetStatus(missionId, MissionStatus.Rejected);
                 if (director is not null)
                 {
                     _roles.SetStatus(task.WorkspaceId, director.Id, RoleStatus.Waiting);
@@ -1658,7 +1658,7 @@ public sealed class SwarmCoordinator
                 // AwaitingOperator, keep their status. Only in-flight states become Canceled.
                 if (task.Status is MissionStatus.Draft or MissionStatus.Planned
                     or MissionStatus.Running or MissionStatus.ReviewReady or MissionStatus.TestReady or MissionStatus.Blocked)
-                    _tasks.SetStatus(missionId, MissionStatus.Canceled);
+                    _missions.SetStatus(missionId, MissionStatus.Canceled);
                 MarkCrewStopped(task);
                 if (director is not null)
                 {
@@ -1672,7 +1672,7 @@ public sealed class SwarmCoordinator
                 EvaluateReadiness(missionId); break;
         }
 
-        return _tasks.Require(missionId);
+        return _missions.Require(missionId);
     }
 
     /// <summary>
@@ -1685,7 +1685,7 @@ public sealed class SwarmCoordinator
     {
         // Approved is set first. A failed merge then goes through SetDeliveryError, which puts the
         // mission back at AwaitingOperator so the operator can retry.
-        _tasks.SetStatus(task.Id, MissionStatus.Approved);
+        _missions.SetStatus(task.Id, MissionStatus.Approved);
 
         var repoPath = ResolveLaunch(task)?.RepoPath;
         var worktrees = _worktrees.ByTask(task.Id);
@@ -1725,7 +1725,7 @@ public sealed class SwarmCoordinator
                             $" The mission branch `{integration.BranchName}` is intact — fix it and merge again, or choose another option.");
                     return;
                 }
-                _tasks.SetStatus(task.Id, MissionStatus.Merged);
+                _missions.SetStatus(task.Id, MissionStatus.Merged);
                 // Cleanup only AFTER a successful merge. Failure here is non-fatal: the change
                 // is already landed, and the cleanup can be retried.
                 try
@@ -1757,7 +1757,7 @@ public sealed class SwarmCoordinator
                 _worktrees.SetStatus(wt.Id, WorktreeStatus.Merged);
         }
 
-        _tasks.SetStatus(task.Id, MissionStatus.Merged);
+        _missions.SetStatus(task.Id, MissionStatus.Merged);
         _events.Record("swarm.delivery.merged",
             $"Operator merged: {integration?.BranchName ?? task.Id} → {target} (strategy={(squash ? "squash" : "no-ff")}).",
             task.WorkspaceId, task.LaunchId, task.Id);
@@ -1788,7 +1788,7 @@ public sealed class SwarmCoordinator
     /// </summary>
     public async Task<CleanupResult> CleanupAsync(string missionId, CleanupOptions opts, bool confirmedDirty = false, CancellationToken ct = default)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         var repoPath = ResolveLaunch(task)?.RepoPath;
         var removed = new List<string>(); var skipped = new List<string>(); var errors = new List<string>();
         _events.Record("swarm.delivery.cleanup.requested", $"Cleanup requested for {MissionPrefixOf(task)} (roleWorktrees={opts.RoleWorktrees}, roleBranches={opts.RoleBranches}, missionWorktree={opts.MissionWorktree}, missionBranch={opts.MissionBranch}).", task.WorkspaceId, task.LaunchId, missionId);
@@ -1844,28 +1844,28 @@ public sealed class SwarmCoordinator
     /// </summary>
     private void SetDeliveryError(string missionId, string detail)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         task.DeliveryError = detail;
         // Status is assigned directly and saved together with the error in one update, rather than
         // through SetStatus.
         task.Status = MissionStatus.AwaitingOperator;
-        _tasks.Update(task);
+        _missions.Update(task);
     }
 
     private void ClearDeliveryError(string missionId)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         // No write happens when there is no error to clear.
         if (task.DeliveryError is null) return;
 
         task.DeliveryError = null;
-        _tasks.Update(task);
+        _missions.Update(task);
     }
 
     /// <summary>The operator keeps the mission branch as-is — nothing merged or deleted.</summary>
     public Mission KeepMissionBranch(string missionId)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         ClearDeliveryError(missionId);
         _events.Record("swarm.delivery.kept", $"Operator kept the mission branch {MissionBranchOf(task)} (nothing merged or deleted).",
             task.WorkspaceId, task.LaunchId, missionId);
@@ -1873,7 +1873,7 @@ public sealed class SwarmCoordinator
         if (director is not null)
             PostDirector(task, director, "Mission branch kept",
                 $"Keeping `{MissionBranchOf(task)}` as-is — nothing merged or deleted. It's here whenever you want to create a PR, merge, or clean up.");
-        return _tasks.Require(missionId);
+        return _missions.Require(missionId);
     }
 
     /// <summary>The delivery commit message when the operator didn't write one: the mission title
@@ -2004,7 +2004,7 @@ public sealed class SwarmCoordinator
     /// crew, gate results, and the latest build summary.</summary>
     private string BuildStatusContext(string missionId)
     {
-        var task = _tasks.Require(missionId);
+        var task = _missions.Require(missionId);
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"Task status: {task.Status}.");
         var roles = _roles.ByTask(missionId);

@@ -22,7 +22,7 @@ public sealed class WorkspaceLauncher
 
     private readonly LaunchPresetService _presets;
     private readonly WorkspaceLaunchService _launches;
-    private readonly MissionService _tasks;
+    private readonly MissionService _missions;
     private readonly AgentSessionService _sessions;
     private readonly WorktreeService _worktrees;
     private readonly ArtifactService _artifacts;
@@ -35,7 +35,7 @@ public sealed class WorkspaceLauncher
     public WorkspaceLauncher(
         LaunchPresetService presets,
         WorkspaceLaunchService launches,
-        MissionService tasks,
+        MissionService missions,
         AgentSessionService sessions,
         WorktreeService worktrees,
         ArtifactService artifacts,
@@ -47,7 +47,7 @@ public sealed class WorkspaceLauncher
     {
         _presets = presets;
         _launches = launches;
-        _tasks = tasks;
+        _missions = missions;
         _sessions = sessions;
         _worktrees = worktrees;
         _artifacts = artifacts;
@@ -79,7 +79,7 @@ public sealed class WorkspaceLauncher
             var title = taskInput?.Title?.Trim();
             // A null, empty or whitespace-only title falls back to the preset name, and a missing
             // brief is stored as an empty string.
-            mission = _tasks.Create(workspaceId, launch.Id, string.IsNullOrEmpty(title) ? preset.Name : title, taskInput?.Brief ?? "");
+            mission = _missions.Create(workspaceId, launch.Id, string.IsNullOrEmpty(title) ? preset.Name : title, taskInput?.Brief ?? "");
         }
 
         return new LaunchResult(launch, mission);
@@ -142,7 +142,7 @@ public sealed class WorkspaceLauncher
 
     private async Task StartSoloAgentAsync(WorkspaceLaunch launch, LaunchPreset preset, Mission mission)
     {
-        _tasks.SetStatus(mission.Id, MissionStatus.Running);
+        _missions.SetStatus(mission.Id, MissionStatus.Running);
 
         // When the preset creates no worktree, the attempt runs with a null worktree and its
         // working directory falls back to the repository path.
@@ -151,12 +151,12 @@ public sealed class WorkspaceLauncher
             : null;
 
         await RunAttemptAsync(launch, mission, worktree, 0);
-        _tasks.SetStatus(mission.Id, MissionStatus.AwaitingOperator);
+        _missions.SetStatus(mission.Id, MissionStatus.AwaitingOperator);
     }
 
     private async Task StartParallelAttemptsAsync(WorkspaceLaunch launch, Mission mission)
     {
-        _tasks.SetStatus(mission.Id, MissionStatus.Running);
+        _missions.SetStatus(mission.Id, MissionStatus.Running);
 
         // The attempts run one after another, not at the same time; attempt i gets branch suffix
         // "attempt-i" and directory "<missionId>-i", so two attempts give attempt-0 and attempt-1.
@@ -166,7 +166,7 @@ public sealed class WorkspaceLauncher
             await RunAttemptAsync(launch, mission, worktree, i);
         }
 
-        _tasks.SetStatus(mission.Id, MissionStatus.AwaitingOperator);
+        _missions.SetStatus(mission.Id, MissionStatus.AwaitingOperator);
     }
 
     /// <summary>
@@ -175,7 +175,7 @@ public sealed class WorkspaceLauncher
     /// </summary>
     private Task StartReviewAsync(WorkspaceLaunch launch, Mission mission)
     {
-        _tasks.SetStatus(mission.Id, MissionStatus.Running);
+        _missions.SetStatus(mission.Id, MissionStatus.Running);
         var session = _sessions.Create(launch.WorkspaceId, launch.Id, mission.Id, null, _runtime.Type, null);
         _sessions.Start(session.Id);
         return Task.CompletedTask;
@@ -255,6 +255,6 @@ public sealed class WorkspaceLauncher
     }
 
     private Mission RequireTask(WorkspaceLaunch launch)
-        => _tasks.ByLaunch(launch.Id)
+        => _missions.ByLaunch(launch.Id)
            ?? throw new InvalidOperationException($"Launch '{launch.Id}' has no mission; its preset should set CreatesTask.");
 }
