@@ -162,13 +162,13 @@ public sealed class DarkFactoryLive
         string Str(string key) => input.ValueKind == JsonValueKind.Object && input.TryGetProperty(key, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() ?? "" : "";
         // Both separators are normalized, so "src\\Forge\\X.cs" and "src/Forge/X.cs" both become
         // "X.cs". A trailing slash yields "".
-        static string Base(string path) { var fwd = path.Replace('\\', '/'); var cut = fwd.LastIndexOf('/'); return cut < 0 ? fwd : fwd[(cut + 1)..]; }
+        static string BaseName(string path) { var fwd = path.Replace('\\', '/'); var cut = fwd.LastIndexOf('/'); return cut < 0 ? fwd : fwd[(cut + 1)..]; }
         static string Clip(string s, int max) => s.Length <= max ? s : s[..max] + "…";
 
         return name switch
         {
-            "Read"          => $"reading {Base(Str("file_path"))}",
-            "Edit" or "MultiEdit" or "Write" or "NotebookEdit" => $"editing {Base(Str("file_path"))}",
+            "Read"          => $"reading {BaseName(Str("file_path"))}",
+            "Edit" or "MultiEdit" or "Write" or "NotebookEdit" => $"editing {BaseName(Str("file_path"))}",
             "Bash"          => $"running: {Clip(Str("command"), 80)}",
             "Grep"          => $"searching \"{Clip(Str("pattern"), 40)}\"",
             "Glob"          => $"scanning {Clip(Str("pattern"), 40)}",
